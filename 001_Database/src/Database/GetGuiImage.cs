@@ -1,0 +1,88 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Interop;
+using System.Windows.Media.Imaging;
+
+namespace Database
+{
+    public static class GetGuiImage
+    {
+        /// <summary>
+        /// Transforms from System.Drawing.Bitmap to System.Windows.Media.Imaging.BitmapSource
+        /// </summary>
+        /// <param name="source"></param>
+        /// <returns></returns>
+        public static BitmapSource ConvertGdiBitmapToWpfBitmap(System.Drawing.Bitmap source)
+        {
+            try
+            {
+                // GetHbitmap creates a GDI handle that is not freed in this method.
+                BitmapSource bmpSource = Imaging.CreateBitmapSourceFromHBitmap(
+                    source.GetHbitmap(),
+                    IntPtr.Zero,
+                    Int32Rect.Empty,
+                    System.Windows.Media.Imaging.BitmapSizeOptions.FromWidthAndHeight(source.Width, source.Height));
+                return bmpSource;
+
+            }
+            catch (Exception exc)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Returns a System.Drawing.Image from a file
+        /// </summary>
+        /// <param name="source"></param>
+        /// <returns></returns>
+        public static System.Drawing.Image LoadImageFromFile(string source)
+        {
+            if (!File.Exists(source))
+                return null;
+
+            System.Drawing.Image drawingImage = null;
+
+            using (var picture = File.OpenRead(source))
+            {
+                drawingImage = System.Drawing.Image.FromStream(picture);
+            }
+
+            return drawingImage;
+        }
+
+        /// <summary>
+        /// Returns the image at the given path as a System.Windows.Media.Imaging.BitmapSource
+        /// </summary>
+        /// <param name="path"></param>
+        /// <param name="meta_id"></param>
+        /// <returns></returns>
+        public static BitmapSource GuiImage(string path, int meta_id)
+        {
+            try
+            {
+                // Both branches of the conditional check the same condition, so the second test
+                // never changes the result.
+                System.Drawing.Image drawingImage =
+                    !File.Exists(path) ? new System.Drawing.Bitmap(@"Img/Archive/inexistent.jpg") : !File.Exists(path) ? new System.Drawing.Bitmap(@"Img/Archive/inexistent.jpg") : Database.GetGuiImage.LoadImageFromFile(path);
+
+                if (drawingImage == null)
+                {
+                    drawingImage = new System.Drawing.Bitmap(@"Img/Archive/undefined.jpg");
+                }
+
+                // The cast throws for a non-Bitmap image, such as a metafile, and the catch then
+                // returns null.
+                BitmapSource bmpSource = Database.GetGuiImage.ConvertGdiBitmapToWpfBitmap((System.Drawing.Bitmap)drawingImage);
+                return bmpSource;
+
+            }
+            catch (Exception exc)
+            {
+                return null;
+            }
+        }
+    }
+}

@@ -1,0 +1,195 @@
+using System.Collections.Generic;
+using TORBENIX.DetectRecordings.Basics;
+using TORBENIX.DetectRecordings.Projects;
+using System.Linq;
+
+namespace TORBENIX.DetectRecordings.TS
+{
+    /// <summary>
+    /// Helps calculating correct PTS.
+    /// </summary>
+    public class TimestampHelper
+    {
+        private TSreader TsReader;
+        private Timestamp TransformationDiff;
+        private Timestamp videoTimestamp_diffZero;
+        private VideoTrack videoTrack;
+        private Dictionary<long, WraparoundReport> wraparoundReportsPts;
+        private Dictionary<long, WraparoundReport> wraparoundReportsPcr;
+        private bool wraparoundsDetected;
+
+        public TimestampHelper(TSreader reader, VideoTrack videoTrack)
+        {
+            this.videoTrack = videoTrack;
+            this.TsReader = reader;
+
+            DetectWraparounds();
+        }
+
+        /// <summary>
+        /// Both dictionaries are rebuilt from scratch. Both scans walk the file from its start, so
+        /// this is expensive and runs once, from the constructor.
+        /// </summary>
+        private void DetectWraparounds()
+        {
+            wraparoundReportsPts = new Dictionary<long, WraparoundReport>();
+            wraparoundReportsPcr = new Dictionary<long, WraparoundReport>();
+
+            DetectWraparoundsPts();
+            DetectWraparoundsPcr();
+
+            wraparoundsDetected = true;
+        }
+        private void DetectWraparoundsPts()
+        {
+            long begin = 0;
+            Timestamp lastTs = null;
+
+            // Scans only up to the last video key frame that carries a PTS. Later packets are
+            // never checked for wraparounds.
+            while (begin < videoTrack.LastKeyFrameWithPTS)
+            {
+                long end = TsReader.GetMPacketAsTransportPacket(begin,
+                        delegate (TransportPacket tp)
+                        {
+                            // Stream id 224 (0xE0) is the first MPEG video stream; other video ids
+                            // are ignored.
+                            if (tp.HasPES && (tp.Pes.StreamID == 224) && (tp.Pes.PtsNoCorrection != null))
+                            {
+                                Timestamp newTs = tp.Pes.PtsNoCorrection;
+
+                                if (videoTimestamp_diffZero == null)
+                                {
+                                    videoTimestamp_diffZero = newTs;
+                                }
+                                else if ((lastTs != null) && newTs.IsSmallerThen(lastTs))
+                                {
+                                    // Keyed by the start of the chunk being read, not by the exact
+                                    // packet, so several drops in one chunk keep only the last
+                                    // one.
+                                    wraparoundReportsPts[begin] = new WraparoundReport(lastTs, newTs);
+                                }
+
+                                lastTs = newTs;
+                            }
+                            return false;
+                        }, TSreader.TsMPacketCount * 10, false);
+
+                // A negative end means nothing more was read, which ends the loop instead of
+                // retrying at the same position.
+                begin = (end >= 0) ? end + TsReader.GetPacketLength() : videoTrack.LastKeyFrameWithPTS;
+            }
+        }
+        private void DetectWraparoundsPcr()
+        {
+
+            long begin = 0;
+            long fileLength = TsReader.GetFileLength();
+            Timestamp lastTs = null;
+
+            // Detect PCR-Wraparounds
+            while (begin < fileLength)
+            {
+                long end = TsReader.GetMPacketAsTransportPacket(begin,
+                        delegate (TransportPacket tp)
+                        {
+                            if (tp.PCR_Flag && (tp.PcrNoCorrection != null))
+                            {
+                                Timestamp newTs = tp.PcrNoCorrection;
+
+                                if ((lastTs != null) && newTs.IsSmallerThen(lastTs))
+                                {
+                                    wraparoundReportsPcr[begin] = new WraparoundReport(lastTs, newTs);
+                                }
+
+                                lastTs = newTs;
+                            }
+                            return false;
+                        }, TSreader.TsMPacketCount * 10, false);
+
+                begin = (end >= 0) ? end + TsReader.GetPacketLength() : fileLength;
+            }
+        }
+
+
+        public Timestamp GetCorrectedPts(Timestamp timestamp, long postion)
+        {
+            if (!wraparoundReportsPts.ContainsKey(postion))
+            {
+                return timestamp;
+            }
+
+            if (TransformationDiff == null)
+            {
+                // The offset is taken from the first wraparound queried and then reused for every
+                // later position, including later wraparounds.
+                TransformationDiff = wraparoundReportsPts[postion].LastTs - wraparoundReportsPts[postion].NewTs;
+            }
+
+            return timestamp + TransformationDiff;
+        }
+
+        private long GetAbsolutValue(long a)
+        {
+            if (a < 0)
+                return -a;
+            else
+                return a;
+        }
+
+
+        public long GetNextWraparoundPos(long currentPosition)
+        {
+            // Relies on the dictionary's enumeration order, which here is insertion order because
+            // entries are only ever added. The result is 0 when none exists.
+            return ((from k in wraparoundReportsPts select k.Key).FirstOrDefault(currentPos => (currentPosition < currentPos)));
+        }
+
+        public long GetPrevWraparoundPos(long currentPosition)
+        {
+            return ((from k in wraparoundReportsPts orderby k.Key descending select k.Key).FirstOrDefault(currentPos => (currentPos < currentPosition)));
+        }
+
+
+        public Timestamp GetCorrectedPcr(Timestamp timestamp, long postion)
+        {
+            if (!wraparoundReportsPcr.ContainsKey(postion))
+            {
+                return timestamp;
+            }
+
+            // Shares TransformationDiff with the PTS path, so whichever of the two methods is
+            // called first fixes the offset for both.
+            if (TransformationDiff == null)
+            {
+                TransformationDiff = wraparoundReportsPcr[postion].LastTs - wraparoundReportsPcr[postion].NewTs;
+            }
+
+            return timestamp + TransformationDiff;
+        }
+
+        private struct PositionTimestamp
+        {
+            public long Position;
+            public Timestamp Time;
+
+            public PositionTimestamp(long _pos, Timestamp _timesampt)
+            {
+                Position = _pos;
+                Time = _timesampt;
+            }
+        }
+
+        private struct WraparoundReport
+        {
+            public Timestamp LastTs;
+            public Timestamp NewTs;
+
+            public WraparoundReport(Timestamp _lastTs, Timestamp _newTs)
+            {
+                LastTs = _lastTs;
+                NewTs = _newTs;
+            }
+        }
+    }
+}

@@ -1,0 +1,132 @@
+using Database;
+using GetMetaDataLib;
+using Microsoft.Win32;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Management;
+using System.Threading.Tasks;
+using System.Timers;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Threading;
+using Utils;
+using System.ComponentModel;
+using DetectRecordings;
+using Services;
+using vhCalendar;
+using UPnP_MediaServer;
+using PowerShellTool;
+using TinyServerLib;
+
+namespace ServerGui
+{
+    /// <summary>
+    /// Interaction logic for MainWindow.xaml
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        public UPnP_MediaServer.UPnP_MediaServer _upnpServer = null;
+        TinyServerLib.TinyServer tinyServer = null;
+        /// <summary>
+        /// Static fields here are shared by every MainWindow rather than held per window.
+        /// </summary>
+        private static bool inited = false;
+        private static MainWindow instance = null;
+        /// <summary>
+        /// Returns null until instance has been assigned.
+        /// </summary>
+        public static MainWindow GetInstance()
+        {
+            return instance;
+        }
+
+        public string lastOpenedFolder = null;
+
+        private bool canPlayAfterShutdownCancel = false;
+
+        bool firstMovment = true;
+        Point startMousPoint;
+        Point nowMousePoint;
+        double mouseDistanceX = 0;
+        double mouseDistanceY = 0;
+
+        DispatcherTimer longClickTimer;
+        bool longClickTimerRunning = false;
+
+        DispatcherTimer scheduleTimer;
+        private static bool videoListenerIsOff = true;
+        private static bool deactivateReferencedFilesTemporary = false;
+        int remainingTimeToDetectNewFilesInDir;
+        List<string> curSourceFiles;
+        string tempStopReading = null;
+        bool calledFromEdtingSourcePath = false;
+
+        bool doSetShutdownTimerAfterCalculation = false;
+        bool expirationNotificationVisible = false;
+
+        private readonly BackgroundWorker updateRemoteLoginInfo;
+        private readonly BackgroundWorker contactWebsite;
+
+        bool isDemoversion = false;
+
+        bool presentAbsoluteLongestTime = false;
+
+        bool scanSourceRequested = false;
+
+        private readonly BackgroundWorker scanSourceAutomatically;
+
+        private static SQLiteDatabase mySqliteConnection;
+
+        bool disableAddingSources = false;
+        bool disableUpdatingSources = false;
+        private readonly BackgroundWorker loadArchiveList;
+
+        bool firstTimeLoadingOfUserConfigNotCalled = true;
+
+        private static DateTime shutdownDateTime;
+        bool isTaldevio131MediaPc;
+        bool endBackupSystemState;
+
+        private readonly BackgroundWorker createTechInfos;
+        bool createTechInfosRunning;
+        bool repairingTechInfosRunning;
+        /// <summary>
+        /// Designed for automatic repairing of all videos together
+        /// </summary>
+        private readonly BackgroundWorker repairingTechInfos;
+        private static DateTime dateTimeCache;
+
+        /// <summary>
+        /// Readable from outside, but only this class can assign it.
+        /// </summary>
+        public string searchWhere { get; private set; }
+
+        /// <summary>
+        /// Drive information is refreshed before the import list is rebuilt, so the list reflects
+        /// the drives present now. With no await in the body, both calls run synchronously on the
+        /// caller's thread.
+        /// </summary>
+        public async Task RebuildImportListAsync()
+        {
+            Utils.DriveInfo.GetAllDrivesInfo(true);
+            RebuildImportList();
+        }
+
+        public class DboCollection : UIElement
+        {
+            public DboArchive dboArchive { get; set; }
+            public string orderName = null;
+        }
+
+        /// <summary>
+        /// Members get the values 0 to 4 in declaration order, so comparing stages with &lt; or
+        /// &gt; follows that order.
+        /// </summary>
+        private enum ScheduleStage
+        {
+            INITIALIZED, PASSED_SCHEDULED, PASSED_STREAMING, PASSED_OFFSET, COMPLETED
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace MediaInfoLib
+{
+    /// <summary>
+    /// kind of stream analyzed
+    /// </summary>
+    public enum StreamKind
+    {
+        General, Video, Audio,Text, Other, Image, Menu
+    };
+}

@@ -1,0 +1,9 @@
+namespace Utils {
+    public enum LogKind {
+        Informational,
+        Warning,
+        Error,
+        None
+    }
+
+}

@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace Utils
+{
+    public class WatcherController
+    {
+        private List<EventArgs> _changes;
+        private List<FileSystemWatcher> _watchers; 
+        
+        public WatcherController()
+        {
+            _changes = new List<EventArgs>();
+            _watchers = new List<FileSystemWatcher>();
+        }
+
+        /// <summary>
+        /// add a new directory watcher
+        /// </summary>
+        /// <param name="path"></param>
+        public void AddWatcher(string path)
+        {
+            var fileWatcher = new FileSystemWatcher(path)
+                                  {
+                                      NotifyFilter = NotifyFilters.FileName | NotifyFilters.CreationTime,
+                                      IncludeSubdirectories = true
+                                  };
+                                  
+            fileWatcher.Created += OnChanged;
+            fileWatcher.Deleted += OnChanged;
+            fileWatcher.Renamed += OnRenamed;
+            fileWatcher.EnableRaisingEvents = true;
+            _watchers.Add(fileWatcher);
+        }
+
+        /// <summary>
+        /// remove the watcher associated with this path
+        /// </summary>
+        /// <param name="path"></param>
+        public void RemoveWatcher(string path)
+        {
+            foreach (var fileSystemWatcher in _watchers)
+            {
+                if (fileSystemWatcher.Path != path)
+                {
+                    continue;
+                }
+                _watchers.Remove(fileSystemWatcher);
+                break;
+            }
+        }
+
+        private void OnChanged(object sender, FileSystemEventArgs e)
+        {
+            _changes.Add(e);
+        }
+
+        private void OnRenamed(object sender, RenamedEventArgs e)
+        {
+            _changes.Add(e);
+        }
+
+        /// <summary>
+        /// retrieve the list of changes
+        /// </summary>
+        /// <returns></returns>
+        public List<EventArgs> GetChanges()
+        {
+            return _changes;
+        }
+
+    }
+}

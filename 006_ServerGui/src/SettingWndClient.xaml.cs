@@ -1,0 +1,12 @@
+namespace ServerGui
+{
+  public partial class SettingWndClient
+  {
+    public SettingWndClient(Database.DboClient _client)
+    {
+      InitializeComponent();
+      // Runs after InitializeComponent so the XAML controls exist when LoadClient uses them.
+      LoadClient();
+    }
+  }
+}

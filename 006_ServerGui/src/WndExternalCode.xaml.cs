@@ -1,0 +1,13 @@
+using System.Windows;
+
+namespace ServerGui
+{
+  public partial class WndExternalCode
+  {
+    private Window _fromWindow;
+    public WndExternalCode()
+    {
+      InitializeComponent();
+    }
+  }
+}
