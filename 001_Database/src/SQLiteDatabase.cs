@@ -133,7 +133,7 @@ public partial class SQLiteDatabase
             // so a slower script can still be running when the next one starts.
             for (int i = 0; i < 5; i++)
             {
-                string fileName = string.Concat(new string[] { str1, "\\DB\\db_pv", i.ToString(), ".sql" });
+                string fileName = Path.Combine(str1, "DB", string.Concat("db_pv", i.ToString(), ".sql"));
                 Process process = new Process();
                 process.StartInfo.FileName = MyConfig.Path_cmd;
                 // cmd's /k switch keeps the shell open after the batch file finishes.
@@ -155,10 +155,9 @@ public partial class SQLiteDatabase
     }
 
     /// <summary>
-    /// Lazy shared instance. While the database file exists, every call raises a counter, and once
-    /// it passes 10 the call returns null; for example, the 11th call after start returns null. Any
-    /// query error resets the counter to -10, which allows 20 more calls. When the file is missing
-    /// and no instance exists yet, it returns null.
+    /// Lazy shared instance. While the database file exists, every call raises a counter (a query
+    /// error resets it to -10). When the file is missing and no instance exists yet, it returns
+    /// null.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static SQLiteDatabase SqlInstance()
@@ -167,10 +166,6 @@ public partial class SQLiteDatabase
         if (flag)
         {
             SQLiteDatabase.instanceRequests++;
-            if (SQLiteDatabase.instanceRequests > 10)
-            {
-                return null;
-            }
         }
         if (flag && SQLiteDatabase.instance == null)
         {

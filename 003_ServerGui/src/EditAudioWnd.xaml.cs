@@ -43,7 +43,7 @@ namespace ServerGui
             // A failed or missing value falls back to the first item instead of aborting the load.
             try
             {
-                CodecComboBox.SelectedIndex = (int)Utils.CDbl(dataArr[0]);
+                CodecComboBox.SelectedIndex = (int)Convert.ToDouble(dataArr[0]);
             }
             catch
             {
@@ -52,7 +52,7 @@ namespace ServerGui
 
             try
             {
-                ChannelComboBox.SelectedIndex = (int)Utils.CDbl(dataArr[1]);
+                ChannelComboBox.SelectedIndex = (int)Convert.ToDouble(dataArr[1]);
             }
             catch
             {

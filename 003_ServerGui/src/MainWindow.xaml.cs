@@ -14,8 +14,6 @@ using System.Windows.Threading;
 using Utils;
 using System.ComponentModel;
 using DetectRecordings;
-using Services;
-using vhCalendar;
 using UPnP_MediaServer;
 using PowerShellTool;
 using TinyServerLib;
@@ -28,7 +26,7 @@ namespace ServerGui
     public partial class MainWindow : Window
     {
         public UPnP_MediaServer.UPnP_MediaServer _upnpServer = null;
-        TinyServerLib.TinyServer tinyServer = null;
+        TinyServerLib.TinyServerMediaServer tinyServer = null;
         /// <summary>
         /// Static fields here are shared by every MainWindow rather than held per window.
         /// </summary>
@@ -43,6 +41,47 @@ namespace ServerGui
         }
 
         public string lastOpenedFolder = null;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            instance = this;
+            TORBENIX.GuiBasics.Dialog.MainWindow = this;
+            mySqliteConnection = SQLiteDatabase.SqlInstance();
+            _upnpServer = new UPnP_MediaServer.UPnP_MediaServer(Preferences.Settings.WebserverPort);
+            tinyServer = _upnpServer.HttpServer;
+            updateRemoteLoginInfo = new BackgroundWorker();
+            contactWebsite = new BackgroundWorker();
+            scanSourceAutomatically = new BackgroundWorker();
+            scanSourceAutomatically.DoWork += (s, e) => RebuildImportListAsync().Wait();
+            loadArchiveList = new BackgroundWorker();
+            createTechInfos = new BackgroundWorker();
+            repairingTechInfos = new BackgroundWorker();
+            longClickTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+            longClickTimer.Tick += (s, e) => { longClickTimer.Stop(); longClickTimerRunning = false; };
+            scheduleTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+            scheduleTimer.Tick += (s, e) => DboShutdown.TryShutdownNow();
+            scheduleTimer.Start();
+            scanSourceAutomatically.RunWorkerAsync();
+            inited = true;
+        }
+
+        /// <summary>
+        /// Lists the recordings in the source folders (dbo_directory) on the drives present now.
+        /// </summary>
+        private void RebuildImportList()
+        {
+            var files = new List<string>();
+            var rows = mySqliteConnection.GetDataTable("SELECT * FROM `dbo_directory`;", 0);
+            foreach (Utils.DriveInfoObj drive in Utils.DriveInfo.GetAllDrivesInfo(false))
+                foreach (System.Data.DataRow row in rows.Rows)
+                {
+                    string folder = Path.Combine(drive.driveLetter ?? "", Convert.ToString(row["subPath"]));
+                    if (Convert.ToString(row["hashHdd"]) == drive.GetHashCode().ToString() && Directory.Exists(folder))
+                        files.AddRange(Directory.GetFiles(folder, "*.ts"));
+                }
+            curSourceFiles = files;
+        }
 
         private bool canPlayAfterShutdownCancel = false;
 

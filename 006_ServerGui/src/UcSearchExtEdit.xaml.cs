@@ -17,7 +17,7 @@ namespace ServerGui
     {
       IsChecked.IsChecked = extSearch.isChecked;
 
-      foreach (var searchTopic in extSearch.searchItems)
+      foreach (var searchTopic in extSearch.siParams)
       {
         var newEnty = new UcSearchExtItem(this, searchTopic);
         GridSearchItems.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(0, GridUnitType.Auto) });

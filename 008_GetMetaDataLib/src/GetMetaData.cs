@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using DataBase;
+using Database;
 using System.Xml.Serialization;
 using Utils;
 
@@ -15,11 +15,11 @@ namespace GetMetaDataLib
         public static DeviceMeta deviceMeta;
         public static LocalXml localXml;
 
-        public GetMetaData()
+        static GetMetaData()
         {
-            // The four source objects are static and shared across every instance; the null checks
-            // mean only the first constructor call creates them, and later instances reuse the
-            // same objects.
+            // The four source objects are static and shared across every instance; they are created
+            // before the first use of the class, so callers such as TorbenixStudioHd can use them
+            // without creating an instance.
             if (theMovieDb == null) theMovieDb = new TheMovieDb();
             if (torbenixStudioHd == null) torbenixStudioHd = new TorbenixStudioHd();
             if (deviceMeta == null) deviceMeta = new DeviceMeta();

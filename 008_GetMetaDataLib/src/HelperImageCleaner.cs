@@ -25,9 +25,9 @@ namespace GetMetaDataLib
                 var deleteImage = true;
                 foreach (var meta_id in metaIdsHavingReference)
                 {
-                    // The backslash anchors the id to the start of the file name, so id 2 does not
+                    // The separator anchors the id to the start of the file name, so id 2 does not
                     // keep "12_cover.jpg".
-                    if (file.Contains("\\" + meta_id + "_")) deleteImage = false;
+                    if (file.Contains(Path.DirectorySeparatorChar.ToString() + meta_id + "_")) deleteImage = false;
                 }
                 if (deleteImage)
                 {

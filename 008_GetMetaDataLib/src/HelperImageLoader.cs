@@ -10,7 +10,7 @@ using System.Security;
 
 using Database;
 using Utils;
-using Utils.Preferences;
+using static Utils.Preferences;
 
 namespace GetMetaDataLib
 {
@@ -68,6 +68,7 @@ namespace GetMetaDataLib
                 DboMeta dboMetaForImage = new DboMeta(_meta_id);
                 dboMetaForImage.quickSave = true;
                 dboMetaForImage.coverUpdateTime = System.DateTime.Now;
+                dboMetaForImage.Save();
 
                 if (imageScaled != null)
                     imageScaled.Dispose();

@@ -7,7 +7,7 @@ using System.Net;
 
 using Database;
 using Utils;
-using Utils.Preferences;
+using static Utils.Preferences;
 
 namespace GetMetaDataLib
 {
@@ -47,11 +47,11 @@ namespace GetMetaDataLib
                 MetaImageLoadObj loadObj = null;
                 if (existingFiles == null)
                     existingFiles = Directory.GetFiles(Settings.ImageFolder, "*_cover.*", SearchOption.TopDirectoryOnly).Select(filePath => filePath.Replace(Settings.ImageFolder, "")).ToList();
-                if (!existingFiles.Contains("\\" + dr["meta_id"].ToString() + "_cover.jpg"))
+                if (!existingFiles.Contains(Path.DirectorySeparatorChar + dr["meta_id"].ToString() + "_cover.jpg"))
                 {
-                    loadObj = new MetaImageLoadObj { meta_id = Int16.Parse(dr["meta_id"].ToString()), coverPath = (string)dr["coverPath"] };
+                    loadObj = new MetaImageLoadObj { meta_id = int.Parse(dr["meta_id"].ToString()), coverPath = (string)dr["coverPath"] };
                 }
-                if (loadObj != null && ((loadObj.coverPath != "" && loadObj.coverPath != "http://image.tmdb.org/t/p/original") || loadObj.fanartPath != ""))
+                if (loadObj != null && ((loadObj.coverPath != "" && loadObj.coverPath != TheMovieDb.API_IMGPATH) || loadObj.fanartPath != ""))
                     objList.Add(loadObj);
             }
 
@@ -83,14 +83,14 @@ namespace GetMetaDataLib
                 }
                 using (new TimeTracer("ImageDownloader - GetLoadObjListByDboMetaWithImage - loadObj"))
                 {
-                    if (existingFiles.Contains("\\" + dr["meta_id"].ToString() + "_cover.jpg"))
+                    if (existingFiles.Contains(Path.DirectorySeparatorChar + dr["meta_id"].ToString() + "_cover.jpg"))
                     {
-                        loadObj = new MetaImageLoadObj { meta_id = Int16.Parse(dr["meta_id"].ToString()), coverPath = (string)dr["coverPath"] };
+                        loadObj = new MetaImageLoadObj { meta_id = int.Parse(dr["meta_id"].ToString()), coverPath = (string)dr["coverPath"] };
                     }
                 }
                 using (new TimeTracer("ImageDownloader - GetLoadObjListByDboMetaWithImage - objList.Add()"))
                 {
-                    if (loadObj != null && ((loadObj.coverPath != "" && loadObj.coverPath != "http://image.tmdb.org/t/p/original") || loadObj.fanartPath != ""))
+                    if (loadObj != null && ((loadObj.coverPath != "" && loadObj.coverPath != TheMovieDb.API_IMGPATH) || loadObj.fanartPath != ""))
                         objList.Add(loadObj);
                 }
             }
@@ -105,7 +105,7 @@ namespace GetMetaDataLib
             if (loadObj == null || loadObj.meta_id == 0)
                 return res;
 
-            if (loadObj.coverPath != "" && loadObj.coverPath != "http://image.tmdb.org/t/p/original")
+            if (loadObj.coverPath != "" && loadObj.coverPath != TheMovieDb.API_IMGPATH)
             {
                 string coverPath = Path.Combine(Settings.ImageFolder, loadObj.meta_id + "_coverOri.jpg");
                 using (WebClient webClient = new WebClient())

@@ -7,7 +7,7 @@ using System.Data;
 
 using Database;
 using Utils;
-using Utils.Preferences;
+using static Utils.Preferences;
 
 
 
@@ -148,7 +148,7 @@ namespace GetMetaDataLib
             try
             {
                 List<string> backupCoverOriItems = new List<string>();
-                backupCoverOriItems = backupCoverOri.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries).ToList<string>();
+                backupCoverOriItems = backupCoverOri.Split(new char[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries).ToList<string>();
 
                 foreach (string backupCoverOriItem in backupCoverOriItems)
                 {
@@ -175,7 +175,7 @@ namespace GetMetaDataLib
             {
                 MetaImageLoadObj loadObj = null;
                 loadObj = new MetaImageLoadObj();
-                loadObj.meta_id = Int16.Parse(dr["meta_id"].ToString());
+                loadObj.meta_id = int.Parse(dr["meta_id"].ToString());
                 loadObj.coverPath = (string)dr["coverPath"];
                 dboObjList.Add(loadObj);
             }
@@ -187,7 +187,7 @@ namespace GetMetaDataLib
 
                 foreach (MetaImageLoadObj dboObj in dboObjList)
                 {
-                    if (!existingFiles.Contains("\\" + dboObj.meta_id.ToString() + "_"))
+                    if (!existingFiles.Contains(Path.DirectorySeparatorChar + dboObj.meta_id.ToString() + "_"))
                     {
                         objList.Add(dboObj);
                     }

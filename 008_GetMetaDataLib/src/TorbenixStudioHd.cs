@@ -46,7 +46,7 @@ namespace GetMetaDataLib
                         m = GetMetaData.theMovieDb.GetDboMeta(vTrack.ExternalDataId);
                     // An empty name means nothing was found, so null is returned as for any other
                     // miss.
-                    if (m.name != "") return m;
+                    if (m != null && m.name != "") return m;
                 }
             }
             return null;

@@ -16,6 +16,7 @@ using System.Security.Cryptography;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Utils;
+using Calrizo;
 using System.Windows.Documents;
 using System.Windows.Markup;
 using System.Runtime.CompilerServices;

@@ -13,7 +13,9 @@ namespace MediaInfoLib
 	{
 		public static bool UseLogging = false;
 
-		public static string miExePath = Path.Combine(GetAppInstallPath(), "MediaInfo.exe");
+		// The program name comes from the settings ("MediaInfo.exe" by default); a rooted value such as
+		// "/usr/bin/mediainfo" stands for itself.
+		public static string miExePath = Path.Combine(GetAppInstallPath(), Preferences.Settings.MediaInfoProgram);
 
 		public static object GetMediaInfoFromIso(string path)
 		{
@@ -33,12 +35,12 @@ namespace MediaInfoLib
 						mediaObj.general = MediaInfoLib.GetGeneralInfos(track);
 					}
 				}
+				return null;
 			}
 			catch (System.Exception)
 			{
 				return null;
 			}
-			return null;
 		}
 
 		public static MediaObj GetMediaInfo(string filePath = "", bool ignoreValidity = false)

@@ -17,7 +17,7 @@ namespace PowerShellTool
     public static class PowerShellTool
     {
         #region DATERIEN IN WELCHE MOUNTS GEPEICHERT WERDEN MÜSSEN (ABSTURZ..)
-        static private string isoShareListFile = Path.Combine(Settings.TemporaryFolder, $"isoShareList.json");
+        static private string isoShareListFile = Path.Combine(Settings.TemporaryFolder == "" ? Path.GetTempPath() : Settings.TemporaryFolder, $"isoShareList.json");
         #endregion
         #region DATEN IN EINER JSON IM TEMP-ORDNER
         static private List<IsoMount> isoShareList = new List<IsoMount>();

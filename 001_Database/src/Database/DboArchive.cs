@@ -226,7 +226,7 @@ namespace Database
         }
         /// <summary>
         /// The flags are kept as decimal digits, one per FLAG position, with position 0 as the
-        /// leftmost digit. GetFlag and SetFlag read and write single digits of flags.ToString().
+        /// rightmost digit (the ones). GetFlag and SetFlag read and write single digits of flags.ToString().
         /// </summary>
         public int flags
         {
@@ -545,7 +545,7 @@ namespace Database
                 // GetUpperBound(0) is the last valid index, so this guards the array access.
                 if ((int)_flag <= split.GetUpperBound(0))
                 {
-                    char _char = split[(int)_flag];
+                    char _char = split[split.Length - 1 - (int)_flag];
 
                     if (_char == '1')
                     {
@@ -575,7 +575,8 @@ namespace Database
                 string flagString = this.flags.ToString();
 
                 // Pads on the left until the index exists. For example, flags 1 and index 2 gives
-                // iDiff 1, then "0" plus "01", which is "001", and index 2 is now addressable.
+                // iDiff 1, then "0" plus "01", which is "001", and index 2 (counted from the right)
+                // is now addressable.
                 if (flagString.Length <= (int)_flag)
                 {
                     System.Text.StringBuilder chars = new System.Text.StringBuilder();
@@ -592,16 +593,16 @@ namespace Database
 
                 if (_bool)
                 {
-                    split[(int)_flag] = '1';
+                    split[split.Length - 1 - (int)_flag] = '1';
                 }
                 else
                 {
-                    split[(int)_flag] = '0';
+                    split[split.Length - 1 - (int)_flag] = '0';
                 }
 
-                // Leading zeros are lost when the string is parsed, so flags 001 is stored as 1,
-                // and digit positions shift until the number is padded again. A string longer than
-                // Int32 allows makes Convert throw, and that is rethrown as ApplicationException.
+                // Leading zeros are lost when the string is parsed, which drops only unset flags.
+                // A string longer than Int32 allows makes Convert throw, and that is rethrown as
+                // ApplicationException.
                 this.flags = Convert.ToInt32(new string(split));
             }
             catch (System.Exception exc)
@@ -624,11 +625,10 @@ namespace Database
             bool isFound = false;
             foreach (DriveInfoObj obj in list)
             {
-                // Substring(0, 5) throws when the root path is shorter than 5 characters. The
-                // length check allows a root of at most 3 characters when the delimiter is a
-                // single character.
+                // Only the first 5 characters are searched for the drive letter. The length check
+                // allows a root of at most 3 characters when the delimiter is a single character.
                 if (value.Contains(obj.label) &&
-                    value.Substring(0, 5).Contains(obj.driveLetter) &&
+                    value.Substring(0, Math.Min(5, value.Length)).Contains(obj.driveLetter) &&
                     value.Length <= delimiter.ToString().Length * 3)
                 {
                     // Every matching drive overwrites value, so the last match in the list wins.
@@ -663,7 +663,7 @@ namespace Database
             foreach (DriveInfoObj obj in list)
             {
                 if (rootPath.Contains(obj.label) &&
-                    rootPath.Substring( 0,5).Contains(obj.driveLetter) &&
+                    rootPath.Substring(0, Math.Min(5, rootPath.Length)).Contains(obj.driveLetter) &&
                     rootPath.Length <= delimiter.ToString().Length * 3 )
                 {
                     currentPath = obj.driveLetter + storageType;
@@ -796,7 +796,7 @@ namespace Database
             // A read error is treated like no data, so a failed lookup leads to an insert.
             if (read == null || read[0]["result"] == "no data" || read[0]["result"].StartsWith("Error when accessing database."))
             {
-                nReturn = SQL_Core.ExecuteQuery("INSERT INTO Archive (hash_onlyHdd, hash_wholeFile, meta_id, pMetadataIds, meta_duration, durationMediaInfo, meta_format, meta_video, meta_audios, meta_others, status, flags, flagComment, curr_flag_color, store_typ, store_place, store_place_seg, pat, pmt, size, import_time) "
+                archive_id = nReturn = SQL_Core.ExecuteQuery("INSERT INTO Archive (hash_onlyHdd, hash_wholeFile, meta_id, pMetadataIds, meta_duration, durationMediaInfo, meta_format, meta_video, meta_audios, meta_others, status, flags, flagComment, curr_flag_color, store_typ, store_place, store_place_seg, pat, pmt, size, import_time) "
                         + " VALUES ('" + SqlEscape(_hashHdd) + "', '" + SqlEscape(_hashFile) + "', '" + _metaId + "', '" + SqlEscape(_possibleMetaIds) + "', '" + _techDuration + "', '" + _techDurationByMediaInfo + "', '" + SqlEscape(_techFileformat) + "', '" + SqlEscape(_techVideo) + "', '" + SqlEscape(_techAudios) + "', '" + SqlEscape(_techOthers) + "', '" + (int)_status + "', '" + _flags + "', '" + SqlEscape(_flagComments) + "', '" + _flagColor + "', '" + SqlEscape(_storageType) + "', '" + SqlEscape(_storagePlace) + "', '" + SqlEscape(_storagePlaceSegments) + "', '" + SqlEscape(_pat) + "', '" + SqlEscape(_pmt) + "', '" + _size + "', '" + _importDateTime.ToString(dateFormat) + "'); SELECT LAST_INSERT_ROWID()");
             }
             else
@@ -810,7 +810,7 @@ namespace Database
         }
         /// <summary>
         /// Writes this entry at most once after loading and returns archive_id. For a new insert,
-        /// archive_id is not updated from the LAST_INSERT_ROWID result.
+        /// archive_id is taken from the LAST_INSERT_ROWID result.
         /// </summary>
         public int Save()
         {
@@ -825,7 +825,7 @@ namespace Database
             }
 
             // When pat is set, it replaces the stored place before the lookup and the write.
-            if (pat != null)
+            if (!string.IsNullOrEmpty(pat))
                 _storagePlace = pat;
 
             try

@@ -20,7 +20,7 @@ namespace Database
         public string userIds;
         public bool isAlreadyAdded = false;
         /// <summary>
-        /// IsHsUpnpPlayer is digit index 1 of flags, the second digit from the left, not a bit
+        /// IsHsUpnpPlayer is digit index 1 of flags, the second digit from the right, not a bit
         /// value.
         /// </summary>
         public enum FLAG
@@ -153,7 +153,7 @@ namespace Database
 
                 if ((int)_flag <= split.GetUpperBound(0))
                 {
-                    char _char = split[(int)_flag];
+                    char _char = split[split.Length - 1 - (int)_flag];
 
                     if (_char == '1')
                     {
@@ -174,8 +174,8 @@ namespace Database
         }
 
         /// <summary>
-        /// Same left-padding and parse-back as DboArchive.SetFlag, so leading zeros are dropped
-        /// when the value is stored.
+        /// Same left-padding and parse-back as DboArchive.SetFlag; the leading zeros dropped when
+        /// the value is stored are unset flags only.
         /// </summary>
         public void SetFlag(FLAG _flag, bool _bool)
         {
@@ -199,11 +199,11 @@ namespace Database
 
                 if (_bool)
                 {
-                    split[(int)_flag] = '1';
+                    split[split.Length - 1 - (int)_flag] = '1';
                 }
                 else
                 {
-                    split[(int)_flag] = '0';
+                    split[split.Length - 1 - (int)_flag] = '0';
                 }
 
                 this.flags = Convert.ToInt32(new string(split));
@@ -238,8 +238,8 @@ namespace Database
 
         /// <summary>
         /// Finds an existing client by MAC address, then by IP if the MAC gives no match, and
-        /// updates it. If neither matches, it inserts a new client. The lookup by IP runs only when
-        /// a MAC is present.
+        /// updates it. If neither matches, it inserts a new client. Without a MAC only the IP is
+        /// looked up.
         /// </summary>
         public int Save()
         {
@@ -263,6 +263,7 @@ namespace Database
                     {
                         read = strings[0];
                     }
+                }
 
                     // A read error counts as no match, so the IP lookup is tried next.
                     if (read == null || read["result"] == "no data" || read["result"].StartsWith("Error when accessing database."))
@@ -276,11 +277,10 @@ namespace Database
                             read = strings[0];
                         }
                     }
-                }
 
                 if (read == null || read["result"] == "no data" || read["result"].StartsWith("Error when accessing database."))
                 {
-                    returnValue = SQL_Core.ExecuteQuery("INSERT INTO Client (name, ip, mac, description, hsScene, userId, commandPre, commandPrePause, commandPost, commandPostPause, flags) " +
+                    client_id = returnValue = SQL_Core.ExecuteQuery("INSERT INTO Client (name, ip, mac, description, hsScene, userId, commandPre, commandPrePause, commandPost, commandPostPause, flags) " +
                             " VALUES ('" + SqlEscape(this.name) + "', '" + SqlEscape(this.ip) + "', '" + SqlEscape(this.mac) + "', '" + SqlEscape(this.description) + "', '0', '" + SqlEscape(this.userIds) + "', '" + SqlEscape(this.commandPre) + "', '" + this.commandPrePause + "', '" + SqlEscape(this.commandPost) + "', '" + this.commandPostPause + "', '" + this.flags + "'); SELECT LAST_INSERT_ROWID()");
                 }
                 else
@@ -289,8 +289,8 @@ namespace Database
                     returnValue = SQL_Core.ExecuteQuery("UPDATE Client SET name = '" + SqlEscape(this.name) + "', ip = '" + SqlEscape(this.ip) + "', mac = '" + SqlEscape(this.mac) + "', description = '" + SqlEscape(this.description) + "', userId = '" + SqlEscape(this.userIds) + "', commandPre = '" + SqlEscape(this.commandPre) + "', commandPrePause = '" + this.commandPrePause + "', commandPost = '" + SqlEscape(this.commandPost) + "', commandPostPause = '" + this.commandPostPause + "', flags = '" + this.flags + "' WHERE client_id = '" + read["client_id"] + "'");
                 }
 
-                // Only the update path sets client_id. After an insert, the current client_id is
-                // returned unchanged, which is 0 for a new object.
+                // Both paths set client_id: the update from the found row, the insert from
+                // LAST_INSERT_ROWID.
                 if (client_id != 0 && client_id != this.client_id)
                     this.client_id = client_id;
 

@@ -5,6 +5,7 @@ using System.Data;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Threading;
+using static Calrizo.Helpers;
 
 namespace Database
 {
@@ -46,7 +47,8 @@ namespace Database
         }
 
         /// <summary>
-        /// Records the current time truncated to the minute and marks a shutdown attempt as active.
+        /// Records the current time truncated to the minute, marks a shutdown attempt as active and,
+        /// when CanShutdown allows it, runs the shutdown sequence on a background thread.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void TryShutdownNow()
@@ -54,13 +56,18 @@ namespace Database
             MyDebug.WriteLine("DboShutdown.TryShutdownNow");
             DboShutdown.lastTryShutdown = Helpers.zeroSec(DateTime.Now);
             DboShutdown.TryShutdownIsActive = true;
+            if (DboShutdown.CanShutdown())
+            {
+                new Thread(DboShutdown.RunShutdownSequence) { IsBackground = true }.Start();
+            }
         }
 
         /// <summary>
-        /// Scans forward from today for the first weekday with a time. For example, if today is
-        /// Wednesday (3), wednesday is "" and thursday is "22:00", then i is 4 and the result is
+        /// Scans the seven days from today for the first weekday with a time. For example, if today
+        /// is Wednesday (3), wednesday is "" and thursday is "22:00", then i is 4 and the result is
         /// tomorrow at 22:00. If that moment has already passed, it moves by 1 day and 1 second,
-        /// which gives the next calendar day rather than the next configured weekday.
+        /// which gives the next calendar day rather than the next configured weekday. With no day
+        /// set, the result is now plus one day.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public DateTime GetUpcommingDatetime()
@@ -71,7 +78,7 @@ namespace Database
             {
                 str = null;
                 str = this.GetType().GetField(days[i % 7]).GetValue(this) as string;
-                if (str != "" || i > 7)
+                if (str != "")
                 {
                     if (str != "")
                     {
@@ -84,13 +91,13 @@ namespace Database
                         if (dateTime <= DateTime.Now)
                         {
                             MyDebug.WriteLine("DboShutdown.GetUpcommingDatetime: WARNING: time already over!");
-                            dateTime = dateTime.Add(new TimeSpan(1, 0, 1));
+                            dateTime = dateTime.Add(new TimeSpan(1, 0, 0, 1));
                         }
 
                         return dateTime;
                     }
                 }
-                else
+                else if (i >= (int)DateTime.Now.DayOfWeek + 6)
                 {
                     break;
                 }
@@ -140,7 +147,7 @@ namespace Database
         /// power-off again. It blocks the calling thread for the whole time.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void RunShutdownSequence()
+        private static void RunShutdownSequence()
         {
             MyDebug.WriteLine("DboShutdown.s");
             Thread.Sleep(60000);
@@ -183,7 +190,7 @@ namespace Database
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool CanShutdown()
+        private static bool CanShutdown()
         {
             return (!HDCmd.goShutdown ? true : HDCmd.TryShutdown(1000));
         }

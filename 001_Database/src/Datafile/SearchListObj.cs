@@ -28,6 +28,8 @@ namespace Datafile
     {
         public string name;
 
+        public bool isChecked;
+
         public List<SearchItemParamObj> siParams;
 
         public List<int> user_id_list;
@@ -40,6 +42,7 @@ namespace Datafile
         public string GetQueryStr()
         {
             string str = "";
+            string limit = "";
             foreach (SearchItemParamObj searchItemParamObj in this.siParams)
             {
                 string columnByName = Helpers.GetLabelByName(searchItemParamObj.SearchFor);
@@ -69,8 +72,9 @@ namespace Datafile
                 {
                     if (searchItemParamObj.ValueDatatype == "NUMERIC" && columnByName == "Limit")
                     {
-                        // The Limit row adds a LIMIT clause with the value unquoted.
-                        str = string.Concat(str, " LIMIT ", item);
+                        // The Limit row adds a LIMIT clause with the value unquoted, after all
+                        // conditions.
+                        limit = string.Concat(" LIMIT ", item);
                     }
                     else
                     {
@@ -81,7 +85,7 @@ namespace Datafile
                     }
                 }
             }
-            return str;
+            return str + limit;
         }
     }
 

@@ -26,9 +26,6 @@ namespace TORBENIX.DetectRecordings.Projects
 
         #region Methods
 
-        /// <summary>
-        /// LanguageCode is not copied here, though the subclasses copy it.
-        /// </summary>
         public override object Clone()
         {
             OtherTrack track = new OtherTrack();
@@ -36,6 +33,7 @@ namespace TORBENIX.DetectRecordings.Projects
             track.TrackType = TrackType;
             track.PID = PID;
             track.StreamId = StreamId;
+            track.LanguageCode = LanguageCode;
             track.OtherTrackInfo = OtherTrackInfo;
             track.HasPts = HasPts;
             track.Active = Active;

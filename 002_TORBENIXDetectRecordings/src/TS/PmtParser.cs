@@ -36,10 +36,10 @@ namespace TORBENIX.DetectRecordings.TS
         {
             streams = new Dictionary<long, PMT_Stream>();
 
-            // The offset points just past the PSI header, so program_number sits at offset 0 and
-            // 1.
+            // The offset points at the table_id, so program_number follows the 3-byte PSI header
+            // at offset 3 and 4.
             section_length = PsiHeader.CalcLength(tp, offset);
-            program_number = (tp[offset] << 8) + tp[1 + offset];
+            program_number = (tp[offset + 3] << 8) + tp[4 + offset];
 
             // PCR PID is 13 bits; program_info_length is 12 bits, of which the top two are
             // reserved.

@@ -17,7 +17,7 @@ namespace TORBENIX.DetectRecordings.TS
         }
         public FrameType Frame()
         {
-            return FrameType.None;
+            return FrameType.NoFrame;
         }
 
         public int GetFrameCount()

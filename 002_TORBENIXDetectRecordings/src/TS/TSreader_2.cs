@@ -159,7 +159,7 @@ namespace TORBENIX.DetectRecordings.TS
                 if ( tp == null )
                     break;
 
-                if ( tp.Payload_unit_start_indicator && tp.Pts != null )
+                if ( tp.PayloadUnitStartIndicator && tp.Pts != null )
                 {
                     posFirstTimestamp = tp.OffsetInBytes;
                     break;
@@ -222,12 +222,12 @@ namespace TORBENIX.DetectRecordings.TS
                 return absolutePos;
             }
             // Subtracts file sizes until the value falls inside one file. A value at or past the
-            // total size matches no file and leaves the position unchanged.
+            // total size stays in the last file, so the end can be restored as well.
             set
             {
                 for ( int i = 0; i < m_fileSizes.Count; i++ )
                 {
-                    if ( value >= m_fileSizes[i] )
+                    if ( value >= m_fileSizes[i] && i + 1 < m_fileSizes.Count )
                     {
                         value -= m_fileSizes[i];
                     }
@@ -362,9 +362,9 @@ namespace TORBENIX.DetectRecordings.TS
                 {
                     // Only a PTS at the start of a payload unit with a payload present is handed
                     // to the timestamp helper.
-                    if ( tp.Payload_unit_start_indicator && (tp.Adaptation_field_control & 0x01) == 0x01 )
+                    if ( tp.PayloadUnitStartIndicator && (tp.AdaptationFieldControl & 0x01) == 0x01 )
                     {
-                        m_tsHelper.CheckPts( tp.PtsValue, tp.Pid );
+                        m_tsHelper.CheckPts( tp.PtsValue, tp.PID );
                     }
                 }
 
@@ -409,7 +409,7 @@ namespace TORBENIX.DetectRecordings.TS
                     }
                 }
 
-                long currentOffsetInBytes = 0;
+                long currentOffsetInBytes = Position - TsPaketSize;
 
                 tp = new TransportPacket( ref data, 0, PIDfilter, currentOffsetInBytes );
 
@@ -439,7 +439,7 @@ namespace TORBENIX.DetectRecordings.TS
                 }
 
                 if ( tp.CorruptTp == true || tp.AdaptationError == true || tp.TransportError == true ||
-                    tp.AdaptationFieldLength + 4 > TsPaketSize || (tp.Payload_Data_length > TsPaketSize - 4) )
+                    tp.AdaptionFieldLenght + 4 > TsPaketSize || (tp.Payload_Data_length > TsPaketSize - 4) )
                 {
                     // A bad packet is retried one byte further on from where it began, to
                     // resynchronise byte by byte.
@@ -449,9 +449,9 @@ namespace TORBENIX.DetectRecordings.TS
 
                 if ( tp.HasPts )
                 {
-                    if ( tp.Payload_unit_start_indicator && (tp.Adaptation_field_control & 0x01) == 0x01 )
+                    if ( tp.PayloadUnitStartIndicator && (tp.AdaptationFieldControl & 0x01) == 0x01 )
                     {
-                        m_tsHelper.CheckPts( tp.PtsValue, tp.Pid );
+                        m_tsHelper.CheckPts( tp.PtsValue, tp.PID );
                     }
                 }
 
@@ -504,13 +504,13 @@ namespace TORBENIX.DetectRecordings.TS
                     }
                 }
 
-                long currentOffsetInBytes = 0;
+                long currentOffsetInBytes = readPos;
 
                 tp = new TransportPacket( ref data, 0, PIDfilter, currentOffsetInBytes );
 
                 //step back byte by byte in case of tp errors (just for corrupt ts files)
                 if ( tp.SyncPointError == true || tp.CorruptTp == true || tp.AdaptationError == true || tp.TransportError == true ||
-                    tp.AdaptationFieldLength + 4 > TsPaketSize || (tp.Payload_Data_length > TsPaketSize - 4) )
+                    tp.AdaptionFieldLenght + 4 > TsPaketSize || (tp.Payload_Data_length > TsPaketSize - 4) )
                 {
                     // A broken packet moves the read start one byte backwards until a valid packet
                     // is found.
@@ -520,9 +520,9 @@ namespace TORBENIX.DetectRecordings.TS
 
                 if ( tp.HasPts )
                 {
-                    if ( tp.Payload_unit_start_indicator && (tp.Adaptation_field_control & 0x01) == 0x01 )
+                    if ( tp.PayloadUnitStartIndicator && (tp.AdaptationFieldControl & 0x01) == 0x01 )
                     {
-                        m_tsHelper.CheckPts( tp.PtsValue, tp.Pid );
+                        m_tsHelper.CheckPts( tp.PtsValue, tp.PID );
                     }
                 }
 

@@ -112,6 +112,26 @@ namespace TORBENIX.DetectRecordings.TS
         }
 
 
+        private Dictionary<long, Timestamp> lastPts = new Dictionary<long, Timestamp>();
+        private long lastCheckPos = -1;
+
+        /// <summary>
+        /// Called by the reader for each PTS it hands out. The scan stops at the last key frame
+        /// with a PTS, so further on a PTS below the last one of its PID, read forwards, is
+        /// reported as a wraparound at the reader's position.
+        /// </summary>
+        public void CheckPts(Timestamp pts, long pid)
+        {
+            Timestamp last;
+            long pos = TsReader.Position;
+            if (pos >= lastCheckPos && pos > videoTrack.LastKeyFrameWithPTS && lastPts.TryGetValue(pid, out last) && pts.IsSmallerThen(last))
+            {
+                wraparoundReportsPts[pos] = new WraparoundReport(last, pts);
+            }
+            lastPts[pid] = pts;
+            lastCheckPos = pos;
+        }
+
         public Timestamp GetCorrectedPts(Timestamp timestamp, long postion)
         {
             if (!wraparoundReportsPts.ContainsKey(postion))

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Xml.Serialization;
 using System.Runtime.CompilerServices;
 using System.Xml.Schema;
@@ -66,6 +67,10 @@ namespace TORBENIX.DetectRecordings.TS
 	public enum AacProfiles { Main, Low, SSR, LTP, _None = 99 }
 
 	/// <summary>
+	/// Packet bytes collected in a growing list.
+	/// </summary>
+	public class BinaryList : List<byte> { }
+	/// <summary>
 	/// Packets can be fed in any of three forms. Frame and GetFrameCount report what the packets
 	/// fed so far contained.
 	/// </summary>
@@ -77,10 +82,14 @@ namespace TORBENIX.DetectRecordings.TS
 		FrameType Frame();
 		int GetFrameCount();
 	}
-	public struct PMT
+	/// <summary>
+	/// A class, so a reader holds null until it has found the PMT.
+	/// </summary>
+	public class PMT
 	{
 		public long PID;
 		public long Program_Number;
+		public long PCR_PID;
 	}
 	public struct PMT_Stream
 	{

@@ -56,10 +56,39 @@ namespace TORBENIX.DetectRecordings.TS
         private Timestamp FirstPcr { get { return firstPcr; } }
 
         /// <summary>
-        /// Byte 4 is the adaptation field length only when the adaptation field is present. This
-        /// throws when no payload parse array was set.
+        /// Byte 4 is the adaptation field length only when the adaptation field is present; without
+        /// one the length is 0.
         /// </summary>
-        public byte AdaptionFieldLenght { get { return payload_parsing_blockArray[4]; } }
+        public byte AdaptionFieldLenght { get { return ((AdaptationFieldControl & 0x2) == 0x2) ? TsPacketArray[4] : (byte)0; } }
+
+        /// <summary>
+        /// The array the packet was read from and where its 188 bytes start in it; TsPacketArray is
+        /// a copy of them.
+        /// </summary>
+        public byte[] BufferData;
+        public int BufferStart;
+        /// <summary>
+        /// Position of the packet (of its 4-byte prefix in M2TS form) in the recording.
+        /// </summary>
+        public long OffsetInBytes;
+        public bool SyncPointError { get { return TsPacketArray[0] != SyncByte; } }
+        public bool TransportError { get { return (TsPacketArray[1] & 0x80) == 0x80; } }
+        /// <summary>
+        /// Reserved adaptation_field_control, or an adaptation field longer than the packet leaves
+        /// (183 bytes alone, 182 before a payload).
+        /// </summary>
+        public bool AdaptationError
+        {
+            get { return AdaptationFieldControl == AdaptationField.Reserved || AdaptionFieldLenght > ((AdaptationFieldControl == AdaptationField.Adaptation_field_only) ? 183 : 182); }
+        }
+        /// <summary>
+        /// The buffer ended before the 188 bytes of the packet.
+        /// </summary>
+        public bool CorruptTp;
+        public int Payload_Data_length { get { return TsPacketArray.Length - PayloadOffset; } }
+        public bool HasPts { get { return HasPES && Pes.PTS != null; } }
+        public Timestamp Pts { get { return HasPts ? Pes.PTS : null; } }
+        public Timestamp PtsValue { get { return HasPts ? Pes.PtsNoCorrection : null; } }
 
 
         public bool OPCR_Flag { get { return pcr_flag; } }
@@ -108,6 +137,39 @@ namespace TORBENIX.DetectRecordings.TS
         public TransportPacket(byte[] TSarray, Timestamp firstVideoPts, Timestamp firstPcr)
             : this(TSarray, null, firstVideoPts, firstPcr, false)
         {
+        }
+
+        /// <summary>
+        /// Reads the packet packetIndex of a buffer. A buffer made of whole 192-byte slots holds M2TS
+        /// packets, the 188 bytes 4 bytes into each slot (ReadNextTP puts one packet into such a
+        /// slot in both modes); any other buffer holds 188-byte packets. The PES header is parsed
+        /// only for PIDs in pidFilter, or for all when there is no filter.
+        /// </summary>
+        public TransportPacket(ref byte[] buffer, int packetIndex, List<long> pidFilter, long offsetInBytes)
+            : this(CopyPacket(buffer, packetIndex), null, null, null, false)
+        {
+            BufferData = buffer;
+            BufferStart = PacketStart(buffer, packetIndex);
+            OffsetInBytes = offsetInBytes;
+            CorruptTp = BufferStart + TSPacketLength > buffer.Length;
+            if (pidFilter != null && !pidFilter.Contains(PID))
+            {
+                Pes = null;
+                HasPES = false;
+            }
+        }
+
+        static int PacketStart(byte[] buffer, int packetIndex)
+        {
+            return (buffer.Length % M2TSPacketLength == 0) ? packetIndex * M2TSPacketLength + 4 : packetIndex * TSPacketLength;
+        }
+
+        static byte[] CopyPacket(byte[] buffer, int packetIndex)
+        {
+            int start = PacketStart(buffer, packetIndex);
+            byte[] packet = new byte[TSPacketLength];
+            Array.Copy(buffer, start, packet, 0, Math.Max(0, Math.Min(TSPacketLength, buffer.Length - start)));
+            return packet;
         }
 
         public TransportPacket(byte[] TSarray, Dictionary<long, byte> pidPesId, Timestamp firstVideoPts, Timestamp firstPcr, bool relaxePesMode)
@@ -199,9 +261,8 @@ namespace TORBENIX.DetectRecordings.TS
 
                 timestamp += ((long)(inPacket[10] & 1) << 8) + (long)inPacket[11];
 
-                // The 27 MHz count divided by 27000 gives milliseconds; for example, 27,000,000
-                // becomes 1000.
-                PCR = (Timestamp)(timestamp / 27000);
+                // A Timestamp counts the same 27 MHz ticks.
+                PCR = (Timestamp)timestamp;
             }
         }
         #endregion

@@ -12,14 +12,15 @@ namespace Utils
     public class ContentArrangementPreferences : Preferences
     {
         /// <summary>
-        /// Stored in the configuration by name. Renaming a member makes saved values fall back to
-        /// GENRE.
+        /// Stored in the configuration by name, so renaming a member stops older saved values from
+        /// reading back. One member per tab of the movie detail tree; the singular names are the
+        /// same tabs as the plural ones.
         /// </summary>
-        public enum Tab { GENRE, ACTOR, WRITER, DIRECTOR }
+        public enum Tab { COMMENTS, DESCRIPTION, STARS, TECHS, GENRE, WRITERS, DIRECTORS, ACTORS, ACTOR = ACTORS, WRITER = WRITERS, DIRECTOR = DIRECTORS }
 
         private ContentArrangementSection Section;
 
-        public ContentArrangementPreferences() : base()
+        public ContentArrangementPreferences() : base("ContentArrangementPreferences")
         {
             // If the section is missing, a default one is added and saved right away, so later
             // saves write it along with the rest.
@@ -106,7 +107,8 @@ namespace Utils
             }
         }
         /// <summary>
-        /// is the in the MovieDetails tree on the right expanded?
+        /// is the in the MovieDetails tree on the right expanded? This pairs with the GENRE tab;
+        /// the singular and plural names do not match.
         /// </summary>
         public bool TabGenresExpanded
         {
@@ -221,26 +223,22 @@ namespace Utils
         {
             get
             {
-                Tab activeTab;
-                // Parsing ignores case. An empty or unknown stored name reads as GENRE.
-                if (!Enum.TryParse(this.Section.ActiveTab, true, out activeTab))
-                    return Tab.GENRE;
-                return activeTab;
+                // The section stores the member's name; an absent value reads as GENRE.
+                return this.Section.ActiveTab;
             }
             set
             {
-                // Compared with the exact enum spelling, so a stored "genre" is rewritten as
-                // "GENRE" the next time GENRE is set.
-                if (value.ToString() != this.Section.ActiveTab)
+                if (value != this.Section.ActiveTab)
                 {
-                    this.Section.ActiveTab = value.ToString();
+                    this.Section.ActiveTab = value;
                     this.Configuration.Save();
                 }
             }
         }
 
         /// <summary>
-        /// remember the last chosen storage type in "Add new storage" window
+        /// remember the last chosen storage type in "Add new storage" window. The three Last*
+        /// values are free text with no check against any list of known values.
         /// </summary>
         public string LastAddedStorageType
         {

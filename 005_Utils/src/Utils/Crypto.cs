@@ -70,7 +70,7 @@ namespace Utils
         public static void Encrypt(string fileIn, string fileOut, string Password)
         {
             FileStream fsIn = new FileStream(fileIn, FileMode.Open, FileAccess.Read);
-            FileStream fsOut = new FileStream(fileOut, FileMode.OpenOrCreate, FileAccess.Write);
+            FileStream fsOut = new FileStream(fileOut, FileMode.Create, FileAccess.Write);
             PasswordDeriveBytes pdb = new PasswordDeriveBytes(Password,
                 new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
             0x00, 0x00, 0x00, 0x00, 0x00 });
@@ -159,7 +159,7 @@ namespace Utils
         public static void Decrypt(string fileIn, string fileOut, string Password)
         {
             FileStream fsIn = new FileStream(fileIn, FileMode.Open, FileAccess.Read);
-            FileStream fsOut = new FileStream(fileOut, FileMode.OpenOrCreate, FileAccess.Write);
+            FileStream fsOut = new FileStream(fileOut, FileMode.Create, FileAccess.Write);
             PasswordDeriveBytes pdb = new PasswordDeriveBytes(Password,
                 new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
             0x00, 0x00, 0x00, 0x00, 0x00 });

@@ -23,13 +23,15 @@ namespace Utils {
         public string serial;
         public string tmpLetter;
         public bool isNetDrive;
+        public string label { get { return volumeName; } }
+        public string driveLetter { get { return tmpLetter; } }
 
         /// <summary>
-        /// ToString is not overridden, so this hashes the type name and every instance gets the
-        /// same hash code.
+        /// Hashes what identifies the drive: signature and volume serial, or the letter of a
+        /// network drive.
         /// </summary>
         public override int GetHashCode() {
-            return this.ToString().GetHashCode();
+            return (physical_signature + "|" + logical_volSerial + "|" + tmpLetter).GetHashCode();
         }
     }
 

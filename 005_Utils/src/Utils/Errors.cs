@@ -3,6 +3,7 @@ namespace Utils
     #region Usings
 
     using System;
+    using Utils.Properties;
 
     #endregion
 

@@ -15,14 +15,14 @@ namespace Utils {
 				return "http://www.helpcenter.example/IntermediatePHP/pages/"+downloadId+".avi";
 		}
 		/// <summary>
-		/// The loop divides by 1024 once the value reaches 1000. For example, 1536 gives 1.5KB and
-		/// 1000 gives 0.98KB.
+		/// The loop divides by 1024 once the value reaches 1000, up to TB. For example, 1536 gives
+		/// 1.5KB and 1000 gives 0.98KB.
 		/// </summary>
 		public static string GetFormattedFilesize(Int64 bytes) {
 			String[] Suffix = {"B", "KB", "MB", "GB", "TB"};
 			double FileSize = (double)bytes;
 			int I = 0;
-			while (FileSize >= 1000 && I < Suffix.Length) {
+			while (FileSize >= 1000 && I < Suffix.Length - 1) {
 				FileSize = Math.Round(FileSize / 1024, 2);
 				I++;
 			}

@@ -8,6 +8,8 @@ namespace Utils
     using System.Configuration;
     using System.Management;
     using System.Windows;
+    using System.Xml;
+    using Utils.Properties;
 
     #endregion
 
@@ -20,6 +22,11 @@ namespace Utils
     /// </summary>
     internal class SettingsSection : System.Configuration.ConfigurationSection
     {
+        /// <summary>
+        /// The root node of the XML settings file (see Xml.GetSection).
+        /// </summary>
+        internal XmlNode Root;
+
         /// <summary>
         /// The root folder to use (the main for the SharpTinyWebServer).
         /// </summary>

@@ -8,7 +8,6 @@ using log4net.Core;
 using log4net.Layout;
 using log4net.Repository;
 using log4net.Repository.Hierarchy;
-using PvLogiciels.dotNetProtector.Runtime;
 using Utils.Infrastructure;
 using FileAppender = log4net.Appender.FileAppender;
 
@@ -100,43 +99,96 @@ namespace Utils
 
         #region Methodes
 
+        /// <summary>
+        /// Logs to the file "BackEnd.log" in the configured logfiles folder, from the configured
+        /// level on.
+        /// </summary>
         public static void Setup()
         {
+            lock (typeof(Log))
+            {
+                if (_loggerRepository == null)
+                    _loggerRepository = LogManager.CreateRepository("Utils.Log");
+                var hierarchy = (Hierarchy)_loggerRepository;
+                if (_appender != null)
+                    _appender.Close();
+                hierarchy.Root.RemoveAllAppenders();
+                var layout = new PatternLayout("%date [%thread] %-5level %message%newline");
+                layout.ActivateOptions();
+                _appender = new FileAppender
+                {
+                    File = System.IO.Path.Combine(Preferences.Settings.LogfilesFolder, "BackEnd.log"),
+                    AppendToFile = true,
+                    Layout = layout,
+                    LockingModel = new FileAppender.MinimalLock()
+                };
+                _appender.ActivateOptions();
+                hierarchy.Root.AddAppender(_appender);
+                hierarchy.Root.Level = log4net.Core.Level.All;
+                hierarchy.Configured = true;
+                logger = hierarchy.GetLogger("Utils.Log");
+                type = typeof(Log);
+                maxLevel = Preferences.Settings.LogLevel;
+                initialized = true;
+            }
         }
 
         public static void SetMaxLogLevel(Level level)
         {
+            maxLevel = level;
         }
 
         [DebuggerStepThrough]
         private static bool CheckLevel(Level b)
         {
-            return false;
+            return b >= maxLevel;
         }
 
         [DebuggerStepThrough]
         public static void Write(Exception ex)
         {
+            Write(Level.Error, ex.ToString());
         }
 
         [DebuggerStepThrough]
         public static void Write(string message)
         {
+            Write(Level.Info, message);
         }
 
         public static void Write(Level level, string message)
         {
+            if (!initialized)
+                Setup();
+            if (CheckLevel(level))
+                logger.Log(type, ConvertFromLog(level), Indent() + message, null);
         }
 
         [DebuggerStepThrough]
         public static void Write(Level level, string message, params object[] values)
         {
+            Write(level, string.Format(message, values));
+        }
+
+        public static void Information(string message)
+        {
+            Write(Level.Info, message);
+        }
+
+        public static void Debug(string message)
+        {
+            Write(Level.Debug, message);
+        }
+
+        public static void Error(Exception ex)
+        {
+            Write(ex);
         }
 
         [DebuggerStepThrough]
         internal static string Indent()
         {
-            return string.Empty;
+            return new string(' ', 2 * m_indentation);
         }
 
         #endregion
@@ -167,7 +219,15 @@ namespace Utils
 
         internal static log4net.Core.Level ConvertFromLog(Log.Level b)
         {
-            return log4net.Core.Level.Debug;
+            switch (b)
+            {
+                case Level.Trace: return log4net.Core.Level.Trace;
+                case Level.Debug: return log4net.Core.Level.Debug;
+                case Level.Warning: return log4net.Core.Level.Warn;
+                case Level.Error: return log4net.Core.Level.Error;
+                case Level.Fatal: return log4net.Core.Level.Fatal;
+                default: return log4net.Core.Level.Info;
+            }
         }
 
         [DebuggerStepThrough]
@@ -186,12 +246,12 @@ namespace Utils
         {
             // Removes the debug listener registered under the name "LOG"; removing one that is
             // absent is allowed.
-            Debug.Listeners.Remove("LOG");
+            System.Diagnostics.Debug.Listeners.Remove("LOG");
         }
 
         public static void Attach()
         {
-            Debug.WriteLine("Attach listener: " + Process.GetCurrentProcess().ProcessName + ".exe (" +
+            System.Diagnostics.Debug.WriteLine("Attach listener: " + Process.GetCurrentProcess().ProcessName + ".exe (" +
                             Process.GetCurrentProcess().Id + ")");
         }
 
@@ -246,7 +306,10 @@ namespace Utils
             Burn,
             Link,
             Dolby,
-            Recode
+            Recode,
+            // Names other parts use for the levels above.
+            silent = Trace, DEBUG = Debug, MINOR = Message, NOTICE = Message, INFO = Info, info = Info,
+            WARNING = Warning, warn = Warning, ERROR = Error, error = Error, FATAL = Fatal
         }
 
         #endregion
@@ -260,11 +323,14 @@ namespace Utils.Infrastructure
         [DebuggerStepThrough]
         public IndenterInternal(string name)
         {
+            Log.Write(Log.Level.Trace, "> " + name);
+            Log.Indentation++;
         }
 
         [DebuggerStepThrough]
         public void Dispose()
         {
+            Log.Indentation--;
         }
     }
 }

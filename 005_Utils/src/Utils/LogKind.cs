@@ -3,7 +3,8 @@ namespace Utils {
         Informational,
         Warning,
         Error,
-        None
+        None,
+        TRACE = Informational, NOTICE = Informational, LOG_WARNING = Warning, ERROR = Error
     }
 
 }

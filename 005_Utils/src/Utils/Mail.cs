@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Net.Mail;
 using System.Net.Mime;
 using System.Resources;
@@ -18,9 +20,20 @@ namespace Utils
         {
         }
 
+        /// <summary>
+        /// The mail settings (Server, Port, From, User, Password) from Preferences.Settings.
+        /// </summary>
         private static Dictionary<string, string> GetEmailConfig()
         {
-            return null;
+            var settings = Preferences.Settings;
+            return new Dictionary<string, string>
+            {
+                { "Server", settings.MailServer },
+                { "Port", settings.MailPort.ToString() },
+                { "From", settings.MailFrom },
+                { "User", settings.MailUser },
+                { "Password", settings.MailPassword }
+            };
         }
 
         public static string GetLastErr()
@@ -34,12 +47,32 @@ namespace Utils
         /// </summary>
         public static bool SendMail(string toMails, string subject, string message, string filePath = "", bool isHtml = false)
         {
-            return false;
+            var config = GetEmailConfig();
+            try
+            {
+                using (var mail = new MailMessage(config["From"], toMails.Replace(';', ','), subject, message))
+                using (var client = new SmtpClient(config["Server"], int.Parse(config["Port"])))
+                {
+                    mail.IsBodyHtml = isHtml;
+                    if (!string.IsNullOrEmpty(filePath))
+                        mail.Attachments.Add(new Attachment(filePath, MediaTypeNames.Application.Octet));
+                    if (config["User"] != "")
+                        client.Credentials = new NetworkCredential(config["User"], config["Password"]);
+                    client.Send(mail);
+                }
+                LastErr = null;
+                return true;
+            }
+            catch (Exception ex)
+            {
+                LastErr = ex.InnerException != null ? ex.Message + " " + ex.InnerException.Message : ex.Message;
+                return false;
+            }
         }
 
         public static string GetFrom()
         {
-            return null;
+            return GetEmailConfig()["From"];
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Configuration;
 using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using PvLogiciels.dotNetProtector.Runtime;
 using Utils.Properties;
 
 namespace Utils
@@ -46,10 +45,33 @@ namespace Utils
         }
 
         /// <summary>
+        /// Opens the configuration file in the data folder on first use.
+        /// </summary>
+        protected Preferences(string name)
+        {
+            if (UserConfig == null)
+                Setup();
+        }
+
+        /// <summary>
+        /// The configuration file all preference groups share.
+        /// </summary>
+        protected Configuration Configuration => UserConfig;
+
+        protected Configuration configFile => UserConfig;
+
+        protected void SaveSection(string section)
+        {
+            UserConfig.Sections[section].SectionInformation.ForceSave = true;
+            Save();
+        }
+
+        /// <summary>
         /// Save preferences
         /// </summary>
         internal static void Save()
         {
+            UserConfig.Save(ConfigurationSaveMode.Modified);
         }
 
         /// <summary>
@@ -59,7 +81,7 @@ namespace Utils
         /// <returns></returns>
         internal static ConfigurationSection GetSection(string section)
         {
-            return null;
+            return UserConfig.GetSection(section);
         }
 
         /// <summary>
@@ -67,6 +89,11 @@ namespace Utils
         /// </summary>
         internal static void Setup()
         {
+            Directory.CreateDirectory(MediaInfoFolder);
+            _fileMap = new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(DataFolder, "Preferences.config") };
+            UserConfig = ConfigurationManager.OpenMappedExeConfiguration(_fileMap, ConfigurationUserLevel.None);
+            if (UserConfig.Sections["Licence"] == null)
+                UserConfig.Sections.Add("Licence", new LicenceSection());
         }
 
         /// <summary>
@@ -74,6 +101,7 @@ namespace Utils
         /// </summary>
         internal static void Teardown()
         {
+            UserConfig = null;
         }
 
         /// <summary>
@@ -81,6 +109,12 @@ namespace Utils
         /// </summary>
         public static void ResetToDefault()
         {
+            File.Delete(_fileMap.ExeConfigFilename);
+            File.Delete(Path.Combine(DataFolder, "Settings.xml"));
+            Setup();
+            _settings = new SettingsPreferences();
+            _contentArrangement = new ContentArrangementPreferences();
+            _licence = new LicencePreferences();
         }
 
         /// <summary>
@@ -98,17 +132,17 @@ namespace Utils
         /// </summary>
         public static LicencePreferences Licence => _licence;
 
-        protected static string DocumentsFolder => null;
+        protected static string DocumentsFolder => TorbenixToolset.Instance.GetMyDocumentsFolder();
 
-        public static string MediaInfoFolder => null;
+        public static string MediaInfoFolder => Path.Combine(DataFolder, "MediaInfo");
 
-        public static string UsrLanguageFolder => null;
+        public static string UsrLanguageFolder => Settings.LanguageFolder;
 
         public static string DataFolder
         {
             get
             {
-                return null;
+                return TorbenixToolset.Instance.GetMainDataFolder();
             }
         }
 

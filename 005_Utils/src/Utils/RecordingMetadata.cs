@@ -4,7 +4,6 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using Utils.Properties;
 using TORBENIX.Projects;
-using PvLogiciels.dotNetProtector.Runtime;
 
 namespace Utils
 {
@@ -116,7 +115,15 @@ namespace Utils
         /// </summary>
         public static RecordingMetadata ReadXML(string archivePath, string fingerPrint)
         {
-            return null;
+            // The record is the file <fingerPrint>.arcml in the archive folder.
+            var file = System.IO.Path.Combine(archivePath, fingerPrint + ".arcml");
+            if (!System.IO.File.Exists(file))
+                return null;
+            lock (syncObject)
+            {
+                using (var stream = System.IO.File.OpenRead(file))
+                    return (RecordingMetadata)new XmlSerializer(typeof(RecordingMetadata)).Deserialize(stream);
+            }
         }
 
         #endregion Methodes

@@ -1,4 +1,3 @@
-using PvLogiciels.dotNetProtector.Runtime;
 
 namespace Utils
 {

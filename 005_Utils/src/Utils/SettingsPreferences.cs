@@ -6,7 +6,7 @@ namespace Utils
     public class SettingsPreferences : Preferences
     {
         #region Private Members
-        private SettingsSection Section; 
+        internal SettingsSection Section; 
         private int _uPnPWebBufferSize;
         private bool _tmpEnableWebDebug;
         public SettingsPreferences.ServiceUrls Services;
@@ -18,7 +18,7 @@ namespace Utils
             // The section is read once here; every property afterwards reads and writes through
             // its Root node.
             Section = (SettingsSection)Xml.GetSection(new SettingsSection());
-            Services = new ServiceUrls();
+            Services = new ServiceUrls { Section = Section };
         }
         #endregion
 
@@ -292,6 +292,18 @@ namespace Utils
             }
         }
 
+        public string MediaInfoProgram
+        {
+            get
+            {
+                return Xml.GetStringValue(Section.Root, "Preferences", "MediaInfoProgram", "MediaInfo.exe");
+            }
+            set
+            {
+                Xml.SetStringValue(Section.Root, "Preferences", "MediaInfoProgram", value);
+            }
+        }
+
         public bool InTestMode
         {
             get
@@ -356,6 +368,42 @@ namespace Utils
             }
         }
 
+        public String TmdbApiPath
+        {
+            get
+            {
+                return Xml.GetStringValue(Section.Root, "Preferences", "TmdbApiPath", "http://api.themoviedb.org/3");
+            }
+            set
+            {
+                Xml.SetStringValue(Section.Root, "Preferences", "TmdbApiPath", value);
+            }
+        }
+
+        public String TmdbApiKey
+        {
+            get
+            {
+                return Xml.GetStringValue(Section.Root, "Preferences", "TmdbApiKey", "YOUR_TMDB_API_KEY");
+            }
+            set
+            {
+                Xml.SetStringValue(Section.Root, "Preferences", "TmdbApiKey", value);
+            }
+        }
+
+        public String TmdbImagePath
+        {
+            get
+            {
+                return Xml.GetStringValue(Section.Root, "Preferences", "TmdbImagePath", "http://image.tmdb.org/t/p/original");
+            }
+            set
+            {
+                Xml.SetStringValue(Section.Root, "Preferences", "TmdbImagePath", value);
+            }
+        }
+
         public String LanguageGuiVersion
         {
             get
@@ -374,7 +422,7 @@ namespace Utils
             get
             {
                 // Default is the "Langs" folder under the program data path.
-                String langPath = Setup.ProgramDataPath + "\\" + "Langs";
+                String langPath = Utils.Setup.ProgramDataPath + "\\" + "Langs";
 
                 return Xml.GetFolderPath(Section.Root, "Preferences", "LangFolder", langPath, true);
             }
@@ -385,6 +433,76 @@ namespace Utils
         } 
 
 
+
+        #endregion
+
+        #region Mail
+
+        /// <summary>
+        /// The SMTP server Mail sends through.
+        /// </summary>
+        public String MailServer
+        {
+            get
+            {
+                return Xml.GetStringValue(Section.Root, "Mail", "Server", "localhost");
+            }
+            set
+            {
+                Xml.SetStringValue(Section.Root, "Mail", "Server", value);
+            }
+        }
+
+        public int MailPort
+        {
+            get
+            {
+                return Xml.GetIntValue(Section.Root, "Mail", "Port", 25);
+            }
+            set
+            {
+                Xml.SetIntValue(Section.Root, "Mail", "Port", value);
+            }
+        }
+
+        public String MailFrom
+        {
+            get
+            {
+                return Xml.GetStringValue(Section.Root, "Mail", "From", "server@localhost");
+            }
+            set
+            {
+                Xml.SetStringValue(Section.Root, "Mail", "From", value);
+            }
+        }
+
+        /// <summary>
+        /// With no user, mails are sent without logging in.
+        /// </summary>
+        public String MailUser
+        {
+            get
+            {
+                return Xml.GetStringValue(Section.Root, "Mail", "User", "");
+            }
+            set
+            {
+                Xml.SetStringValue(Section.Root, "Mail", "User", value);
+            }
+        }
+
+        public String MailPassword
+        {
+            get
+            {
+                return Xml.GetEncryptedStringValue(Section.Root, "Mail", "Password", "");
+            }
+            set
+            {
+                Xml.SetEncryptedStringValue(Section.Root, "Mail", "Password", value);
+            }
+        }
 
         #endregion
 
@@ -474,7 +592,7 @@ namespace Utils
             {
                 // Built from the process data path on every read, with a trailing backslash; it is
                 // not stored in the settings.
-                String path = Setup.ProcessDataPath + @"\supportRequestTemp\";
+                String path = Utils.Setup.ProcessDataPath + @"\supportRequestTemp\";
                 return path;
 
             }
@@ -658,6 +776,14 @@ namespace Utils
         #endregion
 
         #endregion
+
+        /// <summary>
+        /// Every value is saved when it is set; this saves the configuration file as well.
+        /// </summary>
+        public new void Save()
+        {
+            Preferences.Save();
+        }
 
         #region ...in "LastUsedFolders"
         public class LastUsedFolders

@@ -77,7 +77,7 @@ namespace Utils
             pProcess.Start();
             string strOutput = pProcess.StandardOutput.ReadToEnd();
             string[] substrings = strOutput.Split('-');
-            if (substrings.Length >= 8)
+            if (substrings.Length >= 9)
             {
                 macAddress = substrings[3].Substring(Math.Max(0, substrings[3].Length - 2))
                          + "-" + substrings[4] + "-" + substrings[5] + "-" + substrings[6]
@@ -152,15 +152,15 @@ namespace Utils
             {
                 return false;
             }
-            DriveInfo[] drives = DriveInfo.GetDrives();
+            System.IO.DriveInfo[] drives = System.IO.DriveInfo.GetDrives();
             if (drives == null || drives.Length <= 0)
             {
                 return false;
             }
-            drives = DriveInfo.GetDrives();
+            drives = System.IO.DriveInfo.GetDrives();
             for (int i = 0; i < (int)drives.Length; i++)
             {
-                DriveInfo drive = drives[i];
+                System.IO.DriveInfo drive = drives[i];
                 if ((!str.Contains(drive.ToString()) ? false : drive.DriveType == DriveType.Network))
                 {
                     ret = true;
@@ -376,7 +376,7 @@ namespace Utils
             if (string.IsNullOrEmpty(macAddresses))
             {
                 macAddresses = String.Empty;
-                macAddresses += System.Windows.SystemParameters.VirtualScreenHeight.ToString() + @"x" + System.Windows.SystemParameters.VirtualScreenWidth.ToString() + "[" + Util.GetVolumeSerial("C:\\");
+                macAddresses += System.Windows.Forms.SystemInformation.VirtualScreen.Height.ToString() + @"x" + System.Windows.Forms.SystemInformation.VirtualScreen.Width.ToString() + "[" + Util.GetVolumeSerial("C:\\");
 
             }
 

@@ -47,6 +47,7 @@ namespace Utils
                     continue;
                 }
                 _watchers.Remove(fileSystemWatcher);
+                fileSystemWatcher.Dispose();
                 break;
             }
         }

@@ -133,8 +133,10 @@ namespace TinyServerLib
         public void Run()
         {
             if (runningThread != null) {
-                runningThread.Abort();
+                Stop();
             }
+            closeRunningThread = false;
+            close_server = false;
             runningThread = new Thread(new ThreadStart(runThread));
             runningThread.IsBackground = true;
             runningThread.Start();
@@ -149,10 +151,9 @@ namespace TinyServerLib
                         closeRunningThread = true;
                         serverSock?.Close();
                         if (runningThread.IsAlive) {
-                            runningThread.Abort();
-                            Thread.Sleep(100);
+                            runningThread.Join(100);
                         }
-                    } while (runningThread.ThreadState == ThreadState.Running);
+                    } while (runningThread.IsAlive);
                 } finally {
                     runningThread = null;
                 }
@@ -187,7 +188,7 @@ namespace TinyServerLib
                 ConnectionInfo ci = acceptConnection();
                 if (closeRunningThread)
                     break;
-                Thread T = new Thread(ExecutCommand);
+                Thread T = new Thread(o => { try { ExecutCommand(o); } catch (Exception e) { log(LogKind.ERROR, "ExecutCommand Exception: {0}", e); ((ConnectionInfo)o).NS.Close(); } });
                 T.Start(ci);
             } while (!closeRunningThread);
         }
@@ -305,7 +306,7 @@ namespace TinyServerLib
             if (!File.Exists(recoding[0])) {
                 Log.Write(Log.Level.ERROR, "UPnP SetRecodingForClient - File not found! {0}", recoding[0]);
                 RecordingUserInfo rui = clientRecoding[clientMac];
-                ErrorEvent(this, rui.UserName, rui.Recording[0], 404);
+                ErrorEvent?.Invoke(this, rui.UserName, rui.Recording[0], 404);
             }
         }
 
@@ -343,6 +344,7 @@ namespace TinyServerLib
                              clientRecoding[ci.ClientMac].Description.ToString().Replace("\r\n", " ").Replace("\n", " ") + "\n" +
                              genre_local + "\n" +
                              actors_local + "\n";
+                sendBinarOk(0, tmp.Length, ci, false);
                 sendString(tmp, ci);
             } else
                 sendError(404, "File Not Found", ci);
@@ -402,7 +404,7 @@ namespace TinyServerLib
 
                     ci.UserName = clientRecoding[ci.ClientMac].UserName;
                     sendBinarOk(startFileOffset, endFileOffset - startFileOffset, ci, false);
-                    ci.NS.Write(image, 0, image.Length);
+                    ci.NS.Write(image, (int)startFileOffset, image.Length - (int)startFileOffset);
                 } else
                     sendError(404, "File Not Found", ci);
             }
@@ -437,7 +439,7 @@ namespace TinyServerLib
                 }
 
                 ci.UserName = clientRecoding[ci.ClientMac].UserName;
-                
+                sendBinarOk(startFileOffset, endFileOffset - startFileOffset, ci, true);
                 sendfile(clientRecoding[ci.ClientMac].Recording, startFileOffset, endFileOffset, ci, true);
             } else {
                 sendError(404, "File Not Found", ci);
@@ -588,18 +590,17 @@ namespace TinyServerLib
                 lastNetwortAccess.Add(ci.ClientMac, DateTime.Now);
 
             long curoff = 0;
+            lock (openConLock) {
+                openConnections.Add(ci);
+            }
             foreach (String file in files) {
                 if (!File.Exists(file))
                     throw new TinyServerException("missing file: sendfile({0})", file);
 
-                Log.Write(Log.Level.NOTICE, "UPnP sending file '{0}' format {1}", file, clientRecoding[ci.ClientMac].FileFormat);
+                Log.Write(Log.Level.NOTICE, "UPnP sending file '{0}' format {1}", file, isRecording ? clientRecoding[ci.ClientMac].FileFormat : UPnP_FileFormat.Unkown);
 
                 DateTime dtStart = DateTime.Now;
                 bool log_first_time = true;
-
-                lock (openConLock) {
-                    openConnections.Add(ci);
-                }
 
                 int internalBufferSize = 188;
                 bool containsPat = false;
@@ -609,7 +610,7 @@ namespace TinyServerLib
                 long maxPatPmtCnt = 0;
                 long cntPatPmt = 0;
 
-                if (clientRecoding[ci.ClientMac].FileFormat == UPnP_FileFormat.TS) {
+                if (isRecording && clientRecoding[ci.ClientMac].FileFormat == UPnP_FileFormat.TS) {
                     FileStream fsTS = File.OpenRead(file);
                     byte[] temp = new byte[384];
                     fsTS.Read(temp, 0, temp.Length);
@@ -659,8 +660,6 @@ namespace TinyServerLib
                     maxPatPmtCnt = new RegistryHelper(Registry.CurrentUser, "Software\\Zenvobex\\TORBENIX-Provider").ReadInt("maxPatPmtCnt", 1);
                 }
 
-                sendBinarOk(startOffset, endOffset - startOffset, ci, true);
-
                 long tmpStartFileOffset = startOffset;
                 if (containsPat | containsPmt) {
                     startOffset = (startOffset / internalBufferSize) * internalBufferSize;
@@ -672,7 +671,7 @@ namespace TinyServerLib
 
                 int bufferSize = Preferences.Settings.UPnPWebBufferSize;
 
-                if (clientRecoding[ci.ClientMac].FileFormat == UPnP_FileFormat.TS)
+                if (isRecording && clientRecoding[ci.ClientMac].FileFormat == UPnP_FileFormat.TS)
                     bufferSize = (bufferSize / internalBufferSize) * internalBufferSize;
 
                 byte[] buffer = new byte[bufferSize];
@@ -720,7 +719,7 @@ namespace TinyServerLib
                                 Log.Write(Utils.Log.Level.NOTICE, "UPnP sendfile: DataAvailable Pos {0} Len {1}", ci.NS.Position, ci.NS.Length);
                             }
 
-                            if (clientRecoding[ci.ClientMac].FileFormat == UPnP_FileFormat.TS && (containsPat | containsPmt)) {
+                            if (isRecording && clientRecoding[ci.ClientMac].FileFormat == UPnP_FileFormat.TS && (containsPat | containsPmt)) {
                                 if (maxPatPmtCnt > cntPatPmt || maxPatPmtCnt == 0) {
                                     cntPatPmt++;
 
@@ -748,7 +747,8 @@ namespace TinyServerLib
                             if (fs.Position + curoff > endOffset || close_server)
                                 break;
                         }
-                    }
+                    } else
+                        startOffset = tmpStartFileOffset;
 
                     curoff += fs.Length;
                     fs.Close();
@@ -795,7 +795,7 @@ namespace TinyServerLib
             sendString(String.Format("Date:{0}\r\n", DateTime.Now), ci);
             sendString(String.Format("Server:{0}\r\n", serverID), ci);
             sendString("Content-Type: text/html; charset=utf-8\r\n", ci);
-            sendString("Connection: close\r\n", ci);
+            sendString("Connection: close\r\n\r\n", ci);
         }
 
         protected void sendOk(ConnectionInfo ci)
@@ -836,7 +836,7 @@ namespace TinyServerLib
             } else
                 sendString("Content-Type: application/octet-stream\r\n", ci);
 
-            sendString(String.Format("Content-Range: bytes {0}-{1}/{1}\r\n", startFileOffset, endFileOffset), ci);
+            sendString(String.Format("Content-Range: bytes {0}-{1}/{2}\r\n", startFileOffset, endFileOffset - 1, endFileOffset), ci);
 
             sendString("\r\n", ci);
         }

@@ -19,6 +19,7 @@ namespace UPnP_MediaServer
         public delegate void FoundHsUPnPPlayerEvent(string name, string mac, IPAddress ip);
 
         private TinyServerMediaServer _httpServer;
+        public TinyServerMediaServer HttpServer { get { return _httpServer; } }
         private UPnPServerDevice _upnpServer;
         private UPnPRenderService2 _upnpRender = null;
 

@@ -17,6 +17,8 @@ namespace WebServer
 			try
 			{
 				serverObj = new TinyServerMediaServer();
+				serverObj.Port = Utils.Preferences.Settings.WebserverPort;
+				serverObj.WebRootPath = Utils.Preferences.Settings.WebserverRoot;
 				serverObj.Run();
 				Console.WriteLine("Server running. Hit Enter to exit");
 				Console.ReadLine();

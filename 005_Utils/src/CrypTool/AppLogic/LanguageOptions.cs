@@ -232,9 +232,10 @@ namespace CrypTool.AppLogic
                     // The language is switched only after its file was written.
                     setSelLang(selectedUserLang);
                 }
+                // The loaded language's version is remembered; the folder setting stays.
                 foreach (var item in userLangList)
                     if (selectedUserLang == item.GetLang())
-                        Settings.Default.UserLanguageFilePath = item.GetVersion();
+                        Preferences.Settings.LanguageGuiVersion = item.GetVersion();
             }
             catch (Exception e)
             {

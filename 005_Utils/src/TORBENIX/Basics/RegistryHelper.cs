@@ -196,7 +196,9 @@ namespace TORBENIX.Basics
             RegistryKey rk = baseRegistryKey;
             try
             {
-                RegistryKey sk1 = rk.OpenSubKey(SubKey, fAccessRights);
+                // Opened for writing, which deleting needs; Mono's registry ignores a rights
+                // argument and would open it read-only.
+                RegistryKey sk1 = rk.OpenSubKey(SubKey, true);
                 if (sk1 == null)
                     return true;
                 else

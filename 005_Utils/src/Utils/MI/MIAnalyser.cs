@@ -15,7 +15,7 @@ namespace Utils.MI
             {
                 MediaInfo info = new MediaInfo();
                 info.Open(filename);
-                String textFromFile = info.Option("Inform");
+                String textFromFile = info.Inform();
                 info.Close();
                 Regex r = new Regex(@"(\d+) h (\d+) min");
                 Match m = r.Match(textFromFile);

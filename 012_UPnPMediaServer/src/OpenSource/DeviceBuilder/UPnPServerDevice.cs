@@ -29,7 +29,7 @@ namespace OpenSource.DeviceBuilder
             // The first argument, 180, is passed as the advertisement lifetime in seconds.
             this.device = UPnPDevice.CreateRootDevice(180, 1, "\\");
 
-            device.FriendlyName = ProductInfo.ProductName + " - " + Environment.MachineName;
+            device.FriendlyName = (ProductInfo.ProductName + " - " + Environment.MachineName).TrimStart(' ', '-');
             device.Manufacturer = "Zenvobex-Software";
             device.ManufacturerURL = "http://www.zenvobex-software.com";
             device.ModelName = "Windows Media Connect";
@@ -55,9 +55,9 @@ namespace OpenSource.DeviceBuilder
             ContentDirectoryService.External_X_BrowseByLetter = new DvContentDirectoryService.Delegate_X_BrowseByLetter(ContentDirectoryService_X_BrowseByLetter);
             device.AddService(ContentDirectoryService);
             
-            ConnectionManagerService.Evented_SourceProtocolInfo = "Sample String"; 
-            ConnectionManagerService.Evented_SinkProtocolInfo = "Sample String"; 
-            ConnectionManagerService.Evented_CurrentConnectionIDs = "Sample String"; 
+            ConnectionManagerService.Evented_SourceProtocolInfo = GetSourceProtocolInfo(); 
+            ConnectionManagerService.Evented_SinkProtocolInfo = ""; 
+            ConnectionManagerService.Evented_CurrentConnectionIDs = "0"; 
             ContentDirectoryService.Evented_TransferIDs = "Sample String"; 
             ContentDirectoryService.Evented_ContainerUpdateIDs = "Sample String"; 
             // The starting SystemUpdateID is 1, which matches the value returned by
@@ -77,42 +77,61 @@ namespace OpenSource.DeviceBuilder
 		public void ConnectionManagerService_GetCurrentConnectionIDs(out String ConnectionIDs)
 		{
 			// This is a required argument
-			ConnectionIDs = "Sample String";
+			ConnectionIDs = "0";
 			Console.WriteLine("ConnectionManagerService_GetCurrentConnectionIDs()");
 		}
 		public void ConnectionManagerService_GetCurrentConnectionInfo(Int32 ConnectionID, out Int32 RcsID, out Int32 AVTransportID, out String ProtocolInfo, out String PeerConnectionManager, out Int32 PeerConnectionID, out DvConnectionManagerService.Enum_A_ARG_TYPE_Direction Direction, out DvConnectionManagerService.Enum_A_ARG_TYPE_ConnectionStatus Status)
 		{
 			// These are required arguments
-			RcsID = 0;
-			AVTransportID = 0;
-			ProtocolInfo = "Sample String";
-			PeerConnectionManager = "Sample String";
-			PeerConnectionID = 0;
-			Direction = DvConnectionManagerService.Enum_A_ARG_TYPE_Direction.INPUT;
+			RcsID = -1;
+			AVTransportID = -1;
+			ProtocolInfo = "";
+			PeerConnectionManager = "";
+			PeerConnectionID = -1;
+			Direction = DvConnectionManagerService.Enum_A_ARG_TYPE_Direction.OUTPUT;
 			Status = DvConnectionManagerService.Enum_A_ARG_TYPE_ConnectionStatus.OK;
 			Console.WriteLine("ConnectionManagerService_GetCurrentConnectionInfo(" + ConnectionID.ToString() + ")");
 		}
 		public void ConnectionManagerService_GetProtocolInfo(out String Source, out String Sink)
 		{
 			// These are required arguments
-			Source = "Sample String";
-			Sink = "Sample String";
+			Source = GetSourceProtocolInfo();
+			Sink = "";
 			Console.WriteLine("ConnectionManagerService_GetProtocolInfo()");
+		}
+		/// <summary>
+		/// The protocolInfo of every file format the server streams, comma separated.
+		/// </summary>
+		public string GetSourceProtocolInfo()
+		{
+			List<string> protocols = new List<string>();
+			foreach (global::UPnP_MediaServer.UPnP_FileFormat format in Enum.GetValues(typeof(global::UPnP_MediaServer.UPnP_FileFormat)))
+			{
+				if (!protocols.Contains(GetProtocol(format))) protocols.Add(GetProtocol(format));
+			}
+			return String.Join(",", protocols);
 		}
 
 
 		/// <summary>
-		/// NumberReturned and TotalMatches are always 1, even when the Result holds the empty list
-		/// or an empty string.
+		/// The tree holds the root "0" and its one child "1"; any other id gives UPnP error 701.
 		/// </summary>
 		public void ContentDirectoryService_Browse(String ObjectID, DvContentDirectoryService.Enum_A_ARG_TYPE_BrowseFlag BrowseFlag, String Filter, UInt32 StartingIndex, UInt32 RequestedCount, String SortCriteria, out String Result, out UInt32 NumberReturned, out UInt32 TotalMatches, out UInt32 UpdateID)
 		{
 			// These are required arguments
             Result = BuildContentDirResultString(ObjectID, BrowseFlag);
-            // StartingIndex and RequestedCount are ignored because the tree never holds more than
-            // one child.
-            NumberReturned = 1;
-			TotalMatches = 1;
+            if (!string.IsNullOrEmpty(ObjectID) && (ObjectID != "0") && (ObjectID != "1"))
+            {
+                throw new UPnPCustomException(701, "No such object");
+            }
+            // RequestedCount is ignored because the tree never holds more than one child; that
+            // child sits at index 0, so from StartingIndex 1 on the list is empty.
+            TotalMatches = (uint)(Result.Contains(" parentID=") ? 1 : 0);
+            if (StartingIndex >= TotalMatches)
+            {
+                Result = Result.Substring(0, Result.IndexOf('>') + 1) + "</DIDL-Lite>";
+            }
+            NumberReturned = (StartingIndex >= TotalMatches) ? 0 : TotalMatches;
 			UpdateID = 0;
 			// Calling ToString on a null Filter or SortCriteria here throws after Result has
 			// already been built.
@@ -159,7 +178,7 @@ namespace OpenSource.DeviceBuilder
         /// Replaces any earlier recording for this client. The recording list must not be empty,
         /// because ClientRecordingInfo reads its first entry.
         /// </summary>
-        public void SetRecording(string clientMac, string name, List<string> recording, UPnP_MediaServer.UPnP_FileFormat fileFormat)
+        public void SetRecording(string clientMac, string name, List<string> recording, global::UPnP_MediaServer.UPnP_FileFormat fileFormat)
         {
             // Add client, when client not in list
             if (!_clientRecInfo.ContainsKey(clientMac))
@@ -196,7 +215,7 @@ namespace OpenSource.DeviceBuilder
             public string Name;
             public long Size=0;
             public List<string> Files = new List<string>();
-            public UPnP_MediaServer.UPnP_FileFormat FileFormat;
+            public global::UPnP_MediaServer.UPnP_FileFormat FileFormat;
 
             public ClientRecordingInfo(List<string>files)
             {
@@ -229,7 +248,7 @@ namespace OpenSource.DeviceBuilder
             // into a hardware address. That address is the key set by SetRecording, so both sides
             // must use the same text format.
             string clientIp = device.LastRemoteIp;
-            string mac = UPnP_MediaServer.UPnP_MediaServer.RequestMACAddress(clientIp);
+            string mac = global::UPnP_MediaServer.UPnP_MediaServer.RequestMACAddress(IPAddress.Parse(clientIp));
 
             result = this.GetMetaDesc(mac, id, BrowseFlag);
 
@@ -251,7 +270,7 @@ namespace OpenSource.DeviceBuilder
         /// Gives the DLNA protocolInfo for the res element. Any format not listed here, including
         /// TS, is announced as MPEG transport stream with the flags in the default case.
         /// </summary>
-        public string GetProtocol(UPnP_MediaServer.UPnP_FileFormat fileFormat)
+        public string GetProtocol(global::UPnP_MediaServer.UPnP_FileFormat fileFormat)
         {
             switch (fileFormat)
             {
@@ -283,12 +302,11 @@ namespace OpenSource.DeviceBuilder
             {
                 // Placeholders: {0} recording URL, {1} title, {2} byte size, {3} preview image
                 // URL, {4} protocolInfo. The item id 1 and parent 0 here must match the id checks
-                // below. The title goes in without XML escaping, so a name with '<' or '&' gives
-                // malformed DIDL-Lite.
+                // below. The title is XML-escaped, so a name with '<' or '&' stays well-formed.
                 replyItem = String.Format(itemTemplate
                         , new object[]{
                             this.GetRecordingUrl()
-                            , _clientRecInfo[clientMac].Name
+                            , System.Security.SecurityElement.Escape(_clientRecInfo[clientMac].Name)
                             , _clientRecInfo[clientMac].Size
                             , this.GetImageUrl()
                             , this.GetProtocol(_clientRecInfo[clientMac].FileFormat)

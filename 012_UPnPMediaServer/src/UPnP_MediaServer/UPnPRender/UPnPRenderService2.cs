@@ -189,8 +189,8 @@ namespace UPnP_MediaServer.UPnPRender
 
         /// <summary>
         /// Queues the next item with SetNextAVTransportURI and then starts it, using the same seek
-        /// handling as PlayRecordingOnRenderer. Unlike that method, the play id of a known renderer
-        /// is increased here rather than the renderer being stopped.
+        /// handling as PlayRecordingOnRenderer. Unlike that method, a known renderer is not stopped
+        /// first.
         /// </summary>
         public void PlayNextRecordingOnRenderer(Service renderDevice, string url, string metaData, TimeSpan position)
         {
@@ -202,11 +202,7 @@ namespace UPnP_MediaServer.UPnPRender
                 if (svc.Id.StartsWith("urn:upnp-org:serviceId:AVTransport"))
                 {
                     Log.Write(Log.Level.info, "PlayNextRecordingOnRenderer service ok");
-                    if (_renderDevicesPlayId.ContainsKey(renderDevice))
-                    {
-                        _renderDevicesPlayId[renderDevice]++;
-                    }
-                    else
+                    if (!_renderDevicesPlayId.ContainsKey(renderDevice))
                     {
                         _renderDevicesPlayId.Add(renderDevice, 0);
                     }
@@ -290,11 +286,11 @@ namespace UPnP_MediaServer.UPnPRender
             int val = 0;
             try
             {
-                        object[] parms = renderDevice.InvokeAction("GetVolume", new object[] { 1, "Master" });
+                        object[] parms = renderDevice.InvokeAction("GetVolume", new object[] { 0, "Master" });
                         if ((parms != null) && (parms.Length > 0))
                         {
                             int.TryParse(parms[0].ToString(), out val);
-                            renderDevice.InvokeAction("SetVolume", new object[] { 1, "Master", val + 1 });
+                            renderDevice.InvokeAction("SetVolume", new object[] { 0, "Master", val + 1 });
                         }
             }
             catch (Exception) { }
@@ -309,11 +305,11 @@ namespace UPnP_MediaServer.UPnPRender
             int val = 0;
             try
             {
-                        object[] parms = renderDevice.InvokeAction("GetVolume", new object[] { 1, "Master" });
+                        object[] parms = renderDevice.InvokeAction("GetVolume", new object[] { 0, "Master" });
                         if ((parms!=null) && (parms.Length > 0))
                         {
                             int.TryParse(parms[0].ToString(), out val);
-                            renderDevice.InvokeAction("SetVolume", new object[] { 1, "Master", val - 1 });
+                            renderDevice.InvokeAction("SetVolume", new object[] { 0, "Master", val - 1 });
                         }
             }
             catch (Exception) { }
@@ -328,11 +324,11 @@ namespace UPnP_MediaServer.UPnPRender
             bool val;
             try
             {
-                        object[] parms = renderDevice.InvokeAction("GetMute", new object[] { 1, "Master" });
+                        object[] parms = renderDevice.InvokeAction("GetMute", new object[] { 0, "Master" });
                         if ((parms!=null) && (parms.Length > 0))
                         {
                             bool.TryParse(parms[0].ToString(), out val);
-                            renderDevice.InvokeAction("SetMute", new object[] { 1, "Master", !val });
+                            renderDevice.InvokeAction("SetMute", new object[] { 0, "Master", !val });
                         }
             }
             catch (Exception) { }

@@ -1,0 +1,3 @@
+-- Archive entries and their metadata history.
+CREATE TABLE IF NOT EXISTS Archive (archive_id INTEGER PRIMARY KEY AUTOINCREMENT, hash_onlyHdd TEXT, hash_wholeFile TEXT, meta_id INTEGER, pMetadataIds TEXT, meta_duration INTEGER, durationMediaInfo INTEGER, meta_format TEXT, meta_video TEXT, meta_audios TEXT, meta_others TEXT, status INTEGER, flags INTEGER, flagComment TEXT, curr_flag_color INTEGER, store_typ TEXT, store_place TEXT, store_place_seg TEXT, pat TEXT, pmt TEXT, size INTEGER, import_time TEXT, updateCounter INTEGER DEFAULT 0);
+CREATE TABLE IF NOT EXISTS ArchiveMetadataHistory (archive_id INTEGER);

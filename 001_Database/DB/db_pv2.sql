@@ -1,0 +1,2 @@
+-- Title metadata (DboMeta).
+CREATE TABLE IF NOT EXISTS Meta (meta_id INTEGER PRIMARY KEY AUTOINCREMENT, metaSrc TEXT, metaSrc_id TEXT, metaSrc_id2 TEXT, metaUpdateTime TEXT, name TEXT, nameSub TEXT, seriesSeasonNo INTEGER, seriesEpisodeNo INTEGER, type TEXT, description TEXT, actors TEXT, directors TEXT, writers TEXT, genres TEXT, coverPath TEXT, coverUpdateTime TEXT, published TEXT, fsk INTEGER, durationPreset INTEGER, videos TEXT, averageVote INTEGER);

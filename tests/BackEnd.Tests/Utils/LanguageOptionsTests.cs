@@ -1,0 +1,102 @@
+using System;
+using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using CrypTool.AppLogic;
+using global::Utils;
+using Xunit;
+
+namespace BackEnd.Tests.Utils
+{
+    [Collection("Global")]
+    public class LanguageOptionsTests
+    {
+        /// <summary>
+        /// Serves the language index and the German language file on a free loopback port.
+        /// </summary>
+        static HttpListener Serve(out string baseUrl)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            baseUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(baseUrl);
+            listener.Start();
+            var index = "languages\n" + "de\n" + baseUrl + "languages_de.xml\n" + "3\n" + "\n" + "fr\n" + baseUrl + "languages_fr.xml\n" + "1\n" + "\n";
+            var german = "<Language><OptionText><TextElement Id=\"lan.Hello\" Value=\"Hallo\" /></OptionText></Language>";
+            new Thread(() =>
+            {
+                try
+                {
+                    while (listener.IsListening)
+                    {
+                        var context = listener.GetContext();
+                        var body = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath.EndsWith("_de.xml") ? german : index);
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }) { IsBackground = true }.Start();
+            return listener;
+        }
+
+        [Fact]
+        public void ALanguageFromTheIndexIsLoadedAndGivesItsTexts()
+        {
+            var settings = Preferences.Settings;
+            string oldLink = settings.LanguageListLink, oldFolder = settings.LanguageFolder;
+            var culture = Thread.CurrentThread.CurrentUICulture;
+            string baseUrl;
+            var listener = Serve(out baseUrl);
+            try
+            {
+                settings.LanguageListLink = baseUrl + "index.txt";
+                settings.LanguageFolder = UtilsEnv.TempFolder();
+                var languages = LanguageOptions.GetUsrLangList();
+                Assert.Equal(new[] { "de", "fr" }, languages.ConvertAll(l => l.GetLang()));
+
+                LanguageOptions.setLang("de");
+                Assert.Equal("de", settings.LanguageGui);
+                Assert.Equal("3", settings.LanguageGuiVersion);
+                Assert.Equal("Hallo", LanguageOptions.GetText("lan.Hello"));
+                Assert.Equal("lan.Missing", LanguageOptions.GetText("lan.Missing"));
+                Assert.Equal("link", LanguageOptions.GetText("*link", true));
+                Assert.False(LanguageOptions.UpdateLangFile("xx"));
+            }
+            finally
+            {
+                listener.Close();
+                settings.LanguageListLink = oldLink;
+                settings.LanguageFolder = oldFolder;
+                Thread.CurrentThread.CurrentUICulture = culture;
+            }
+        }
+
+        [Fact]
+        public void AnUnreachableIndexServerIsAnError()
+        {
+            var settings = Preferences.Settings;
+            var oldLink = settings.LanguageListLink;
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            try
+            {
+                settings.LanguageListLink = "http://127.0.0.1:" + port + "/index.txt";
+                var error = Assert.Throws<TORBENIXException>(() => LanguageOptions.GetUsrLangList());
+                Assert.Equal("lan.DownloadLanguageControlUnsuccesfull", error.Message);
+            }
+            finally
+            {
+                settings.LanguageListLink = oldLink;
+            }
+        }
+    }
+}
