@@ -49,7 +49,7 @@ namespace GetMetaDataLib
                     existingFiles = Directory.GetFiles(Settings.ImageFolder, "*_cover.*", SearchOption.TopDirectoryOnly).Select(filePath => filePath.Replace(Settings.ImageFolder, "")).ToList();
                 if (!existingFiles.Contains(Path.DirectorySeparatorChar + dr["meta_id"].ToString() + "_cover.jpg"))
                 {
-                    loadObj = new MetaImageLoadObj { meta_id = int.Parse(dr["meta_id"].ToString()), coverPath = (string)dr["coverPath"] };
+                    loadObj = new MetaImageLoadObj { meta_id = int.Parse(dr["meta_id"].ToString()), coverPath = dr["coverPath"].ToString() };
                 }
                 if (loadObj != null && ((loadObj.coverPath != "" && loadObj.coverPath != TheMovieDb.API_IMGPATH) || loadObj.fanartPath != ""))
                     objList.Add(loadObj);
@@ -85,7 +85,7 @@ namespace GetMetaDataLib
                 {
                     if (existingFiles.Contains(Path.DirectorySeparatorChar + dr["meta_id"].ToString() + "_cover.jpg"))
                     {
-                        loadObj = new MetaImageLoadObj { meta_id = int.Parse(dr["meta_id"].ToString()), coverPath = (string)dr["coverPath"] };
+                        loadObj = new MetaImageLoadObj { meta_id = int.Parse(dr["meta_id"].ToString()), coverPath = dr["coverPath"].ToString() };
                     }
                 }
                 using (new TimeTracer("ImageDownloader - GetLoadObjListByDboMetaWithImage - objList.Add()"))

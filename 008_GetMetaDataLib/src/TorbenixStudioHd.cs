@@ -26,6 +26,7 @@ namespace GetMetaDataLib
             {
                 var tsRead = new TSreader(vTrack);
                 TsFingerPrint.LoadFingerPrintData(tsRead, vTrack);
+                tsRead.Close();
             }
             catch (Exception) { }
             return vTrack;

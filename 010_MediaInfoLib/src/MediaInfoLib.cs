@@ -35,7 +35,7 @@ namespace MediaInfoLib
 						mediaObj.general = MediaInfoLib.GetGeneralInfos(track);
 					}
 				}
-				return null;
+				return mediaObj;
 			}
 			catch (System.Exception)
 			{

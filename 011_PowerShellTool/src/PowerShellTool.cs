@@ -80,6 +80,8 @@ namespace PowerShellTool
         private static void Mount(DboUser user, string path)
         {
             string volume = MountOnly(path);
+            if (volume == String.Empty)
+                throw new IOException($"Mount failed: {path}");
             AddShare(volume, user);
             IsoShareListAppend(new IsoMount() { userId = user.user_id, isoPath = path, isoVolume = volume });
         }

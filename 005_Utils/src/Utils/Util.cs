@@ -198,7 +198,7 @@ namespace Utils
                     }
                     else
                     {
-                        hostEntry = Dns.GetHostEntry(Dns.GetHostName());
+                        hostEntry = Dns.GetHostEntry(hostnameToVerify);
                     }
                     return @"\\" + hostEntry.HostName + @"\" + strResult[strResult.Length - 1] + unc.Substring(2); 
                 }

@@ -1,7 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Collections.Generic;
 using BackEnd.Tests.Database;
 using Database;
 using Xunit;
@@ -82,6 +82,7 @@ namespace BackEnd.Tests.PowerShell
 
             Assert.Equal(second, Assert.Single(Tool.GetIsoMounts(), m => m.userId == user.user_id).isoPath);
             Assert.Equal(1, Tool.MountOnly(first).Length);
+            Tool.UnmountOnly(first);
         }
 
         [Fact]

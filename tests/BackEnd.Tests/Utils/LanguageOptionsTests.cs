@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using CrypTool.AppLogic;
@@ -18,10 +17,7 @@ namespace BackEnd.Tests.Utils
         /// </summary>
         static HttpListener Serve(out string baseUrl)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            baseUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
+            baseUrl = "http://127.0.0.1:" + UtilsEnv.FreePort() + "/";
             var listener = new HttpListener();
             listener.Prefixes.Add(baseUrl);
             listener.Start();
@@ -83,13 +79,9 @@ namespace BackEnd.Tests.Utils
         {
             var settings = Preferences.Settings;
             var oldLink = settings.LanguageListLink;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
             try
             {
-                settings.LanguageListLink = "http://127.0.0.1:" + port + "/index.txt";
+                settings.LanguageListLink = "http://127.0.0.1:" + UtilsEnv.FreePort() + "/index.txt";
                 var error = Assert.Throws<TORBENIXException>(() => LanguageOptions.GetUsrLangList());
                 Assert.Equal("lan.DownloadLanguageControlUnsuccesfull", error.Message);
             }

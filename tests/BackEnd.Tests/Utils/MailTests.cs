@@ -53,62 +53,65 @@ namespace BackEnd.Tests.Utils
             return thread;
         }
 
-        [Fact]
-        public void AMailWithAnAttachmentIsDeliveredToTheServer()
+        /// <summary>
+        /// Runs the test with the mail settings pointing at the loopback port.
+        /// </summary>
+        static void WithServerAt(int port, Action test)
         {
             var settings = Preferences.Settings;
             string oldServer = settings.MailServer;
             int oldPort = settings.MailPort;
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
+            settings.MailServer = "127.0.0.1";
+            settings.MailPort = port;
             try
             {
-                settings.MailServer = "127.0.0.1";
-                settings.MailPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-                var attachment = Path.Combine(UtilsEnv.TempFolder(), "report.txt");
-                File.WriteAllText(attachment, "attached text");
-                var message = new StringBuilder();
-                var server = Receive(listener, message);
-
-                Assert.True(Mail.SendMail("admin@example.org", "Server report", "The body", attachment), Mail.GetLastErr());
-                Assert.True(server.Join(10000));
-                var text = message.ToString();
-                Assert.Contains("Subject: Server report", text);
-                Assert.Contains("To: admin@example.org", text);
-                Assert.Contains("From: " + Mail.GetFrom(), text);
-                Assert.Contains("report.txt", text);
-                Assert.Contains(Convert.ToBase64String(Encoding.ASCII.GetBytes("attached text")), text);
+                test();
             }
             finally
             {
-                listener.Stop();
                 settings.MailServer = oldServer;
                 settings.MailPort = oldPort;
             }
         }
 
         [Fact]
-        public void AWrongServerGivesFalseAndTheReason()
+        public void AMailWithAnAttachmentIsDeliveredToTheServer()
         {
-            var settings = Preferences.Settings;
-            string oldServer = settings.MailServer;
-            int oldPort = settings.MailPort;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
             try
             {
-                settings.MailServer = "127.0.0.1";
-                settings.MailPort = port;
-                Assert.False(Mail.SendMail("admin@example.org", "Server report", "The body"));
-                Assert.False(string.IsNullOrEmpty(Mail.GetLastErr()));
+                WithServerAt(((IPEndPoint)listener.LocalEndpoint).Port, () =>
+                {
+                    var attachment = Path.Combine(UtilsEnv.TempFolder(), "report.txt");
+                    File.WriteAllText(attachment, "attached text");
+                    var message = new StringBuilder();
+                    var server = Receive(listener, message);
+
+                    Assert.True(Mail.SendMail("admin@example.org", "Server report", "The body", attachment), Mail.GetLastErr());
+                    Assert.True(server.Join(10000));
+                    var text = message.ToString();
+                    Assert.Contains("Subject: Server report", text);
+                    Assert.Contains("To: admin@example.org", text);
+                    Assert.Contains("From: " + Mail.GetFrom(), text);
+                    Assert.Contains("report.txt", text);
+                    Assert.Contains(Convert.ToBase64String(Encoding.ASCII.GetBytes("attached text")), text);
+                });
             }
             finally
             {
-                settings.MailServer = oldServer;
-                settings.MailPort = oldPort;
+                listener.Stop();
             }
+        }
+
+        [Fact]
+        public void AWrongServerGivesFalseAndTheReason()
+        {
+            WithServerAt(UtilsEnv.FreePort(), () =>
+            {
+                Assert.False(Mail.SendMail("admin@example.org", "Server report", "The body"));
+                Assert.False(string.IsNullOrEmpty(Mail.GetLastErr()));
+            });
         }
     }
 }
