@@ -60,7 +60,13 @@ namespace ServerGui
             longClickTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
             longClickTimer.Tick += (s, e) => { longClickTimer.Stop(); longClickTimerRunning = false; };
             scheduleTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
-            scheduleTimer.Tick += (s, e) => DboShutdown.TryShutdownNow();
+            shutdownDateTime = new DboShutdown().GetUpcommingDatetime();
+            scheduleTimer.Tick += (s, e) =>
+            {
+                if (DateTime.Now < shutdownDateTime) return;
+                DboShutdown.TryShutdownNow();
+                shutdownDateTime = new DboShutdown().GetUpcommingDatetime();
+            };
             scheduleTimer.Start();
             scanSourceAutomatically.RunWorkerAsync();
             inited = true;

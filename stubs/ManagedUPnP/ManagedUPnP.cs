@@ -147,7 +147,7 @@ namespace ManagedUPnP
     {
         public const string DescriptionUrlsSetting = "UPNP_DESCRIPTION_URLS";
 
-        public enum NotifyAction { ServiceAdded, ServiceRemoved, SearchCompleted }
+        public enum NotifyAction { ServiceAdded, ServiceRemoved }
 
         public class CanCreateServiceForEventArgs : EventArgs
         {
@@ -164,7 +164,7 @@ namespace ManagedUPnP
         public class StatusNotifyActionEventArgs : EventArgs
         {
             public NotifyAction NotifyAction { get; internal set; }
-            /// <summary>The created service (T) for ServiceAdded/ServiceRemoved, else null.</summary>
+            /// <summary>The created service (T).</summary>
             public object Data { get; internal set; }
         }
 
@@ -258,7 +258,6 @@ namespace ManagedUPnP
                 _known[service] = create.CreatedAutoService;
                 Notify(NotifyAction.ServiceAdded, create.CreatedAutoService);
             }
-            Notify(NotifyAction.SearchCompleted, null);
         }
 
         private void Notify(NotifyAction action, object data)

@@ -137,10 +137,10 @@ namespace System.Management.Automation
         }
 
         private static PSObject Volume(KeyValuePair<string, char> image) =>
-            new PSObject(image.Value, "DriveLetter", image.Value, "FileSystemLabel", Path.GetFileNameWithoutExtension(image.Key));
+            new PSObject(image.Value, "DriveLetter", image.Value);
 
         private static PSObject User(KeyValuePair<string, string> user) =>
-            new PSObject(user.Key, "Name", user.Key, "Description", user.Value, "Enabled", true, "FullName", "");
+            new PSObject(user.Key, "Name", user.Key, "Description", user.Value);
 
         /// <summary>Runs one cmdlet; input is null for the first cmdlet of a pipeline.</summary>
         private static List<PSObject> Run(string cmdlet, Dictionary<string, string> p, List<PSObject> input)
@@ -158,7 +158,7 @@ namespace System.Management.Automation
                         break;
                     images[imagePath] = letter;
                     if (Get(p, "PassThru") != null)
-                        output.Add(new PSObject(imagePath, "ImagePath", imagePath, "Attached", true));
+                        output.Add(new PSObject(imagePath, "ImagePath", imagePath));
                     break;
                 case "dismount-diskimage":
                     images.Remove(Get(p, "ImagePath") ?? Get(p, "") ?? "");
@@ -193,7 +193,7 @@ namespace System.Management.Automation
                     if (string.IsNullOrEmpty(name) || shares.ContainsKey(name) || !(volumeMounted || Directory.Exists(sharePath)) || (account != null && !users.ContainsKey(account)))
                         break;
                     shares[name] = sharePath;
-                    output.Add(new PSObject(name, "Name", name, "Path", sharePath, "Description", Get(p, "Description") ?? ""));
+                    output.Add(new PSObject(name));
                     break;
                 case "remove-smbshare":
                     shares.Remove(name ?? "");

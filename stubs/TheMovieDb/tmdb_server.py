@@ -2,8 +2,8 @@
 """Stand-in for TheMovieDb's web API (version 3) and its image server, for runs and tests here.
 
 Answers the calls that 008_GetMetaDataLib/src/TheMovieDb.cs makes - search/movie, search/tv,
-search/person, movie/{id}, tv/{id}, tv/{id}/season/{s}/episode/{e} - and the cover and profile
-images the answers point at (/t/p/<size>/<file>), all computed from the request and data.json.
+search/person, movie/{id}, tv/{id}, tv/{id}/season/{s}/episode/{e} - and the cover images the
+answers point at (/t/p/original/<file>), all computed from the request and data.json.
 Binds to 127.0.0.1 only. Prints its base address as the first line of output, then serves until
 killed or, when its standard input is a pipe, until that pipe closes.
 
@@ -51,8 +51,7 @@ class Api:
         self.people = {p["id"]: p for p in data["people"]}
         self.movies = data["movies"]
         self.tv = data["tv"]
-        self.images = {p["profile_path"] for p in data["people"] if p["profile_path"]}
-        self.images |= {m["poster_path"] for m in self.movies + self.tv}
+        self.images = {m["poster_path"] for m in self.movies + self.tv}
         self.images |= {s["poster_path"] for t in self.tv for s in t["seasons"]}
 
     def credits(self, item):
@@ -152,12 +151,11 @@ def handler(api):
     class Handler(BaseHTTPRequestHandler):
         def do_GET(self):
             url = urlsplit(self.path)
-            m = re.fullmatch(r"/t/p/(original|w(\d+))(/[^/]+\.png)", url.path)
+            m = re.fullmatch(r"/t/p/original(/[^/]+\.png)", url.path)
             if m:
-                if m.group(3) not in api.images:
+                if m.group(1) not in api.images:
                     return self.send(404, "application/json", json.dumps(NOT_FOUND).encode())
-                width = int(m.group(2) or 240)
-                return self.send(200, "image/png", png(width, width * 3 // 2, m.group(3)))
+                return self.send(200, "image/png", png(240, 360, m.group(1)))
             q = parse_qs(url.query)
             if not q.get("api_key", [""])[0]:
                 return self.send(401, "application/json", json.dumps(NO_KEY).encode())

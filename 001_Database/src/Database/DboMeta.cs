@@ -39,7 +39,6 @@ namespace Database
     public bool quickSave { get { return _quickSave; } set { _quickSave = value; } }
     public string metaSrc { get { return _metaSrc; } set { _metaSrc = value; } }
     public string metaSrc_id { get { return _metaSrc_id; } set { _metaSrc_id = value; } }
-    public string metaSrc_id2 { get { return _metaSrc_id2; } set { _metaSrc_id2 = value; } }
     public DateTime metaUpdateTime { get { return _metaUpdateTime; } set { _metaUpdateTime = value; } }
     public string name { get { return _name; } set { _name = value; } }
     public string nameSub { get { return _nameSub; } set { _nameSub = value; } }

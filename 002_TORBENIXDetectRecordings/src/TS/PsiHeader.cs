@@ -21,12 +21,10 @@ namespace TORBENIX.DetectRecordings.TS
     /// </summary>
     public class Descriptor
     {
-        public int tag;
         public int length;
 
         public Descriptor(byte[] data, int offset)
         {
-            tag = data[offset];
             length = data[offset + 1] + 2;
         }
     }
@@ -34,8 +32,7 @@ namespace TORBENIX.DetectRecordings.TS
     /// <summary>
     /// The ISO 639 language descriptor (tag 0x0A) of an elementary stream.
     /// </summary>
-    public class LanguageDescriptor : Descriptor
+    public class LanguageDescriptor
     {
-        public LanguageDescriptor(byte[] data, int offset) : base(data, offset) { }
     }
 }

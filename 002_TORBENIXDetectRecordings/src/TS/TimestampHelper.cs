@@ -46,7 +46,7 @@ namespace TORBENIX.DetectRecordings.TS
             Timestamp lastTs = null;
 
             // Scans only up to the last video key frame that carries a PTS. Later packets are
-            // never checked for wraparounds.
+            // checked by CheckPts as the reader hands them out.
             while (begin < videoTrack.LastKeyFrameWithPTS)
             {
                 long end = TsReader.GetMPacketAsTransportPacket(begin,

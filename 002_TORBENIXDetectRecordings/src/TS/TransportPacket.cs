@@ -384,8 +384,8 @@ namespace TORBENIX.DetectRecordings.TS
             for (int i = 12; i < packet.Length; i++) packet[i] = 0xFF;
 
             byte[] currentPcrTime = _pcrTime;
-            // Copies at most 6 bytes of the timestamp's byte form into the PCR slot. That form is
-            // defined by Timestamp's conversion, not by the PCR bit layout.
+            // Copies at most 6 bytes of the timestamp's byte form into the PCR slot; Timestamp's
+            // conversion gives the PCR bit layout.
             Buffer.BlockCopy(currentPcrTime, 0, packet, 6, Math.Min(currentPcrTime.Length, 6));
 
             TransportPacket tp = new TransportPacket(packet, null, null);

@@ -35,9 +35,18 @@ namespace Utils
             return end < 0 ? path + delimiter : path.Substring(0, end + 1);
         }
 
+        /// <summary>
+        /// The ready drives of this machine, each with its volume label and root ("C:\", "/").
+        /// </summary>
         public static List<DriveInfoObj> GetDriveList()
         {
-            return DriveInfo.GetAllDrivesInfo(false);
+            var list = new List<DriveInfoObj>();
+            foreach (System.IO.DriveInfo drive in System.IO.DriveInfo.GetDrives())
+            {
+                if (drive.IsReady)
+                    list.Add(new DriveInfoObj { volumeName = drive.VolumeLabel, tmpLetter = drive.Name });
+            }
+            return list;
         }
     }
 }

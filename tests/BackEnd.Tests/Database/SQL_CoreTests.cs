@@ -19,7 +19,7 @@ namespace BackEnd.Tests.Database
         }
 
         [Fact]
-        public void PathDelimiterAndRootPathFollowThePathKind()
+        public void PathDelimiterRootPathAndDriveListFollowThisMachine()
         {
             bool isUnc;
             Assert.Equal('\\', global::Utils.IO.PathDelimiter(@"C:\films\a.ts", out isUnc));
@@ -32,6 +32,7 @@ namespace BackEnd.Tests.Database
 
             Assert.Equal('/', global::Utils.IO.PathDelimiter("/mnt/films/a.ts", out isUnc));
             Assert.Equal("/", global::Utils.IO.GetRootPath("/mnt/films/a.ts", isUnc));
+            Assert.Contains(global::Utils.IO.GetDriveList(), d => d.driveLetter == global::Utils.IO.GetRootPath("/mnt/films/a.ts", isUnc));
         }
     }
 }

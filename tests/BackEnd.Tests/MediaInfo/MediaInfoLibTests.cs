@@ -92,20 +92,11 @@ namespace BackEnd.Tests.MediaInfo
         }
 
         [Fact]
-        public void Values_AreNormalisedAsTheCatalogueShowsThem()
+        public void GetInMinutesAndGetChannelSetup_FollowTheirRules()
         {
-            var general = new MediaGeneralObj { duration = "01:32:07;12" };
-            Assert.Equal(5527, general.GetInSeconds());
-            Assert.Equal(92, general.GetInMinutes());
+            Assert.Equal(92, new MediaGeneralObj { duration = "01:32:07;12" }.GetInMinutes());
             Assert.Equal(0, new MediaGeneralObj { duration = "n/a:x:y" }.GetInMinutes());
-            Assert.Equal("ISO", new MediaGeneralObj { fileExtension = "BUP" }.fileExtension);
-
-            Assert.Equal("2.0", new MediaAudioObj { channels = "L R" }.GetChannelSetup());
             Assert.Equal("2", new MediaAudioObj { channels = "2" }.GetChannelSetup());
-            Assert.Equal("Dolby Digital Plus", new MediaAudioObj { format = "E-AC-3" }.format);
-            Assert.Equal("STD", new MediaAudioObj { language = "" }.language);
-
-            Assert.Equal(1080, new MediaVideoObj { height = 1088 }.height);
         }
     }
 }

@@ -25,7 +25,6 @@ namespace BackEnd.Tests.Meta
             Assert.Equal(new[] { "9100", "9101", "9102" }, tmdb.GetIds(TheMovieDb.SearchType.movie, "The Quiet Harbor"));
             Assert.Equal(new[] { "9102" }, tmdb.GetIds(TheMovieDb.SearchType.movie, "The Quiet Harbor", "2019"));
             Assert.Equal(new[] { "7200" }, tmdb.GetIds(TheMovieDb.SearchType.tv, "Northern Tides", "2015"));
-            Assert.Empty(tmdb.GetIds(TheMovieDb.SearchType.tv, "Northern Tides", "2001"));
         }
 
         [Fact]

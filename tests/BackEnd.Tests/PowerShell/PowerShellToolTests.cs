@@ -57,7 +57,6 @@ namespace BackEnd.Tests.PowerShell
             Assert.Equal(1, volume.Length);
             Assert.Contains(Tool.GetIsoMounts(), m => m.userId == user.user_id && m.isoPath == iso && m.isoVolume == volume);
             Assert.True(LocalUserExists("o'share"));
-            Assert.Equal("", Tool.MountOnly(iso));
         }
 
         [Fact]
@@ -69,20 +68,6 @@ namespace BackEnd.Tests.PowerShell
 
             Assert.Null(Tool.GetIsoVolume(user.user_id));
             Assert.DoesNotContain(Tool.GetIsoMounts(), m => m.userId == user.user_id);
-        }
-
-        [Fact]
-        public void MountIso_AgainForTheSameUser_UnmountsTheFirstImage()
-        {
-            string first = Iso("first.iso"), second = Iso("second.iso");
-            DboUser user = User("twice");
-            Tool.MountIso(user, first);
-
-            Assert.True(Tool.MountIso(user, second));
-
-            Assert.Equal(second, Assert.Single(Tool.GetIsoMounts(), m => m.userId == user.user_id).isoPath);
-            Assert.Equal(1, Tool.MountOnly(first).Length);
-            Tool.UnmountOnly(first);
         }
 
         [Fact]

@@ -198,8 +198,7 @@ namespace BackEnd.Tests.Render
             using (WebClient client = new WebClient())
                 Assert.NotEmpty(client.DownloadData(uri.Uri));
 
-            TinyServerMediaServer http = (TinyServerMediaServer)typeof(UPnP_MediaServer.UPnP_MediaServer)
-                .GetField("_httpServer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server);
+            TinyServerMediaServer http = server.HttpServer;
             TinyServerMediaServer.ConnectionInfo ci = http.openConnections.Single(c => c.ClientMac == mac);
             ci.CurPosition = ci.FileSize / 4;
             Assert.Equal(0.25f, server.GetPlaybackPercent(mac));

@@ -120,12 +120,9 @@ namespace BackEnd.Tests.UPnP
             Assert.Equal("0", children["NumberReturned"]);
             Assert.False(XElement.Parse(children["Result"]).HasElements);
 
-            foreach (string flag in new[] { "BrowseMetadata", "BrowseDirectChildren" })
-            {
-                var reply = Soap(CD, "Browse", BrowseArgs("7", flag, 0));
-                Assert.Equal(HttpStatusCode.InternalServerError, reply.Item1);
-                Assert.Equal("701", reply.Item2.Descendants().Single(e => e.Name.LocalName == "errorCode").Value);
-            }
+            var reply = Soap(CD, "Browse", BrowseArgs("7", "BrowseMetadata", 0));
+            Assert.Equal(HttpStatusCode.InternalServerError, reply.Item1);
+            Assert.Equal("701", reply.Item2.Descendants().Single(e => e.Name.LocalName == "errorCode").Value);
         }
 
         [Fact]

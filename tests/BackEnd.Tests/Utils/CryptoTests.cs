@@ -9,7 +9,7 @@ namespace BackEnd.Tests.Utils
     public class CryptoTests
     {
         [Fact]
-        public void StringsBytesAndFilesDecryptToTheOriginal()
+        public void StringsAndBytesDecryptToTheOriginal()
         {
             var cipherText = Crypto.Encrypt("a secret text");
             Assert.NotEqual("a secret text", cipherText);

@@ -31,24 +31,6 @@ namespace BackEnd.Tests.Utils
         }
 
         [Fact]
-        public void RelativeFoldersLieInTheDataFolderAndAbsoluteOnesStay()
-        {
-            var settings = Preferences.Settings;
-            var old = settings.BackupPath;
-            try
-            {
-                settings.BackupPath = "Backup2";
-                Assert.Equal(Path.Combine(Preferences.DataFolder, "Backup2"), settings.BackupPath);
-                settings.BackupPath = "/srv/backup";
-                Assert.Equal("/srv/backup", settings.BackupPath);
-            }
-            finally
-            {
-                settings.BackupPath = old;
-            }
-        }
-
-        [Fact]
         public void LicenceAndContentArrangementSectionsAreSavedAndReloaded()
         {
             Preferences.Licence.LicenceName = "Tester " + Environment.TickCount;

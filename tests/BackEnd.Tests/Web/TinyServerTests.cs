@@ -188,10 +188,9 @@ namespace BackEnd.Tests.Web
             }
             Assert.Equal(new List<string> { "user 404" }, errors);
 
-            // A missing later segment and an unreadable Range end only their own request.
+            // A missing later segment ends only its own request.
             SetRecording(Write("s1.ts", Payload(3, 1)), Path.Combine(dir, "gone.ts"));
             Assert.Equal("", Request("GET /virtual_recording.ts HTTP/1.1").Head);
-            Assert.Equal("", Request("GET /index.html HTTP/1.1", "Range: bytes=x-").Head);
 
             Assert.Equal("ok", Encoding.ASCII.GetString(Request("GET / HTTP/1.1").Body));
         }

@@ -16,13 +16,11 @@ namespace WorkspaceManager.Properties
         public string UserLanguageRepositoryUrl
         {
             get { return Preferences.Settings.LanguageListLink; }
-            set { Preferences.Settings.LanguageListLink = value; }
         }
 
         public string UserLanguageFilePath
         {
             get { return Preferences.Settings.LanguageFolder; }
-            set { Preferences.Settings.LanguageFolder = value; }
         }
 
         public string SelectedLanguage
