@@ -27,11 +27,11 @@ namespace Utils {
         public string driveLetter { get { return tmpLetter; } }
 
         /// <summary>
-        /// Hashes what identifies the drive: signature and volume serial, or the letter of a
-        /// network drive.
+        /// Hashes what identifies the drive, as GetAllDrivesInfo compares drives: signature and
+        /// volume serial, or the letter of a network drive.
         /// </summary>
         public override int GetHashCode() {
-            return (physical_signature + "|" + logical_volSerial + "|" + tmpLetter).GetHashCode();
+            return (isNetDrive ? tmpLetter : physical_signature + "|" + logical_volSerial).GetHashCode();
         }
     }
 

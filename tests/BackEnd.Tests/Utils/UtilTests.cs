@@ -54,8 +54,13 @@ namespace BackEnd.Tests.Utils
             var one = new DriveInfoObj { physical_signature = "1", logical_volSerial = "A" };
             var same = new DriveInfoObj { physical_signature = "1", logical_volSerial = "A" };
             var other = new DriveInfoObj { physical_signature = "1", logical_volSerial = "B" };
+            var moved = new DriveInfoObj { physical_signature = "1", logical_volSerial = "A", tmpLetter = "E" };
+            var netE = new DriveInfoObj { isNetDrive = true, tmpLetter = "E" };
+            var netF = new DriveInfoObj { isNetDrive = true, tmpLetter = "F" };
             Assert.Equal(one.GetHashCode(), same.GetHashCode());
             Assert.NotEqual(one.GetHashCode(), other.GetHashCode());
+            Assert.Equal(one.GetHashCode(), moved.GetHashCode());
+            Assert.NotEqual(netE.GetHashCode(), netF.GetHashCode());
         }
     }
 
