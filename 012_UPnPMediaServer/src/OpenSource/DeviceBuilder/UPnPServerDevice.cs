@@ -107,7 +107,8 @@ namespace OpenSource.DeviceBuilder
 			List<string> protocols = new List<string>();
 			foreach (global::UPnP_MediaServer.UPnP_FileFormat format in Enum.GetValues(typeof(global::UPnP_MediaServer.UPnP_FileFormat)))
 			{
-				if (!protocols.Contains(GetProtocol(format))) protocols.Add(GetProtocol(format));
+				string protocol = GetProtocol(format);
+				if (!protocols.Contains(protocol)) protocols.Add(protocol);
 			}
 			return String.Join(",", protocols);
 		}
