@@ -63,11 +63,11 @@ namespace Database
         }
 
         /// <summary>
-        /// Scans the seven days from today for the first weekday with a time. For example, if today
-        /// is Wednesday (3), wednesday is "" and thursday is "22:00", then i is 4 and the result is
-        /// tomorrow at 22:00. If that moment has already passed, it moves by 1 day and 1 second,
-        /// which gives the next calendar day rather than the next configured weekday. With no day
-        /// set, the result is now plus one day.
+        /// Scans the days from today up to the same weekday next week for the first set time that
+        /// is still ahead: today's if it has not passed, else the next day with a time, else today's
+        /// time next week. For example, if today is Wednesday (3), wednesday is "" and thursday is
+        /// "22:00", then i is 4 and the result is tomorrow at 22:00. A day without a time ("" or
+        /// NULL) is skipped. With no day set, the result is now plus one day.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public DateTime GetUpcommingDatetime()
@@ -78,26 +78,23 @@ namespace Database
             {
                 str = null;
                 str = this.GetType().GetField(days[i % 7]).GetValue(this) as string;
-                if (str != "")
+                if (!string.IsNullOrEmpty(str))
                 {
                     if (str != "")
                     {
-                        DateTime dateTime = DateTime.Now.AddDays((double)((i - (int)DateTime.Now.DayOfWeek) % 7));
+                        DateTime dateTime = DateTime.Now.AddDays((double)(i - (int)DateTime.Now.DayOfWeek));
                         string[] strArrays = str.Split(new char[] { ':' });
                         // The date is built as text and parsed back with DateTime.Parse in the
                         // current culture.
                         str = string.Format("{0:0000}-{1:00}-{2:00} {3}:{4}:00", new object[] { dateTime.Year, dateTime.Month, dateTime.Day, strArrays[0], strArrays[1] });
                         dateTime = DateTime.Parse(str);
-                        if (dateTime <= DateTime.Now)
+                        if (dateTime > DateTime.Now)
                         {
-                            MyDebug.WriteLine("DboShutdown.GetUpcommingDatetime: WARNING: time already over!");
-                            dateTime = dateTime.Add(new TimeSpan(1, 0, 0, 1));
+                            return dateTime;
                         }
-
-                        return dateTime;
                     }
                 }
-                else if (i >= (int)DateTime.Now.DayOfWeek + 6)
+                else if (i >= (int)DateTime.Now.DayOfWeek + 7)
                 {
                     break;
                 }

@@ -56,21 +56,26 @@ namespace BackEnd.Tests.Database
         {
             TestDb.Open();
             DboShutdown schedule = new DboShutdown();
-            foreach (string day in Days)
-            {
-                typeof(DboShutdown).GetField(day).SetValue(schedule, "");
-            }
             int today = (int)DateTime.Now.DayOfWeek;
-            typeof(DboShutdown).GetField(Days[(today + 3) % 7]).SetValue(schedule, "12:30");
+            Action<int, string> set = (days, time) => typeof(DboShutdown).GetField(Days[(today + days) % 7]).SetValue(schedule, time);
+            for (int days = 0; days < 7; days++)
+            {
+                set(days, null);
+            }
             Assert.True(schedule.Save());
 
-            DboShutdown loaded = new DboShutdown();
-            Assert.Equal(DateTime.Today.AddDays(3).AddHours(12.5), loaded.GetUpcommingDatetime());
+            // NULL cells are skipped; with no day set the result is now plus one day.
+            DateTime before = DateTime.Now;
+            Assert.InRange(new DboShutdown().GetUpcommingDatetime(), before.AddDays(1), DateTime.Now.AddDays(1));
 
-            // A time already over today moves on by one day.
-            typeof(DboShutdown).GetField(Days[(today + 3) % 7]).SetValue(loaded, "");
-            typeof(DboShutdown).GetField(Days[today]).SetValue(loaded, "00:00");
-            Assert.Equal(DateTime.Today.AddDays(1).AddSeconds(1), loaded.GetUpcommingDatetime());
+            set(0, "00:00");
+            set(2, "10:00");
+            Assert.Equal(DateTime.Today.AddDays(2).AddHours(10), schedule.GetUpcommingDatetime());
+            set(1, "06:00");
+            Assert.Equal(DateTime.Today.AddDays(1).AddHours(6), schedule.GetUpcommingDatetime());
+            set(1, "");
+            set(2, "");
+            Assert.Equal(DateTime.Today.AddDays(7), schedule.GetUpcommingDatetime());
         }
 
         /// <summary>
