@@ -224,11 +224,11 @@ namespace Database
         }
 
         /// <summary>
-        /// Always returns false and deletes nothing.
+        /// Deletes the client's row by client_id and returns whether a row was deleted.
         /// </summary>
         public bool Delete()
         {
-            return false;
+            return SQLiteDatabase.SqlInstance().GetDataTable("DELETE FROM Client WHERE client_id = @id RETURNING client_id;", new Dictionary<string, object> { { "@id", this.client_id } }).Rows.Count > 0;
         }
 
         private static string SqlEscape(string value)

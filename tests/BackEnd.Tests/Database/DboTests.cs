@@ -37,6 +37,20 @@ namespace BackEnd.Tests.Database
         }
 
         [Fact]
+        public void ClientIsDeletedByItsIdOnly()
+        {
+            TestDb.Open();
+            string mac = Guid.NewGuid().ToString("N");
+            DboClient client = new DboClient { name = "TV", ip = "127.0.0." + mac.Substring(0, 6), mac = mac };
+            int id = client.Save();
+
+            Assert.False(new DboClient { client_id = -1 }.Delete());
+            Assert.Equal(id, new DboClient(id).client_id);
+            Assert.True(client.Delete());
+            Assert.Equal(0, new DboClient(id).client_id);
+        }
+
+        [Fact]
         public void DriveIsSavedLoadedAndDeleted()
         {
             TestDb.Open();
