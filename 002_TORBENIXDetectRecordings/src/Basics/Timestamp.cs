@@ -166,6 +166,10 @@ namespace TORBENIX.DetectRecordings.Basics
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int CompareTo(object obj) { return ReferenceEquals(obj, null) ? 1 : ticks.CompareTo(obj is Timestamp ? ((Timestamp)obj).ticks : Convert.ToInt64(obj)); }
 		[MethodImpl(MethodImplOptions.NoInlining)]
+		public override bool Equals(object obj) { return obj is Timestamp && ticks == ((Timestamp)obj).ticks; }
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public override int GetHashCode() { return ticks.GetHashCode(); }
+		[MethodImpl(MethodImplOptions.NoInlining)]
 		private string FormatTime(bool withMilliseconds)
 		{
 			long ms = Math.Abs(ticks) / TicksPerMs;

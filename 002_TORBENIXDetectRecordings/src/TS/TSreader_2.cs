@@ -343,7 +343,7 @@ namespace TORBENIX.DetectRecordings.TS
                 }
 
                 TransportPacket tp = new TransportPacket( ref m_tp_buffer, m_tp_buffer_pos, this.PIDfilter,
-                    m_tpBufferStartPos + (long)(m_tp_buffer_pos * TsPaketSize) );
+                    m_tpBufferStartPos + (long)(m_tp_buffer_pos * TsPaketSize), m_m2ts_mode );
                 m_tp_buffer_pos++;
 
                 // Broken packets are skipped; a sync error on a truncated last packet ends reading
@@ -364,7 +364,7 @@ namespace TORBENIX.DetectRecordings.TS
                     // to the timestamp helper.
                     if ( tp.PayloadUnitStartIndicator && (tp.AdaptationFieldControl & 0x01) == 0x01 )
                     {
-                        m_tsHelper.CheckPts( tp.PtsValue, tp.PID );
+                        m_tsHelper.CheckPts( tp.PtsValue, tp.PID, tp.OffsetInBytes );
                     }
                 }
 
@@ -411,7 +411,7 @@ namespace TORBENIX.DetectRecordings.TS
 
                 long currentOffsetInBytes = Position - TsPaketSize;
 
-                tp = new TransportPacket( ref data, 0, PIDfilter, currentOffsetInBytes );
+                tp = new TransportPacket( ref data, 0, PIDfilter, currentOffsetInBytes, true );
 
                 //jump back in case of tp syncpoint errors (just for corrupt ts files)
                 if ( tp.SyncPointError == true )
@@ -451,7 +451,7 @@ namespace TORBENIX.DetectRecordings.TS
                 {
                     if ( tp.PayloadUnitStartIndicator && (tp.AdaptationFieldControl & 0x01) == 0x01 )
                     {
-                        m_tsHelper.CheckPts( tp.PtsValue, tp.PID );
+                        m_tsHelper.CheckPts( tp.PtsValue, tp.PID, tp.OffsetInBytes );
                     }
                 }
 
@@ -506,7 +506,7 @@ namespace TORBENIX.DetectRecordings.TS
 
                 long currentOffsetInBytes = readPos;
 
-                tp = new TransportPacket( ref data, 0, PIDfilter, currentOffsetInBytes );
+                tp = new TransportPacket( ref data, 0, PIDfilter, currentOffsetInBytes, true );
 
                 //step back byte by byte in case of tp errors (just for corrupt ts files)
                 if ( tp.SyncPointError == true || tp.CorruptTp == true || tp.AdaptationError == true || tp.TransportError == true ||
@@ -522,7 +522,7 @@ namespace TORBENIX.DetectRecordings.TS
                 {
                     if ( tp.PayloadUnitStartIndicator && (tp.AdaptationFieldControl & 0x01) == 0x01 )
                     {
-                        m_tsHelper.CheckPts( tp.PtsValue, tp.PID );
+                        m_tsHelper.CheckPts( tp.PtsValue, tp.PID, tp.OffsetInBytes );
                     }
                 }
 

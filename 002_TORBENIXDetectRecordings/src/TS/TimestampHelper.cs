@@ -112,24 +112,22 @@ namespace TORBENIX.DetectRecordings.TS
         }
 
 
-        private Dictionary<long, Timestamp> lastPts = new Dictionary<long, Timestamp>();
-        private long lastCheckPos = -1;
+        private Dictionary<long, PositionTimestamp> lastPts = new Dictionary<long, PositionTimestamp>();
 
         /// <summary>
-        /// Called by the reader for each PTS it hands out. The scan stops at the last key frame
-        /// with a PTS, so further on a PTS below the last one of its PID, read forwards, is
-        /// reported as a wraparound at the reader's position.
+        /// Called by the reader for each PTS it hands out, with the position of its packet. The
+        /// scan stops at the last key frame with a PTS, so further on a PTS below the last one of
+        /// its PID, read at an earlier packet, is reported as a wraparound at its packet; reading
+        /// again from the start reports none.
         /// </summary>
-        public void CheckPts(Timestamp pts, long pid)
+        public void CheckPts(Timestamp pts, long pid, long pos)
         {
-            Timestamp last;
-            long pos = TsReader.Position;
-            if (pos >= lastCheckPos && pos > videoTrack.LastKeyFrameWithPTS && lastPts.TryGetValue(pid, out last) && pts.IsSmallerThen(last))
+            PositionTimestamp last;
+            if (pos > videoTrack.LastKeyFrameWithPTS && lastPts.TryGetValue(pid, out last) && last.Position < pos && pts.IsSmallerThen(last.Time))
             {
-                wraparoundReportsPts[pos] = new WraparoundReport(last, pts);
+                wraparoundReportsPts[pos] = new WraparoundReport(last.Time, pts);
             }
-            lastPts[pid] = pts;
-            lastCheckPos = pos;
+            lastPts[pid] = new PositionTimestamp(pos, pts);
         }
 
         public Timestamp GetCorrectedPts(Timestamp timestamp, long postion)

@@ -140,16 +140,16 @@ namespace TORBENIX.DetectRecordings.TS
         }
 
         /// <summary>
-        /// Reads the packet packetIndex of a buffer. A buffer made of whole 192-byte slots holds M2TS
-        /// packets, the 188 bytes 4 bytes into each slot (ReadNextTP puts one packet into such a
-        /// slot in both modes); any other buffer holds 188-byte packets. The PES header is parsed
-        /// only for PIDs in pidFilter, or for all when there is no filter.
+        /// Reads the packet packetIndex of a buffer. With m2ts the buffer is made of 192-byte slots,
+        /// the 188 bytes 4 bytes into each slot (ReadNextTP puts one packet into such a slot in
+        /// both modes); otherwise it holds 188-byte packets. The PES header is parsed only for PIDs
+        /// in pidFilter, or for all when there is no filter.
         /// </summary>
-        public TransportPacket(ref byte[] buffer, int packetIndex, List<long> pidFilter, long offsetInBytes)
-            : this(CopyPacket(buffer, packetIndex), null, null, null, false)
+        public TransportPacket(ref byte[] buffer, int packetIndex, List<long> pidFilter, long offsetInBytes, bool m2ts)
+            : this(CopyPacket(buffer, packetIndex, m2ts), null, null, null, false)
         {
             BufferData = buffer;
-            BufferStart = PacketStart(buffer, packetIndex);
+            BufferStart = PacketStart(packetIndex, m2ts);
             OffsetInBytes = offsetInBytes;
             CorruptTp = BufferStart + TSPacketLength > buffer.Length;
             if (pidFilter != null && !pidFilter.Contains(PID))
@@ -159,14 +159,14 @@ namespace TORBENIX.DetectRecordings.TS
             }
         }
 
-        static int PacketStart(byte[] buffer, int packetIndex)
+        static int PacketStart(int packetIndex, bool m2ts)
         {
-            return (buffer.Length % M2TSPacketLength == 0) ? packetIndex * M2TSPacketLength + 4 : packetIndex * TSPacketLength;
+            return m2ts ? packetIndex * M2TSPacketLength + 4 : packetIndex * TSPacketLength;
         }
 
-        static byte[] CopyPacket(byte[] buffer, int packetIndex)
+        static byte[] CopyPacket(byte[] buffer, int packetIndex, bool m2ts)
         {
-            int start = PacketStart(buffer, packetIndex);
+            int start = PacketStart(packetIndex, m2ts);
             byte[] packet = new byte[TSPacketLength];
             Array.Copy(buffer, start, packet, 0, Math.Max(0, Math.Min(TSPacketLength, buffer.Length - start)));
             return packet;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;
 using TORBENIX.DetectRecordings.Basics;
@@ -26,6 +27,7 @@ namespace BackEnd.Tests.TS
             Assert.True(t.CompareTo(new Timestamp(0, 0, 0)) > 0 && t.CompareTo(t.GetAsTimeSpan.Ticks * 27 / 10) == 0);
             Timestamp none = null;
             Assert.True(none == null && t != null && t != none);
+            Assert.True(new HashSet<Timestamp> { t }.Contains(new Timestamp(1, 2, 3, 400)) && !t.Equals(t.AddSeconds(1)));
 
             var serializer = new XmlSerializer(typeof(Timestamp));
             var text = new StringWriter();
@@ -55,19 +57,31 @@ namespace BackEnd.Tests.TS
             Assert.Equal(new Timestamp(1000L * 300), helper.GetCorrectedPts(new Timestamp(1000L * 300), 188));
         }
 
-        [Fact]
-        public void ReadingFindsAWraparoundPastTheScannedPart()
+        [Theory]
+        [InlineData("next")]
+        [InlineData("buffered")]
+        [InlineData("prev")]
+        public void ReadingFindsAWraparoundPastTheScannedPart(string read)
         {
-            VideoTrack track = TsFile.Write(Dir, "ts", new[] { TsFile.Pat(), TsFile.Pmt(),
-                TsFile.VideoPes(0, Wrap - 3000, -1, -1), TsFile.VideoPes(1, 1000, -1, -1), TsFile.VideoPes(2, 4000, -1, -1) });
+            VideoTrack track = TsFile.Write(Dir, "ts", new[] { TsFile.Pat(), TsFile.Pmt(), TsFile.VideoPes(0, Wrap - 3000, -1, -1),
+                TsFile.Ac3Pes(0, 2000), TsFile.VideoPes(1, 1000, -1, -1), TsFile.Ac3Pes(1, 5000), TsFile.VideoPes(2, 4000, -1, -1) });
             var reader = new TSreader(track);
             try
             {
-                while (reader.ReadNextTP() != null) { }
+                // ReadPrevTP reads the packet before the one that ends at Position
+                Func<TransportPacket> next = read == "next" ? reader.ReadNextTP : read == "buffered" ? (Func<TransportPacket>)reader.ReadNextTpBuffered
+                    : () => { reader.Position += 188; return reader.ReadPrevTP(); };
+                // read twice from the start: only the video wraps, at packet 4
+                for (int pass = 0; pass < 2; pass++)
+                {
+                    reader.Position = read == "prev" ? 188 : 0;
+                    while (next() != null) { }
+                }
                 TimestampHelper helper = reader.TimestampHelper;
                 Assert.Equal(4 * 188, helper.GetNextWraparoundPos(0));
                 Assert.Equal(new Timestamp(Wrap * 300), helper.GetCorrectedPts(new Timestamp(4000L * 300), 4 * 188));
                 Assert.Equal(0, helper.GetNextWraparoundPos(4 * 188));
+                Assert.Equal(0, helper.GetPrevWraparoundPos(4 * 188));
             }
             finally
             {

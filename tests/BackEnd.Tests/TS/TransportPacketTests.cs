@@ -53,19 +53,19 @@ namespace BackEnd.Tests.TS
             byte[] packet = TsFile.VideoPes(0, 90000, -1, -1);
             var ts = new byte[188 + 100];
             packet.CopyTo(ts, 0);
-            var tp = new TransportPacket(ref ts, 0, null, 0);
+            var tp = new TransportPacket(ref ts, 0, null, 0, false);
             Assert.False(tp.SyncPointError || tp.TransportError || tp.AdaptationError || tp.CorruptTp);
-            Assert.True(new TransportPacket(ref ts, 1, null, 188).CorruptTp);
+            Assert.True(new TransportPacket(ref ts, 1, null, 188, false).CorruptTp);
             ts[0] = 0;
             ts[1] |= 0x80;
             ts[3] = 0;
-            tp = new TransportPacket(ref ts, 0, null, 0);
+            tp = new TransportPacket(ref ts, 0, null, 0, false);
             Assert.True(tp.SyncPointError && tp.TransportError && tp.AdaptationError);
             ts[3] = 0x30;
             ts[4] = 183;
-            Assert.True(new TransportPacket(ref ts, 0, null, 0).AdaptationError);
+            Assert.True(new TransportPacket(ref ts, 0, null, 0, false).AdaptationError);
             ts[3] = 0x20;
-            Assert.False(new TransportPacket(ref ts, 0, null, 0).AdaptationError);
+            Assert.False(new TransportPacket(ref ts, 0, null, 0, false).AdaptationError);
         }
     }
 }

@@ -46,6 +46,8 @@ namespace BackEnd.Tests.TS
                 Assert.Equal(7 * size, reader.Position);
 
                 reader.Position = 0;
+                // 48 packets make a buffer of whole 192-byte slots in both modes
+                reader.TpBufferSize = 48;
                 var buffered = ReadAll(reader.ReadNextTpBuffered);
                 Assert.Equal(packets.Select(tp => tp.OffsetInBytes), buffered.Select(tp => tp.OffsetInBytes));
                 Assert.Equal(new long[] { 90000, 91000, 93600 }, buffered.Where(tp => tp.HasPts).Select(tp => tp.Pts.GetAsPcrPtsTimestamp));
