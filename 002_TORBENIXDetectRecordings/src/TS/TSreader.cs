@@ -143,7 +143,7 @@ namespace TORBENIX.DetectRecordings.TS
                 byte[] slot = new byte[TransportPacket.M2TSPacketLength];
                 Array.Copy( block, i * size, slot, slot.Length - size, size );
                 pos = begin + (long)i * size;
-                if ( check( new TransportPacket( ref slot, 0, usePidFilter ? PIDfilter : null, pos, true ) ) )
+                if ( check( new TransportPacket( ref slot, 0, usePidFilter ? PIDfilter : null, pos ) ) )
                     break;
             }
             return pos;

@@ -411,7 +411,7 @@ namespace TORBENIX.DetectRecordings.TS
 
                 long currentOffsetInBytes = Position - TsPaketSize;
 
-                tp = new TransportPacket( ref data, 0, PIDfilter, currentOffsetInBytes, true );
+                tp = new TransportPacket( ref data, 0, PIDfilter, currentOffsetInBytes );
 
                 //jump back in case of tp syncpoint errors (just for corrupt ts files)
                 if ( tp.SyncPointError == true )
@@ -506,7 +506,7 @@ namespace TORBENIX.DetectRecordings.TS
 
                 long currentOffsetInBytes = readPos;
 
-                tp = new TransportPacket( ref data, 0, PIDfilter, currentOffsetInBytes, true );
+                tp = new TransportPacket( ref data, 0, PIDfilter, currentOffsetInBytes );
 
                 //step back byte by byte in case of tp errors (just for corrupt ts files)
                 if ( tp.SyncPointError == true || tp.CorruptTp == true || tp.AdaptationError == true || tp.TransportError == true ||

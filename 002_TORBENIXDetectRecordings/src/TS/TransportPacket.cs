@@ -140,12 +140,12 @@ namespace TORBENIX.DetectRecordings.TS
         }
 
         /// <summary>
-        /// Reads the packet packetIndex of a buffer. With m2ts the buffer is made of 192-byte slots,
+        /// Reads the packet packetIndex of a buffer. With m2ts (the default) the buffer is made of 192-byte slots,
         /// the 188 bytes 4 bytes into each slot (ReadNextTP puts one packet into such a slot in
         /// both modes); otherwise it holds 188-byte packets. The PES header is parsed only for PIDs
         /// in pidFilter, or for all when there is no filter.
         /// </summary>
-        public TransportPacket(ref byte[] buffer, int packetIndex, List<long> pidFilter, long offsetInBytes, bool m2ts)
+        public TransportPacket(ref byte[] buffer, int packetIndex, List<long> pidFilter, long offsetInBytes, bool m2ts = true)
             : this(CopyPacket(buffer, packetIndex, m2ts), null, null, null, false)
         {
             BufferData = buffer;
