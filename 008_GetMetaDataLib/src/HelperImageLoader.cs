@@ -68,7 +68,8 @@ namespace GetMetaDataLib
                 DboMeta dboMetaForImage = new DboMeta(_meta_id);
                 dboMetaForImage.quickSave = true;
                 dboMetaForImage.coverUpdateTime = System.DateTime.Now;
-                dboMetaForImage.Save();
+                if (dboMetaForImage.meta_id > 0)
+                    dboMetaForImage.Save();
 
                 if (imageScaled != null)
                     imageScaled.Dispose();

@@ -331,7 +331,7 @@ namespace GetMetaDataLib
             string searchYear = year.Trim() != "" ? '&' + yearApiString + '=' + year : "";
             string searchParam = '?' + 
                 "api_key=" + API_KEY + '&'+
-                "query=" + WebUtility.HtmlEncode(title.Replace(" ", "+").Replace("'", "%27")) + '&'+
+                "query=" + WebUtility.UrlEncode(title) + '&'+
                 "language=" + API_LANG() + '&'+
                 "include_adult=true" + searchYear + includeAdult;            
             // The enum name is used as the path segment, which gives "/search/tv" or
@@ -1043,7 +1043,7 @@ namespace GetMetaDataLib
                 DboPerson person = new DboPerson();
                 //http://api.themoviedb.org/3/search/person?api_key=<<api_key>>&append_to_response=releases,cast,crew,external_ids,images,person,videos&name=Brad+Pitt&query=Brad+Pitt&page=1
                 string includeAdult = "";
-                string searchParam = "?api_key=" + API_KEY + "&Name=" + WebUtility.HtmlEncode(name.Replace(" ", "+")) + '&' + "query=" + WebUtility.HtmlEncode(name.Replace(" ", "+")) + '&' + "page=1" + "&language=" + API_LANG() ?? "" + includeAdult;
+                string searchParam = "?api_key=" + API_KEY + "&Name=" + WebUtility.UrlEncode(name) + '&' + "query=" + WebUtility.UrlEncode(name) + '&' + "page=1" + "&language=" + API_LANG() ?? "" + includeAdult;
                 string reqUrl = API_PATH + "/search/person" + searchParam;
 
                 string respone;

@@ -67,13 +67,14 @@ namespace Database
 
     public DboMeta()
     {
+      _metaSrc = _metaSrc_id = _name = _nameSub = _description = _actors = _directors = _writers = _genres = _coverPath = _videos = "";
     }
 
     /// <summary>
     /// Loads the Meta row with this meta_id. If no row matches, the object keeps its defaults,
     /// including meta_id 0, so Save would insert a new row.
     /// </summary>
-    public DboMeta(int _meta_id)
+    public DboMeta(int _meta_id) : this()
     {
       DataTable dt = SQLiteDatabase.SqlInstance().GetDataTable("SELECT * FROM Meta WHERE meta_id = @id;", new Dictionary<string, object> { { "@id", _meta_id } });
       foreach (DataRow row in dt.Rows)

@@ -108,6 +108,16 @@ namespace BackEnd.Tests.Meta
         }
 
         [Fact]
+        public void CreateImage_ForAnUnknownMetaIdAddsNoMetaRow()
+        {
+            var img = MetaEnv.NewImageFolder();
+            var rows = db.ExecuteScalar("SELECT COUNT(*) FROM Meta");
+            HelperImageLoader.CreateImage(TwoToneJpeg(100, 150), 300, false, "unknown", int.MaxValue);
+            Assert.True(File.Exists(Path.Combine(img, "unknown.jpg")));
+            Assert.Equal(rows, db.ExecuteScalar("SELECT COUNT(*) FROM Meta"));
+        }
+
+        [Fact]
         public void CreateImageVirtually_BlursInMemory()
         {
             var src = TwoToneJpeg(100, 150);

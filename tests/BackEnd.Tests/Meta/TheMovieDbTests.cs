@@ -28,6 +28,13 @@ namespace BackEnd.Tests.Meta
         }
 
         [Fact]
+        public void Search_UrlEncodesTitlesAndNamesWithUmlauts()
+        {
+            Assert.Equal(new[] { "9110" }, GetMetaData.theMovieDb.GetIds(TheMovieDb.SearchType.movie, "Zwölf Brücken", "2010"));
+            Assert.Equal("506", GetMetaData.theMovieDb.GetPersonByName("Jörg Übel").source_id);
+        }
+
+        [Fact]
         public void GetIds_UnknownTitleGivesNoIds()
         {
             Assert.Empty(GetMetaData.theMovieDb.GetIds(TheMovieDb.SearchType.movie, "No Such Film Anywhere"));
@@ -73,6 +80,12 @@ namespace BackEnd.Tests.Meta
             Assert.Equal(12, m.fsk); // US TV-14
             Assert.Equal("|https://www.youtube.com/embed/springtide||https://www.youtube.com/embed/tidesintro|", m.videos);
             Assert.Matches(@"^\|\[\d+\]Ada Lindqvist \(Harbour Master\)\|\[\d+\]Elin Marsh \(Pilot\)\|$", m.actors);
+        }
+
+        [Fact]
+        public void GetDboMeta_EpisodeOfASeasonWithoutPosterTakesTheSeriesPoster()
+        {
+            Assert.Equal(stub.BaseUrl + "/t/p/original/tides.png", GetMetaData.theMovieDb.GetDboMeta("7200", "3", "1").coverPath);
         }
 
         [Fact]
