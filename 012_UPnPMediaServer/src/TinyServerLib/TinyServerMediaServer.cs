@@ -132,6 +132,7 @@ namespace TinyServerLib
 
         public void Run()
         {
+            checkCanRun();
             if (runningThread != null) {
                 Stop();
             }
@@ -162,7 +163,6 @@ namespace TinyServerLib
 
         private void runThread()
         {
-            checkCanRun();
             try {
                 serverSock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 IPEndPoint ep = new IPEndPoint(IPAddress.Any, serverPort);
@@ -256,8 +256,8 @@ namespace TinyServerLib
                     startFileOffset = long.Parse(ci.parameters["range"].Substring(start, ci.parameters["range"].IndexOf("-", start) - start));
                 }
 
-                if (fn.ToLower().Contains(".ts"))
-                    sendBinarOk(startFileOffset, endFileOffset - startFileOffset, ci, true);
+                if (fn.ToLower().EndsWith(".ts") || ci.parameters.ContainsKey("range"))
+                    sendBinarOk(startFileOffset, endFileOffset - startFileOffset, ci, false);
                 else
                     sendOk(ci);
                 sendfile(fn, startFileOffset, endFileOffset, ci);
@@ -282,6 +282,7 @@ namespace TinyServerLib
                             graph.DrawImage(UPnP_MediaServer.Properties.Resources.noCover, ImageSize);
                         }
                         if (image_noCoverImg != null) {
+                            Directory.CreateDirectory(Preferences.Settings.ImageFolder);
                             image_noCoverImg.Save(noCoverImg, System.Drawing.Imaging.ImageFormat.Jpeg);
                         }
                     }
@@ -958,7 +959,7 @@ namespace TinyServerLib
             foreach (KeyValuePair<String, RecordingUserInfo> kvp in clientRecoding) {
                 if (kvp.Value.UserName.Equals(userName)) {
                     clientRecoding.Remove(kvp.Key);
-                    break;
+                    return kvp.Key;
                 }
             }
             return null;

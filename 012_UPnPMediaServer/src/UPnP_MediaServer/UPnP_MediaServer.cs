@@ -486,7 +486,7 @@ namespace UPnP_MediaServer
             try
             {
                 // The recording is cancelled before it is removed, and the UPnP entry is removed
-                // only if a directory name came back.
+                // only if a client key came back.
                 _httpServer.CancelUserRecording(userName);
                 string dirToRemove = _httpServer.RemoveUserRecording(userName);
                 if (!string.IsNullOrEmpty(dirToRemove))

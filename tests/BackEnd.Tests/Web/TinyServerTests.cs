@@ -11,6 +11,7 @@ using System.Text;
 using System.Threading;
 using TinyServerLib;
 using UPnP_MediaServer;
+using global::Utils;
 using Xunit;
 
 namespace BackEnd.Tests.Web
@@ -58,6 +59,19 @@ namespace BackEnd.Tests.Web
             Assert.StartsWith("HTTP/1.1 404 File Not Found\r\n", missing.Head);
             Assert.Empty(missing.Body);
             Assert.StartsWith("HTTP/1.1 404 File Not Found\r\n", Request("HEAD /missing.txt HTTP/1.1").Head);
+
+            var part = Request("GET /a.txt HTTP/1.1", "Range: bytes=2-");
+            Assert.StartsWith("HTTP/1.1 206 Partial Content\r\n", part.Head);
+            Assert.Contains("Content-Range: bytes 2-4/5\r\n", part.Head);
+            Assert.Equal("llo", Encoding.ASCII.GetString(part.Body));
+            // A .ts under the web root is a plain file, though no recording is set for the client.
+            Directory.CreateDirectory(Path.Combine(dir, "sub"));
+            File.WriteAllText(Path.Combine(dir, "sub", "clip.ts"), "clip");
+            var clip = Request("GET /sub/clip.ts HTTP/1.1");
+            Assert.StartsWith("HTTP/1.1 200 OK\r\n", clip.Head);
+            Assert.Equal("clip", Encoding.ASCII.GetString(clip.Body));
+            File.WriteAllText(Path.Combine(dir, "x.tsx"), "x");
+            Assert.Contains("Content-Type: text/html", Request("GET /x.tsx HTTP/1.1").Head);
         }
 
         [Fact]
@@ -114,6 +128,12 @@ namespace BackEnd.Tests.Web
             var info = Request("GET /virtual_info.txt HTTP/1.1");
             Assert.StartsWith("HTTP/1.1 200 OK\r\n", info.Head);
             Assert.Equal(Encoding.GetEncoding("windows-1252").GetBytes("TS\nÜberfall\none two\nDrama, Krimi\nA, B\n"), info.Body);
+
+            // Without a cover both URLs give the placeholder, written to an image folder not yet made.
+            Preferences.Settings.ImageFolder = Path.Combine(dir, "img");
+            server.SetRecodingForClient(mac, new List<string> { Write("s1.ts", Payload(2, 1)) }, "", "", "user", new byte[376], UPnP_FileFormat.TS, "", "", "", "");
+            Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "img", "noCover.png")), Request("GET /virtual_image.jpg HTTP/1.1").Body);
+            Assert.StartsWith("HTTP/1.1 200 OK\r\n", Request("GET /virtual_image720.jpg HTTP/1.1").Head);
         }
 
         [Fact]
@@ -152,7 +172,8 @@ namespace BackEnd.Tests.Web
             Assert.InRange(watch.Elapsed.TotalSeconds, 0, 9);
             client.Close();
 
-            server.RemoveUserRecording("user");
+            Assert.Equal(mac, server.RemoveUserRecording("user"));
+            Assert.Null(server.RemoveUserRecording("user"));
             Assert.StartsWith("HTTP/1.1 404 File Not Found\r\n", Request("GET /virtual_recording.ts HTTP/1.1").Head);
 
             server.Stop();
@@ -163,6 +184,8 @@ namespace BackEnd.Tests.Web
             WaitUntil(() => Connects(server.Port));
             Assert.Equal("again", Encoding.ASCII.GetString(Request("GET / HTTP/1.1").Body));
             Assert.Equal("again", Encoding.ASCII.GetString(Request("GET / HTTP/1.1").Body));
+            // Without a port Run throws to its caller.
+            Assert.Throws<TinyServerException>(() => new TinyServerMediaServer().Run());
         }
 
         [Fact]
