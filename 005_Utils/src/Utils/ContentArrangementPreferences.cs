@@ -223,14 +223,19 @@ namespace Utils
         {
             get
             {
-                // The section stores the member's name; an absent value reads as GENRE.
-                return this.Section.ActiveTab;
+                Tab activeTab;
+                // Parsing ignores case. An empty or unknown stored name reads as GENRE.
+                if (!Enum.TryParse(this.Section.ActiveTab, true, out activeTab))
+                    return Tab.GENRE;
+                return activeTab;
             }
             set
             {
-                if (value != this.Section.ActiveTab)
+                // Compared with the exact enum spelling, so a stored "genre" is rewritten as
+                // "GENRE" the next time GENRE is set.
+                if (value.ToString() != this.Section.ActiveTab)
                 {
-                    this.Section.ActiveTab = value;
+                    this.Section.ActiveTab = value.ToString();
                     this.Configuration.Save();
                 }
             }

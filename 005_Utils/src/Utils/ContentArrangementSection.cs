@@ -69,12 +69,12 @@ namespace Utils
         }
 
         /// <summary>
-        /// The default must be a constant of this nested enum, which ties this section to
-        /// ContentArrangementPreferences.
+        /// The name of a ContentArrangementPreferences.Tab member, kept as text so that a name
+        /// the enum does not know still loads.
         /// </summary>
-        [ConfigurationProperty("ActiveTab", DefaultValue = ContentArrangementPreferences.Tab.GENRE)]
-        public ContentArrangementPreferences.Tab ActiveTab {
-            get { return (ContentArrangementPreferences.Tab)this["ActiveTab"]; }
+        [ConfigurationProperty("ActiveTab", DefaultValue = "GENRE")]
+        public string ActiveTab {
+            get { return (string)this["ActiveTab"]; }
             set { this["ActiveTab"] = value; }
         }
 

@@ -124,10 +124,15 @@ namespace Utils {
                 allDrivesWmiData.Add(driveWmi);
             }
 
-            // Includes drives that are not ready. TotalSize throws on such a drive, and
-            // GetDriveInfo throws for a letter it cannot find.
+            // Includes drives that are not ready, on which TotalSize throws. A letter GetDriveInfo
+            // cannot identify (not held by the WMI snapshot, e.g. an optical drive) is left out.
             foreach (System.IO.DriveInfo drive in allDrives) {
-                DriveInfoObj obj = GetDriveInfo(drive.Name.Substring(0,1));
+                DriveInfoObj obj;
+                try {
+                    obj = GetDriveInfo(drive.Name.Substring(0,1));
+                } catch (Exception e) when (e.Message == "OTZ3") {
+                    continue;
+                }
                 if (obj.isNetDrive)
                     obj.size = "";
                 else
@@ -226,13 +231,13 @@ namespace Utils {
             }
 
             
-            // Fallback for network drives. It compares tmpLetter, a bare letter, with drive.Name
-            // such as "Z:\".
+            // Fallback for network drives listed by an earlier scan; there is none during the first
+            // scan. Only the letter of drive.Name is compared, for example "Z" from "Z:\".
             foreach (System.IO.DriveInfo drive in System.IO.DriveInfo.GetDrives()) {
                 if (drive.DriveType == DriveType.NoRootDirectory) continue;
-                if (drive.DriveType== DriveType.Network) {
+                if (drive.DriveType== DriveType.Network && allDrivesInfo != null) {
                     foreach (DriveInfoObj d in allDrivesInfo)
-                        if (d.isNetDrive == true && d.tmpLetter == drive.Name) {
+                        if (d.isNetDrive == true && d.tmpLetter == drive.Name.Substring(0,1)) {
                             DriveCache.Set(d.tmpLetter, d);
                             if (d.tmpLetter == volume) {
                                 return DriveCache.Get(volume);

@@ -135,6 +135,8 @@ namespace Utils
 
         public static void SetMaxLogLevel(Level level)
         {
+            if (!initialized)
+                Setup();
             maxLevel = level;
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -13,7 +14,8 @@ namespace BackEnd.Tests.Utils
     public class LanguageOptionsTests
     {
         /// <summary>
-        /// Serves the language index and the German language file on a free loopback port.
+        /// Serves the language index and the German language file on a free loopback port, with
+        /// their lengths, so a connection is kept until its response is closed.
         /// </summary>
         static HttpListener Serve(out string baseUrl)
         {
@@ -31,6 +33,7 @@ namespace BackEnd.Tests.Utils
                     {
                         var context = listener.GetContext();
                         var body = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath.EndsWith("_de.xml") ? german : index);
+                        context.Response.ContentLength64 = body.Length;
                         context.Response.OutputStream.Write(body, 0, body.Length);
                         context.Response.Close();
                     }
@@ -53,7 +56,10 @@ namespace BackEnd.Tests.Utils
             try
             {
                 settings.LanguageListLink = baseUrl + "index.txt";
-                settings.LanguageFolder = UtilsEnv.TempFolder();
+                // A language folder not made yet, as on a fresh install; the language file below
+                // is the third download in a row.
+                settings.LanguageFolder = Path.Combine(UtilsEnv.TempFolder(), "Langs");
+                LanguageOptions.GetUsrLangList();
                 var languages = LanguageOptions.GetUsrLangList();
                 Assert.Equal(new[] { "de", "fr" }, languages.ConvertAll(l => l.GetLang()));
 

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using global::Utils;
 using Xunit;
 
@@ -15,7 +16,8 @@ namespace BackEnd.Tests.Utils
             Preferences.Settings.LogfilesFolder = folder;
             try
             {
-                Log.Setup();
+                // As after a start: the first write sets the log up and keeps the level set before.
+                typeof(Log).GetField("initialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
                 Log.SetMaxLogLevel(Log.Level.Warning);
                 Log.Write(Log.Level.Debug, "debug line");
                 Log.Write(Log.Level.Info, "info line");

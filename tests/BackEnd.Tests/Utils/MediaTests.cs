@@ -58,8 +58,8 @@ namespace BackEnd.Tests.Utils
         public void TrackDurationIsReadThroughTheMediaInfoLibrary()
         {
             Assert.Equal(new TimeSpan(1, 1, 0), MIAnalyser.GetTrackDuration(Wave(3690)));
-            // Hours and minutes only: a track under an hour reads as zero, as does a missing file.
-            Assert.Equal(TimeSpan.Zero, MIAnalyser.GetTrackDuration(Wave(90)));
+            // Hours and minutes only; a missing file reads as zero.
+            Assert.Equal(new TimeSpan(0, 1, 0), MIAnalyser.GetTrackDuration(Wave(90)));
             Assert.Equal(TimeSpan.Zero, MIAnalyser.GetTrackDuration("/no/such/file.wav"));
         }
     }

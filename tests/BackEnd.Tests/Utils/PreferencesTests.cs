@@ -43,5 +43,26 @@ namespace BackEnd.Tests.Utils
             Assert.Equal("STARS", file.SelectSingleNode("/configuration/contentArrangement/@ActiveTab").Value);
             Assert.Equal(Preferences.ContentArrangement.TileList.ToString(), file.SelectSingleNode("/configuration/contentArrangement/@TileList").Value, true);
         }
+
+        [Fact]
+        public void AnUnknownStoredActiveTabReadsAsGenreOnTheNextStart()
+        {
+            var path = Path.Combine(Preferences.DataFolder, "Preferences.config");
+            Preferences.ContentArrangement.ActiveTab = ContentArrangementPreferences.Tab.STARS;
+            var saved = File.ReadAllText(path);
+            // A fresh application domain loads the preferences anew, as a new start does.
+            var start = AppDomain.CreateDomain("start", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                File.WriteAllText(path, saved.Replace("ActiveTab=\"STARS\"", "ActiveTab=\"FOO\""));
+                start.DoCallBack(() => AppDomain.CurrentDomain.SetData("tab", Preferences.ContentArrangement.ActiveTab));
+                Assert.Equal(ContentArrangementPreferences.Tab.GENRE, start.GetData("tab"));
+            }
+            finally
+            {
+                AppDomain.Unload(start);
+                File.WriteAllText(path, saved);
+            }
+        }
     }
 }

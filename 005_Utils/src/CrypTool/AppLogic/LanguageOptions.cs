@@ -43,7 +43,7 @@ namespace CrypTool.AppLogic
                 var request = new WebClient();
                 var response = request.OpenRead(url);
                 if (response != null)
-                    respFromSrv = new StreamReader(response).ReadToEnd();
+                    using (var reader = new StreamReader(response)) respFromSrv = reader.ReadToEnd();
                 else
                     throw new TORBENIXException("lan.DownloadLanguageControlUnsuccesfull");
             }
@@ -226,6 +226,8 @@ namespace CrypTool.AppLogic
                 if (response != null)
                 {
                     var respFromSrv = new StreamReader(response).ReadToEnd();
+                    response.Close();
+                    Directory.CreateDirectory(baseDir);
                     var writer = new StreamWriter(path);
                     writer.Write(respFromSrv);
                     writer.Close();

@@ -17,12 +17,12 @@ namespace Utils.MI
                 info.Open(filename);
                 String textFromFile = info.Inform();
                 info.Close();
-                Regex r = new Regex(@"(\d+) h (\d+) min");
+                Regex r = new Regex(@"(?:(\d+) h )?(\d+) min");
                 Match m = r.Match(textFromFile);
 
                 if (m.Success)
                 {
-                    string hours = m.Groups[1].Value;
+                    string hours = m.Groups[1].Success ? m.Groups[1].Value : "0";
                     string minutes = m.Groups[2].Value;
                     double value;
                     if ((double.TryParse(hours, out value)) && (double.TryParse(minutes, out value)))
