@@ -12,6 +12,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using Utils;
+using Datafile;
 using System.ComponentModel;
 using DetectRecordings;
 using UPnP_MediaServer;
@@ -47,13 +48,30 @@ namespace ServerGui
             InitializeComponent();
             instance = this;
             TORBENIX.GuiBasics.Dialog.MainWindow = this;
+            // A first start has no database file: an empty one gets its schema in SQLiteDatabase().
+            Directory.CreateDirectory(Path.GetDirectoryName(SQLiteDatabase.GetDbPath()));
+            if (!SQLiteDatabase.IsDbPathValid()) File.Create(SQLiteDatabase.GetDbPath()).Close();
             mySqliteConnection = SQLiteDatabase.SqlInstance();
             _upnpServer = new UPnP_MediaServer.UPnP_MediaServer(Preferences.Settings.WebserverPort);
             tinyServer = _upnpServer.HttpServer;
+            // Raised on the discovery thread; Save finds a known player again by its MAC or IP.
+            _upnpServer.FoundHsUPnPPlayer += (name, mac, ip) =>
+            {
+                var client = new DboClient { name = name, mac = mac, ip = ip.ToString() };
+                client.SetFlag(DboClient.FLAG.IsHsUpnpPlayer, true);
+                client.Save();
+                Dispatcher.BeginInvoke(new Action(RefreshClients));
+            };
+            RefreshClients();
             updateRemoteLoginInfo = new BackgroundWorker();
             contactWebsite = new BackgroundWorker();
             scanSourceAutomatically = new BackgroundWorker();
             scanSourceAutomatically.DoWork += (s, e) => RebuildImportListAsync().Wait();
+            scanSourceAutomatically.RunWorkerCompleted += (s, e) =>
+            {
+                if (e.Error != null) Log.Write(e.Error);
+                ListBoxImportFiles.ItemsSource = curSourceFiles;
+            };
             loadArchiveList = new BackgroundWorker();
             createTechInfos = new BackgroundWorker();
             repairingTechInfos = new BackgroundWorker();
@@ -61,15 +79,79 @@ namespace ServerGui
             longClickTimer.Tick += (s, e) => { longClickTimer.Stop(); longClickTimerRunning = false; };
             scheduleTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
             shutdownDateTime = new DboShutdown().GetUpcommingDatetime();
+            // The timer ticks on while the box is open: a running countdown means this time is asked already.
+            // While a recording streams, the question waits for the next tick.
             scheduleTimer.Tick += (s, e) =>
             {
-                if (DateTime.Now < shutdownDateTime) return;
-                DboShutdown.TryShutdownNow();
+                if (DateTime.Now < shutdownDateTime || CountdownMessageBox.status == CountdownMessageBox.STATUS.CountdownRuns || _upnpServer.IsActivRecordStreaming()) return;
+                new CountdownMessageBox("Shut down now?", "Scheduled shutdown", MessageBoxButton.YesNoCancel, TimeSpan.FromSeconds(60)).ShowDialog();
+                if (CountdownMessageBox.status == CountdownMessageBox.STATUS.StoppedByCountdown || CountdownMessageBox.userInteraction == MessageBoxResult.Yes)
+                    DboShutdown.TryShutdownNow();
                 shutdownDateTime = new DboShutdown().GetUpcommingDatetime();
             };
             scheduleTimer.Start();
+            AddMenuItem(MenuItemWindows, "Person", () => new WndPerson());
+            AddMenuItem(MenuItemWindows, "External code", () => new WndExternalCode());
+            AddMenuItem(MenuItemWindows, "Import request", () => new WndImportOkRequest());
+            AddMenuItem(MenuItemWindows, "Backup provider", () => new FeatureBackupProvider());
+            AddMenuItem(MenuItemWindows, "Duplicates", () => new FeatureDuplicates());
+            AddMenuItem(MenuItemWindows, "List export", () => new FeatureListExport());
+            AddMenuItem(MenuItemWindows, "Video backup", () => new FeatureVidBackup());
+            AddMenuItem(MenuItemWindows, "Text", () => new TextBoxWindow());
+            AddMenuItem(MenuItemWindows, "Audio", () => new EditAudioWnd());
+            SearchListObj.Load();
+            foreach (SearchListItemObj search in SearchListObj.list)
+                AddMenuItem(MenuItemSearches, search.name, () =>
+                {
+                    var edit = new UcSearchExtEdit();
+                    edit.LoadExistingSearch(search);
+                    return new Window { Content = edit };
+                });
             scanSourceAutomatically.RunWorkerAsync();
             inited = true;
+        }
+
+        /// <summary>
+        /// ShowDialog, since some of these windows set DialogResult.
+        /// </summary>
+        private static void AddMenuItem(MenuItem menu, string header, Func<Window> create)
+        {
+            var item = new MenuItem { Header = header };
+            item.Click += (s, e) => create().ShowDialog();
+            menu.Items.Add(item);
+        }
+
+        private void RefreshClients()
+        {
+            var clients = new List<DboClient>();
+            foreach (System.Data.DataRow row in mySqliteConnection.GetDataTable("SELECT * FROM `Client`;", 0).Rows)
+                clients.Add(new DboClient(row));
+            ListBoxClients.ItemsSource = clients;
+        }
+
+        private void ButtonClientSettings_Click(object sender, RoutedEventArgs e)
+        {
+            if (ListBoxClients.SelectedItem == null) return;
+            new SettingWndClient((DboClient)ListBoxClients.SelectedItem).ShowDialog();
+            RefreshClients();
+        }
+
+        /// <summary>
+        /// Gives the selected import file, as a recording of one segment, to the selected client.
+        /// </summary>
+        private void ButtonPlay_Click(object sender, RoutedEventArgs e)
+        {
+            var file = ListBoxImportFiles.SelectedItem as string;
+            var client = ListBoxClients.SelectedItem as DboClient;
+            if (file == null || client == null)
+            {
+                TORBENIX.GuiBasics.Dialog.ShowDialog("Play", "Select an import file and a client.", TORBENIX.GuiBasics.Dialog.Icon.Info, TORBENIX.GuiBasics.Dialog.ButtonType.Ok);
+                return;
+            }
+            Enum.TryParse(Path.GetExtension(file).TrimStart('.'), true, out UPnP_FileFormat format);
+            // No cover, user or metadata here: empty values; the empty PAT/PMT packets are taken from the file.
+            _upnpServer.SetRecording(client.mac, Path.GetFileName(file), new List<string> { file }, "", "", "", new byte[376], format, Path.GetFileName(file), "", "", "");
+            _upnpServer.PlayRecordingOnRenderer(client.mac, TimeSpan.Zero);
         }
 
         /// <summary>
@@ -82,7 +164,7 @@ namespace ServerGui
             foreach (Utils.DriveInfoObj drive in Utils.DriveInfo.GetAllDrivesInfo(false))
                 foreach (System.Data.DataRow row in rows.Rows)
                 {
-                    string folder = Path.Combine(drive.driveLetter ?? "", Convert.ToString(row["subPath"]));
+                    string folder = Path.Combine(drive.driveLetter + @":\", Convert.ToString(row["subPath"]));
                     if (Convert.ToString(row["hashHdd"]) == drive.GetHashCode().ToString() && Directory.Exists(folder))
                         files.AddRange(Directory.GetFiles(folder, "*.ts"));
                 }

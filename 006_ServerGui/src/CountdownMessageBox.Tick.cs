@@ -22,5 +22,16 @@ namespace ServerGui
       status = STATUS.StoppedByUserInteraction;
       Close();
     }
+
+    /// <summary>
+    /// Closing with the X answers Cancel; a box closed by a button or the countdown is left as it is.
+    /// </summary>
+    private void Window_Closed(object sender, EventArgs e)
+    {
+      if (status != STATUS.CountdownRuns) return;
+      timer.Stop();
+      userInteraction = MessageBoxResult.Cancel;
+      status = STATUS.StoppedByUserInteraction;
+    }
   }
 }
