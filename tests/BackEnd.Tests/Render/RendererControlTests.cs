@@ -244,10 +244,7 @@ namespace BackEnd.Tests.Render
         void Start(params MediaRenderer[] list)
         {
             SetDescriptionUrls(list);
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            port = Utils.UtilsEnv.FreePort();
             server = new UPnP_MediaServer.UPnP_MediaServer(port);
             server.FoundHsUPnPPlayer += (name, foundMac, ip) => { lock (found) found.Add(name + " " + foundMac + " " + ip); };
         }

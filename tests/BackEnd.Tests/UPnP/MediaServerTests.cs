@@ -26,7 +26,7 @@ namespace BackEnd.Tests.UPnP
         static readonly XNamespace DC = "http://purl.org/dc/elements/1.1/";
 
         readonly string dir = Path.Combine(Path.GetTempPath(), "upnp_" + Guid.NewGuid().ToString("N"));
-        readonly int port = FreePort();
+        readonly int port = Utils.UtilsEnv.FreePort();
         readonly UPnP_MediaServer.UPnP_MediaServer server;
         // The key both servers file a loopback client under: whatever the MAC lookup gives for it.
         readonly string mac = UPnP_MediaServer.UPnP_MediaServer.RequestMACAddress(IPAddress.Parse("127.0.0.1"));
@@ -257,15 +257,6 @@ namespace BackEnd.Tests.UPnP
             string path = Path.Combine(dir, name);
             File.WriteAllBytes(path, Enumerable.Range(0, length).Select(i => (byte)(i * 7)).ToArray());
             return path;
-        }
-
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 }

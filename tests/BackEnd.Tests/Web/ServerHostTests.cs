@@ -16,10 +16,7 @@ namespace BackEnd.Tests.Web
         [Fact]
         public void ServerHostServesTheWebRootOnTheSettingsPortUntilEnter()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            int port = Utils.UtilsEnv.FreePort();
             string data = Path.Combine(Path.GetTempPath(), "serverhost_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(data, "TORBENIX"));
             File.WriteAllText(Path.Combine(data, "TORBENIX", "Settings.xml"), "<Settings><Preferences WebServerPortBase=\"" + port + "\" /></Settings>");

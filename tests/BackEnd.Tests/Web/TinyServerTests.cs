@@ -27,7 +27,7 @@ namespace BackEnd.Tests.Web
         public TinyServerTests()
         {
             Directory.CreateDirectory(dir);
-            server.Port = FreePort();
+            server.Port = Utils.UtilsEnv.FreePort();
             server.WebRootPath = dir;
             server.Run();
             WaitUntil(() => Connects(server.Port));
@@ -300,15 +300,6 @@ namespace BackEnd.Tests.Web
                     return new Reply { Head = text, Body = null };
                 return new Reply { Head = text.Substring(0, end + 2), Body = bytes.Skip(end + 4).ToArray() };
             }
-        }
-
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         static bool Connects(int port)
