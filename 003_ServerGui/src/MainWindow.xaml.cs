@@ -54,10 +54,12 @@ namespace ServerGui
             mySqliteConnection = SQLiteDatabase.SqlInstance();
             _upnpServer = new UPnP_MediaServer.UPnP_MediaServer(Preferences.Settings.WebserverPort);
             tinyServer = _upnpServer.HttpServer;
-            // Raised on the discovery thread; Save finds a known player again by its MAC or IP.
+            // Raised on the discovery thread; a player stored under its MAC keeps its row, only its IP and flag change.
             _upnpServer.FoundHsUPnPPlayer += (name, mac, ip) =>
             {
-                var client = new DboClient { name = name, mac = mac, ip = ip.ToString() };
+                var rows = string.IsNullOrEmpty(mac) ? null : mySqliteConnection.GetDataTable("SELECT * FROM Client WHERE mac = @mac;", new Dictionary<string, object> { { "@mac", mac } }).Rows;
+                var client = rows != null && rows.Count > 0 ? new DboClient(rows[0]) : new DboClient { name = name, mac = mac };
+                client.ip = ip.ToString();
                 client.SetFlag(DboClient.FLAG.IsHsUpnpPlayer, true);
                 client.Save();
                 Dispatcher.BeginInvoke(new Action(RefreshClients));
