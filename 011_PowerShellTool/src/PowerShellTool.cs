@@ -247,7 +247,6 @@ namespace PowerShellTool
         {
             try
             {
-                EnableSMBv1();
                 RemoveLocalUser(user);
                 AddLocalUser(user);
             }
