@@ -330,16 +330,12 @@ namespace TORBENIX.GuiBasics
 					{
 						if (Regex.IsMatch(original_content, "\r") == false || Regex.IsMatch(original_content, "\n"))
 						{
-							string text = original_content.Replace("{\\rtf1\\ansi\\ansicpg1252\\deff0\\deflang1033{\\fonttbl{\\f0\\fswiss\\fcharset0 Arial;}}\r\n{\\colortbl ;\\red0\\green0\\blue0;}\r\n\\viewkind4\\uc1\\pard\\f0\\fs20", "");
-							text = text.Replace("\\f0\\fs20", "");
-
 							System.IO.MemoryStream rtfMemoryStream2 = new System.IO.MemoryStream(new UTF8Encoding().GetBytes(content));
 							TextRange sourceRange2 = new System.Windows.Documents.TextRange(doc.ContentStart, doc.ContentEnd);
 							sourceRange2.Load(rtfMemoryStream2, DataFormats.Rtf);
 							this.TextBoxContent.Document = doc;
 
 							TextRange range3 = new TextRange(this.TextBoxContent.Document.ContentStart, this.TextBoxContent.Document.ContentEnd);
-							range3.Text = text;
 							range3.ApplyPropertyValue(TextElement.FontSizeProperty, 14.0);
 							range3.ApplyPropertyValue(System.Windows.Controls.TextBlock.ForegroundProperty, System.Windows.Media.Brushes.Black);
 						}
