@@ -56,8 +56,8 @@ namespace MediaInfoLib
                 JToken jTokens = null;
 
                 // Disc folders and multi-part inputs come back as a JSON array with one "media"
-                // object per part; plain files come back as a single object.
-                if (filePath.Contains("\\VIDEO_TS") || str.StartsWith("["))
+                // object per part; plain files, even one inside a VIDEO_TS folder, as a single object.
+                if (str.StartsWith("["))
                 {
                     JArray jArray = (JArray)JsonConvert.DeserializeObject(str);
                     bool containsAudio = false;
