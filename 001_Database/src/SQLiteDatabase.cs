@@ -136,13 +136,15 @@ public partial class SQLiteDatabase
                 string fileName = Path.Combine(str1, "DB", string.Concat("db_pv", i.ToString(), ".sql"));
                 Process process = new Process();
                 process.StartInfo.FileName = MyConfig.Path_cmd;
-                // cmd's /k switch keeps the shell open after the batch file finishes.
-                process.StartInfo.Arguments = string.Concat(new string[] { "/k ", MyConfig.Path_sqlite3_exe_batPath, " ", SQLiteDatabase.GetDbPath(), " ", fileName });
+                // cmd's /c switch closes the shell when the batch file finishes; the paths are
+                // quoted so that a space in them keeps each one a single argument.
+                process.StartInfo.Arguments = string.Concat(new string[] { "/c ", MyConfig.Path_sqlite3_exe_batPath, " \"", SQLiteDatabase.GetDbPath(), "\" \"", fileName, "\"" });
                 process.StartInfo.RedirectStandardOutput = true;
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.WorkingDirectory = MyConfig.sqlite3Dir;
                 process.Start();
                 process.WaitForExit(10000);
+                process.Close();
             }
         }
     }

@@ -17,7 +17,8 @@ namespace BackEnd.Tests.Database
             string shared = Preferences.Settings.DatabasePath;
             try
             {
-                string path = TestDb.NewFile();
+                // A space in the path: the scripts still get it as one argument.
+                string path = TestDb.NewFile("my films.db");
                 Preferences.Settings.DatabasePath = path + ".missing";
                 Assert.False(SQLiteDatabase.IsDbPathValid());
                 Preferences.Settings.DatabasePath = path;

@@ -23,9 +23,9 @@ namespace BackEnd.Tests.Database
         /// <summary>
         /// An empty file in a new temp folder.
         /// </summary>
-        public static string NewFile()
+        public static string NewFile(string name = "test.db")
         {
-            string path = Path.Combine(UtilsEnv.TempFolder(), "test.db");
+            string path = Path.Combine(UtilsEnv.TempFolder(), name);
             File.WriteAllBytes(path, new byte[0]);
             return path;
         }
