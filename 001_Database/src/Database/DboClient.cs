@@ -131,6 +131,7 @@ namespace Database
             this.description = SQL_Core.CheckDBNull(row["description"]);
             this.flags = Convert.ToInt32(row["flags"]);
             this.userIds = SQL_Core.CheckDBNull(row["userId"]);
+            NormalizeUserIds();
             // Rows from the database count as already added, which makes GUI_isAlreadyAdded
             // Visible.
             this.isAlreadyAdded = true;

@@ -31,6 +31,7 @@ namespace BackEnd.Tests.Database
 
             DboClient loaded = new DboClient(id);
             Assert.Equal("TV3", loaded.name);
+            Assert.Empty(loaded.GUI_userIds);
             Assert.True(loaded.GetFlag(DboClient.FLAG.IsHsUpnpPlayer));
             loaded.SetFlag(DboClient.FLAG.IsHsUpnpPlayer, false);
             Assert.False(loaded.GetFlag(DboClient.FLAG.IsHsUpnpPlayer));
