@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
@@ -9,6 +10,9 @@ namespace Database
 {
     public static class GetGuiImage
     {
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         /// <summary>
         /// Transforms from System.Drawing.Bitmap to System.Windows.Media.Imaging.BitmapSource
         /// </summary>
@@ -16,11 +20,14 @@ namespace Database
         /// <returns></returns>
         public static BitmapSource ConvertGdiBitmapToWpfBitmap(System.Drawing.Bitmap source)
         {
+            IntPtr hBitmap = IntPtr.Zero;
             try
             {
-                // GetHbitmap creates a GDI handle that is not freed in this method.
+                // GetHbitmap creates a GDI handle; the BitmapSource copies its pixels, and the
+                // handle is deleted below.
+                hBitmap = source.GetHbitmap();
                 BitmapSource bmpSource = Imaging.CreateBitmapSourceFromHBitmap(
-                    source.GetHbitmap(),
+                    hBitmap,
                     IntPtr.Zero,
                     Int32Rect.Empty,
                     System.Windows.Media.Imaging.BitmapSizeOptions.FromWidthAndHeight(source.Width, source.Height));
@@ -30,6 +37,10 @@ namespace Database
             catch (Exception exc)
             {
                 return null;
+            }
+            finally
+            {
+                DeleteObject(hBitmap);
             }
         }
 
@@ -45,9 +56,12 @@ namespace Database
 
             System.Drawing.Image drawingImage = null;
 
+            // The image is copied into a new Bitmap, because an image read from a stream needs
+            // that stream for as long as it is used.
             using (var picture = File.OpenRead(source))
+            using (var streamImage = System.Drawing.Image.FromStream(picture))
             {
-                drawingImage = System.Drawing.Image.FromStream(picture);
+                drawingImage = new System.Drawing.Bitmap(streamImage);
             }
 
             return drawingImage;
@@ -73,8 +87,6 @@ namespace Database
                     drawingImage = new System.Drawing.Bitmap(@"Img/Archive/undefined.jpg");
                 }
 
-                // The cast throws for a non-Bitmap image, such as a metafile, and the catch then
-                // returns null.
                 BitmapSource bmpSource = Database.GetGuiImage.ConvertGdiBitmapToWpfBitmap((System.Drawing.Bitmap)drawingImage);
                 return bmpSource;
 
