@@ -17,8 +17,10 @@ namespace GetMetaDataLib
         public static List<string> existingFiles = null;
         private static List<MetaImageLoadObj> LastResultOf_GetLoadObjListByDboMetaWithoutImage = null;
         private static System.Data.DataTable LastDataTableOf_GetLoadObjListByDboMetaWithoutImage = null;
+        private static List<string> LastExistingFilesOf_GetLoadObjListByDboMetaWithoutImage = null;
         private static List<MetaImageLoadObj> LastResultOf_GetLoadObjListByDboMetaWithImage = null;
         private static System.Data.DataTable LastDataTableOf_GetLoadObjListByDboMetaWithImage = null;
+        private static List<string> LastExistingFilesOf_GetLoadObjListByDboMetaWithImage = null;
 
         public static MetaImageLoadObj GetLoadObjByDboMeta(DboMeta dboMeta)
         {
@@ -34,19 +36,18 @@ namespace GetMetaDataLib
                 "SELECT m.meta_id, m.coverPath " +
                 "FROM Archive AS a INNER JOIN Meta AS m ON a.meta_id = m.meta_id"
                 );
-            if (LastResultOf_GetLoadObjListByDboMetaWithoutImage != null && AreTablesTheSame(dataTableResult, LastDataTableOf_GetLoadObjListByDboMetaWithoutImage))
+            existingFiles = lastExistingFiles ?? Directory.GetFiles(Settings.ImageFolder, "*_cover.*", SearchOption.TopDirectoryOnly).Select(filePath => filePath.Replace(Settings.ImageFolder, "")).ToList();
+            if (LastResultOf_GetLoadObjListByDboMetaWithoutImage != null && AreTablesTheSame(dataTableResult, LastDataTableOf_GetLoadObjListByDboMetaWithoutImage) && existingFiles.SequenceEqual(LastExistingFilesOf_GetLoadObjListByDboMetaWithoutImage))
             {
                 return LastResultOf_GetLoadObjListByDboMetaWithoutImage;
             }
             LastDataTableOf_GetLoadObjListByDboMetaWithoutImage = dataTableResult;
+            LastExistingFilesOf_GetLoadObjListByDboMetaWithoutImage = existingFiles;
             List<MetaImageLoadObj> objList = new List<MetaImageLoadObj>();
 
-            existingFiles = lastExistingFiles;
             foreach (System.Data.DataRow dr in dataTableResult.Rows)
             {
                 MetaImageLoadObj loadObj = null;
-                if (existingFiles == null)
-                    existingFiles = Directory.GetFiles(Settings.ImageFolder, "*_cover.*", SearchOption.TopDirectoryOnly).Select(filePath => filePath.Replace(Settings.ImageFolder, "")).ToList();
                 if (!existingFiles.Contains(Path.DirectorySeparatorChar + dr["meta_id"].ToString() + "_cover.jpg"))
                 {
                     loadObj = new MetaImageLoadObj { meta_id = int.Parse(dr["meta_id"].ToString()), coverPath = dr["coverPath"].ToString() };
@@ -65,22 +66,21 @@ namespace GetMetaDataLib
                 "SELECT m.meta_id, m.coverPath " +
                 "FROM Archive AS a INNER JOIN Meta AS m ON a.meta_id = m.meta_id" + searchFor
                 );
-            if (LastResultOf_GetLoadObjListByDboMetaWithImage != null && AreTablesTheSame(dataTableResult, LastDataTableOf_GetLoadObjListByDboMetaWithImage))
+            using (new TimeTracer("ImageDownloader - GetLoadObjListByDboMetaWithImage - existingFiles"))
+            {
+                existingFiles = lastExistingFiles ?? Directory.GetFiles(Settings.ImageFolder, "*_cover.*", SearchOption.TopDirectoryOnly).Select(filePath => filePath.Replace(Settings.ImageFolder, "")).ToList();
+            }
+            if (LastResultOf_GetLoadObjListByDboMetaWithImage != null && AreTablesTheSame(dataTableResult, LastDataTableOf_GetLoadObjListByDboMetaWithImage) && existingFiles.SequenceEqual(LastExistingFilesOf_GetLoadObjListByDboMetaWithImage))
             {
                 return LastResultOf_GetLoadObjListByDboMetaWithImage;
             }
             LastDataTableOf_GetLoadObjListByDboMetaWithImage = dataTableResult;
+            LastExistingFilesOf_GetLoadObjListByDboMetaWithImage = existingFiles;
             List<MetaImageLoadObj> objList = new List<MetaImageLoadObj>();
 
-            existingFiles = lastExistingFiles;
             foreach (System.Data.DataRow dr in dataTableResult.Rows)
             {
                 MetaImageLoadObj loadObj = null;
-                using (new TimeTracer("ImageDownloader - GetLoadObjListByDboMetaWithImage - existingFiles"))
-                {
-                    if (existingFiles == null)
-                        existingFiles = Directory.GetFiles(Settings.ImageFolder, "*_cover.*", SearchOption.TopDirectoryOnly).Select(filePath => filePath.Replace(Settings.ImageFolder, "")).ToList();
-                }
                 using (new TimeTracer("ImageDownloader - GetLoadObjListByDboMetaWithImage - loadObj"))
                 {
                     if (existingFiles.Contains(Path.DirectorySeparatorChar + dr["meta_id"].ToString() + "_cover.jpg"))
