@@ -83,9 +83,9 @@ namespace GetMetaDataLib
                     {
                         
                         var ID = Path.GetFileNameWithoutExtension(file);
-                        // A file matches only when it is an .arcml file whose full path equals the
-                        // track fingerprint.
-                        if (!file.EndsWith(".arcml") || vTrack.FingerPrint != file)
+                        // A file matches only when it is an .arcml file whose name (the ID) equals
+                        // the track fingerprint.
+                        if (!file.EndsWith(".arcml") || vTrack.FingerPrint != ID)
                         {
                             continue;
                         }

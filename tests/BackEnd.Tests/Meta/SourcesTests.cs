@@ -97,7 +97,7 @@ namespace BackEnd.Tests.Meta
 
             Preferences.Settings.ArchiveFolder = Path.Combine(root, "TORBENIX-Provider 3");
             WriteArcml(Path.Combine(root, "TORBENIX-Studio HD 4"), "fp1", "Found by print", 0, 0);
-            track.FingerPrint = Path.Combine(root, "TORBENIX-Studio HD 4", "fp1.arcml");
+            track.FingerPrint = "fp1"; // the arcml file is named by the fingerprint
             var archived = GetMetaData.torbenixStudioHd.GetDboMetaByArchiveFile(track);
             Assert.Equal("Found by print", archived.name);
             Assert.Equal("|Ada|Bruno|", archived.actors);
