@@ -23,7 +23,7 @@ namespace GetMetaDataLib
             var mem = new System.IO.MemoryStream();
             if (File.Exists(pathOri))
             {
-                Image imageOri = Image.FromFile(pathOri);
+                Image imageOri;
                 Bitmap imageScaled = null;
                 CreateImageIntern(pathOri, resultHeight, string.Empty, out imageOri, out imageScaled);
                 try
@@ -114,6 +114,7 @@ namespace GetMetaDataLib
                             new Rectangle(0, gradientBegin - 2, imageBack.Width, gradientHeight + 2), gradientBgColor, bgColor,
                             System.Drawing.Drawing2D.LinearGradientMode.Vertical), new Rectangle(0, gradientBegin, imageBack.Width, gradientHeight)); 
                     }
+                    imageOri.Dispose();
                     imageOri = imageBack;
 
                 }
@@ -143,6 +144,7 @@ namespace GetMetaDataLib
                             while ((coverTitelCharCountWidth * globleCount) < coverTitelMaxWidth)
                             {
                                 coverTitelFontSize++;
+                                coverTitelFont.Dispose();
                                 coverTitelFont = new Font(coverTitelFontFamily, coverTitelFontSize);
                                 coverTitelCharCountWidth = g.MeasureString(globleWidthTestString, coverTitelFont).Width;
                             }
@@ -154,6 +156,7 @@ namespace GetMetaDataLib
                                 coverTitelBrush = new SolidBrush(System.Drawing.Color.FromArgb(200, System.Drawing.Color.Black));
 
                             g.DrawString(coverTitel, coverTitelFont, coverTitelBrush, new RectangleF(coverTitelXOffset, coverTitelYOffset * 1, coverTitelMaxWidth, coverTitelMaxHeight));
+                            coverTitelFont.Dispose();
                         }
                         // add coverTitel
                         imageOri = imageBack;
