@@ -100,7 +100,7 @@ namespace GetMetaDataLib
                     meta.genre = meta.genre.Union(metaShow.genre).ToArray();
                     // The later of the two dates is kept. An unparsable date counts as
                     // default(DateTime), so the other date wins.
-                    meta.premiered = (meta.premiered > metaShow.premiered) ? meta.premiered : metaShow.premiered;
+                    meta.premieredString = (meta.premiered > metaShow.premiered) ? meta.premieredString : metaShow.premieredString;
                     meta.trailer = String.IsNullOrEmpty(meta.trailer) ? metaShow.trailer : meta.trailer;
                     meta.thumb = meta.thumb.Union(metaShow.thumb).ToArray();
                 }
@@ -220,7 +220,7 @@ namespace GetMetaDataLib
             // plain Deserialize would reject the file.
             readerSettings.ConformanceLevel = ConformanceLevel.Fragment;
 
-            using (var streamReader = new StreamReader(nfoPath))
+            using (var streamReader = new StreamReader(stream))
             using (var xmlReader = XmlReader.Create(streamReader, readerSettings))
             {
                 while (xmlReader.Read())

@@ -41,6 +41,10 @@ namespace BackEnd.Tests.Meta
             Assert.Equal("|Drama|Mystery|", m.genres);
             Assert.Equal("|Dario Fenk|", m.directors);
             Assert.Matches(@"^\|\[[1-9]\d*\]Ines Local \(Mira\)\|$", m.actors); // the actor was stored
+
+            // the nfo is closed again, so it can be edited and imported anew
+            File.WriteAllText(Path.ChangeExtension(video, "nfo"), "<movie><title>Harbor Nights</title></movie>");
+            Assert.Equal("Harbor Nights", new LocalXml().Import(video).name);
         }
 
         [Fact]
