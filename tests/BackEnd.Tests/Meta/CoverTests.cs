@@ -53,6 +53,7 @@ namespace BackEnd.Tests.Meta
                 Assert.Equal(new Size(266, 400), thumb.Size); // the stand-in's 240x360 cover, scaled
             Assert.True(DateTime.Now - new DboMeta(id).coverUpdateTime < TimeSpan.FromMinutes(1));
             Assert.Contains(ImageDownloader.GetLoadObjListByDboMetaWithImage(db), o => o.meta_id == id);
+            Assert.DoesNotContain(ImageDownloader.GetLoadObjListByDboMetaWithoutImage(db), o => o.meta_id == id);
         }
 
         [Fact]
@@ -69,7 +70,7 @@ namespace BackEnd.Tests.Meta
         {
             var img = MetaEnv.NewImageFolder();
             var src = TwoToneJpeg(120, 180);
-            var a = MetaEnv.AddArchivedMeta("Local A", src);
+            var a = MetaEnv.AddArchivedMeta("Local A", src, bigId: true);
             var b = MetaEnv.AddArchivedMeta("Local B", "");
             var objA = new MetaImageLoadObj { meta_id = a, coverPath = src };
 
