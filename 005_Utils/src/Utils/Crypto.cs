@@ -111,7 +111,9 @@ namespace Utils
             }
             catch (Exception ex)
             {
-                // Password is wrong
+                // Password is wrong or the data is damaged: the caller gets the error, not a
+                // partial text.
+                throw;
             }
 
             byte[] decryptedData = ms.ToArray();

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using global::Utils;
 using Xunit;
@@ -19,6 +20,7 @@ namespace BackEnd.Tests.Utils
             var cipherBytes = Crypto.Encrypt(bytes, "password");
             Assert.NotEqual(bytes, cipherBytes);
             Assert.Equal(bytes, Crypto.Decrypt(cipherBytes, "password"));
+            Assert.ThrowsAny<CryptographicException>(() => Crypto.Decrypt(cipherBytes, "wrong password"));
         }
 
         [Fact]
