@@ -710,9 +710,9 @@ namespace Utils
         public int VotingVersionCompleted{
             get
             {
-                // With no stored node, the default is the current version's hash, so a fresh
-                // configuration reads as "already voted for this version".
-                return Xml.GetIntValue(Section.Root, "VotingVersionCompleted", "Value", Changelog.GetSoftwareVersion.ToIntegerHashCode());
+                // With no stored node, the default is -1, which no version in use hashes to, so a
+                // fresh configuration, or one whose node the getter above deleted, takes the vote.
+                return Xml.GetIntValue(Section.Root, "VotingVersionCompleted", "Value", -1);
             }
             set
             {

@@ -31,6 +31,13 @@ namespace BackEnd.Tests.Utils
         }
 
         [Fact]
+        public void TheUpnpPlayerVoteIsStoredOnAFreshConfiguration()
+        {
+            Preferences.Settings.UpnpPlayerIsPromoted = true;
+            Assert.True(Preferences.Settings.UpnpPlayerIsPromoted);
+        }
+
+        [Fact]
         public void LicenceAndContentArrangementSectionsAreSavedAndReloaded()
         {
             Preferences.Licence.LicenceName = "Tester " + Environment.TickCount;
