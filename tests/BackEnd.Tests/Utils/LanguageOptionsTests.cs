@@ -4,8 +4,11 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
+using System.Xml;
 using CrypTool.AppLogic;
 using global::Utils;
+using TORBENIX.AppLogic;
+using TORBENIX.Basics;
 using Xunit;
 
 namespace BackEnd.Tests.Utils
@@ -77,6 +80,41 @@ namespace BackEnd.Tests.Utils
                 settings.LanguageListLink = oldLink;
                 settings.LanguageFolder = oldFolder;
                 Thread.CurrentThread.CurrentUICulture = culture;
+            }
+        }
+
+        [Fact]
+        public void ATimeoutWebClientWithItsTimeOutUnsetDownloads()
+        {
+            string baseUrl;
+            var listener = Serve(out baseUrl);
+            try
+            {
+                Assert.StartsWith("languages", new TimeoutWebClient().DownloadString(baseUrl + "index.txt"));
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
+        [Fact]
+        public void BufferXmlSwapsTheRememberedTextsInTheLoadedDocument()
+        {
+            var original = UAC.eventNumberInTextString;
+            LanguageOptions.readLangFiles();
+            UAC.eventNumberInTextString = "Ereignisnummer im Text";
+            LanguageOptions.XmlLangDoc = new XmlDocument();
+            LanguageOptions.XmlLangDoc.LoadXml("<Language><OptionText><TextElement Value=\"" + original + "\" /></OptionText></Language>");
+            try
+            {
+                LanguageOptions.bufferXml();
+                Assert.Equal("Ereignisnummer im Text", ((XmlElement)LanguageOptions.XmlLangDoc.SelectSingleNode("//TextElement")).GetAttribute("Value"));
+            }
+            finally
+            {
+                UAC.eventNumberInTextString = original;
+                LanguageOptions.XmlLangDoc = null;
             }
         }
 

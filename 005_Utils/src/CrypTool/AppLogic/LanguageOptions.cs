@@ -95,7 +95,7 @@ namespace CrypTool.AppLogic
                 if ((node != null) && node.Name.Equals("xml", StringComparison.InvariantCultureIgnoreCase))
                     XmlLangDoc.RemoveChild(node);
             }
-            var xmlDoc = new XmlDocument();
+            var xmlDoc = XmlLangDoc ?? new XmlDocument();
             
             if (xmlDoc.DocumentElement!=null)
                 foreach (XmlNode optionTextNode in xmlDoc.DocumentElement)

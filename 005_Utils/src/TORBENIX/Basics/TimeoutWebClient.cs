@@ -4,11 +4,12 @@ using System.Net;
 namespace TORBENIX.Basics
 {
     /// <summary>
-    /// WebClient whose every request gets TimeOut in milliseconds, even while it is still 0.
+    /// WebClient whose every request gets TimeOut in milliseconds; until it is set, the 100 seconds
+    /// a WebRequest has by default.
     /// </summary>
     public class TimeoutWebClient : WebClient
     {
-        private int _timeOut;
+        private int _timeOut = 100000;
         public int TimeOut
         {
             get { return _timeOut; }
