@@ -54,21 +54,21 @@ namespace Utils
 
         private void OnChanged(object sender, FileSystemEventArgs e)
         {
-            _changes.Add(e);
+            lock (_changes) _changes.Add(e);
         }
 
         private void OnRenamed(object sender, RenamedEventArgs e)
         {
-            _changes.Add(e);
+            lock (_changes) _changes.Add(e);
         }
 
         /// <summary>
-        /// retrieve the list of changes
+        /// retrieve a copy of the list of changes, as the watchers add to it from other threads
         /// </summary>
         /// <returns></returns>
         public List<EventArgs> GetChanges()
         {
-            return _changes;
+            lock (_changes) return new List<EventArgs>(_changes);
         }
 
     }
