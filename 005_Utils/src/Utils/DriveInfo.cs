@@ -37,7 +37,7 @@ namespace Utils {
 
     public class DriveInfo {
         [DllImport("kernel32.dll", EntryPoint = "GetVolumeInformation")]
-        static extern long GetVolumeInformation(
+        static extern int GetVolumeInformation(
            string drive,
            StringBuilder volumeName,
            uint volumeNameSize,
@@ -124,8 +124,9 @@ namespace Utils {
                 allDrivesWmiData.Add(driveWmi);
             }
 
-            // Includes drives that are not ready, on which TotalSize throws. A letter GetDriveInfo
-            // cannot identify (not held by the WMI snapshot, e.g. an optical drive) is left out.
+            // Includes drives that are not ready, with no size as TotalSize throws on them. A letter
+            // GetDriveInfo cannot identify (not held by the WMI snapshot, e.g. an optical drive) is
+            // left out.
             foreach (System.IO.DriveInfo drive in allDrives) {
                 DriveInfoObj obj;
                 try {
@@ -133,7 +134,7 @@ namespace Utils {
                 } catch (Exception e) when (e.Message == "OTZ3") {
                     continue;
                 }
-                if (obj.isNetDrive)
+                if (obj.isNetDrive || !drive.IsReady)
                     obj.size = "";
                 else
                     obj.size = drive.TotalSize.ToString();

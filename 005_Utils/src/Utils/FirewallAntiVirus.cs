@@ -5,7 +5,8 @@ using System.Runtime.InteropServices;
 
 namespace Utils {
     /// <summary>
-    /// Lists security products through the WMI namespace Root\SecurityCenter.
+    /// Lists security products through the WMI namespace Root\SecurityCenter2, whose products carry
+    /// productState.
     /// </summary>
     public class FirewallAntiVirus {
         [Flags]
@@ -58,7 +59,7 @@ namespace Utils {
                 ManagementObjectCollection.ManagementObjectEnumerator moCollEnumerator = null;
                 
 
-                oMC = new ManagementObjectSearcher("Root\\SecurityCenter", "SELECT * FROM AntivirusProduct");
+                oMC = new ManagementObjectSearcher("Root\\SecurityCenter2", "SELECT * FROM AntivirusProduct");
                 moc = oMC.Get();
                 moCollEnumerator = moc.GetEnumerator();
                 while (moCollEnumerator.MoveNext()) {
@@ -66,14 +67,14 @@ namespace Utils {
                     string s = translateState(oManagementBaseObject);
                     antiThingies.Add(oManagementBaseObject["displayName"].ToString() + "    |    " + s);
                 }
-                oMC = new ManagementObjectSearcher("Root\\SecurityCenter", "SELECT * FROM FirewallProduct");
+                oMC = new ManagementObjectSearcher("Root\\SecurityCenter2", "SELECT * FROM FirewallProduct");
                 moc = oMC.Get();
                 moCollEnumerator = moc.GetEnumerator();
                 while (moCollEnumerator.MoveNext()) {
                     ManagementBaseObject oManagementBaseObject = moCollEnumerator.Current;
                     antiThingies.Add(oManagementBaseObject["displayName"].ToString() + "    |    " + translateState(oManagementBaseObject));
                 }
-                oMC = new ManagementObjectSearcher("Root\\SecurityCenter", "SELECT * FROM AntiSpywareProduct");
+                oMC = new ManagementObjectSearcher("Root\\SecurityCenter2", "SELECT * FROM AntiSpywareProduct");
                 moc = oMC.Get();
                 moCollEnumerator = moc.GetEnumerator();
                 while (moCollEnumerator.MoveNext()) {
