@@ -81,7 +81,9 @@ namespace TORBENIX.Basics
                 {
                     // A value that is not a string makes the cast throw; that is caught below and
                     // null is returned.
-                    return (string)sk1.GetValue(KeyName, null);
+                    string toReturn = (string)sk1.GetValue(KeyName, null);
+                    sk1.Close();
+                    return toReturn;
                 }
             }
             catch (Exception e)
@@ -129,6 +131,7 @@ namespace TORBENIX.Basics
                 if (!Environment.Is64BitOperatingSystem)
                 {
                     sk1.SetValue(KeyName, value);
+                    sk1.Close();
                     return true;
                 }
 
@@ -136,11 +139,13 @@ namespace TORBENIX.Basics
                 // here and gives false.
                 if (value.GetType() == typeof(int))
                 {
+                   sk1.Close();
                    return SetExistingInt(KeyName, value);
                 }
                 else
                 {
                     sk1.SetValue(KeyName, value);
+                    sk1.Close();
                     return true;
                 }
             }
