@@ -11,7 +11,6 @@ namespace TORBENIX.DetectRecordings.TS
     public class TimestampHelper
     {
         private TSreader TsReader;
-        private Timestamp TransformationDiff;
         private Timestamp videoTimestamp_diffZero;
         private VideoTrack videoTrack;
         private Dictionary<long, WraparoundReport> wraparoundReportsPts;
@@ -137,14 +136,9 @@ namespace TORBENIX.DetectRecordings.TS
                 return timestamp;
             }
 
-            if (TransformationDiff == null)
-            {
-                // The offset is taken from the first wraparound queried and then reused for every
-                // later position, including later wraparounds.
-                TransformationDiff = wraparoundReportsPts[postion].LastTs - wraparoundReportsPts[postion].NewTs;
-            }
-
-            return timestamp + TransformationDiff;
+            // Each wraparound up to this position adds its own offset.
+            return timestamp + wraparoundReportsPts.Where(r => r.Key <= postion)
+                .Aggregate((Timestamp)0, (diff, r) => diff + (r.Value.LastTs - r.Value.NewTs));
         }
 
         private long GetAbsolutValue(long a)
@@ -176,14 +170,9 @@ namespace TORBENIX.DetectRecordings.TS
                 return timestamp;
             }
 
-            // Shares TransformationDiff with the PTS path, so whichever of the two methods is
-            // called first fixes the offset for both.
-            if (TransformationDiff == null)
-            {
-                TransformationDiff = wraparoundReportsPcr[postion].LastTs - wraparoundReportsPcr[postion].NewTs;
-            }
-
-            return timestamp + TransformationDiff;
+            // The PCR wraparounds give their own offset, apart from the PTS ones.
+            return timestamp + wraparoundReportsPcr.Where(r => r.Key <= postion)
+                .Aggregate((Timestamp)0, (diff, r) => diff + (r.Value.LastTs - r.Value.NewTs));
         }
 
         private struct PositionTimestamp

@@ -88,5 +88,26 @@ namespace BackEnd.Tests.TS
                 reader.Close();
             }
         }
+
+        [Fact]
+        public void LaterWraparoundsAddUpAndThePcrKeepsItsOwn()
+        {
+            // PTS wraps at packets 3 and 5, read past the scanned part; the PCR wraps once, in the chunk at 0
+            VideoTrack track = TsFile.Write(Dir, "ts", new[] { TsFile.Pat(), TsFile.Pmt(), TsFile.VideoPes(0, Wrap - 3000, -1, Wrap - 10000),
+                TsFile.VideoPes(1, 1000, -1, 500), TsFile.VideoPes(2, Wrap - 2000, -1, -1), TsFile.VideoPes(3, 1000, -1, -1) });
+            var reader = new TSreader(track);
+            try
+            {
+                while (reader.ReadNextTP() != null) { }
+                TimestampHelper helper = reader.TimestampHelper;
+                Assert.Equal(new Timestamp((Wrap - 3000) * 300), helper.GetCorrectedPts(new Timestamp(1000L * 300), 3 * 188));
+                Assert.Equal(new Timestamp((2 * Wrap - 6000) * 300), helper.GetCorrectedPts(new Timestamp(1000L * 300), 5 * 188));
+                Assert.Equal(new Timestamp((Wrap - 10000) * 300 + 123), helper.GetCorrectedPcr(new Timestamp(500L * 300 + 123), 0));
+            }
+            finally
+            {
+                reader.Close();
+            }
+        }
     }
 }
