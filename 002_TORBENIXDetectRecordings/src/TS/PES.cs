@@ -93,20 +93,22 @@ namespace TORBENIX.DetectRecordings.TS
 
                     // DTS is built from the same position as PTS and differs only by the last
                     // constructor argument.
-                    if (((pts_dts_flags & 1) == 1) && ((PES_header_pointer + offset + 8) < framedata.Length))
+                    if (((pts_dts_flags & 1) == 1) && ((PES_header_pointer + offset + 9) < framedata.Length))
                     {
                         DTS = new Timestamp(framedata, null, PES_header_pointer + offset, false);
                     }
 
-                    // Jumps past all optional fields using the declared length, so the ESCR and
-                    // extension checks below run from this position.
-                    PES_header_pointer += pes_header_data_length;
+                    // Steps past PTS and DTS; ESCR, ES rate, trick mode, copy info and CRC follow
+                    // before the extension.
+                    PES_header_pointer += ((pts_dts_flags & 0x2) == 2 ? 5 : 0) + ((pts_dts_flags & 1) == 1 ? 5 : 0);
 
                     // escr_field
                     if (escr_flag && ((PES_header_pointer + offset + 8) < framedata.Length))
                     {
                         PES_header_pointer += 6;
                     }
+                    PES_header_pointer += ((framedata[offset + 7] & 0x10) == 0x10 ? 3 : 0) + ((framedata[offset + 7] & 0x08) == 0x08 ? 1 : 0)
+                                        + ((framedata[offset + 7] & 0x04) == 0x04 ? 1 : 0) + (pes_crc_flag ? 2 : 0);
 
                     if (pes_extension_flag && ((PES_header_pointer + offset) < framedata.Length))
                     {

@@ -97,15 +97,16 @@ namespace TORBENIX.DetectRecordings.TS
         {
             get
             {
-                // Treats a NAL unit type 5 right after a 9-byte PES header (start code 00 00 01 at
-                // payload offsets 9..11) as an IDR frame. Longer headers are not detected.
+                // Treats a NAL unit type 5 right after the PES header (start code 00 00 01 behind
+                // its 9 fixed bytes and the header data) as an IDR frame.
+                int es = HasPES ? PayloadOffset + 9 + Pes.PES_header_data_length : 0;
                 return (
                     HasPES && (Pes.PES_packet_length > 21)
-                    && (Pes.PES_header_data_length >= 5 && (PayloadOffset + 12 < TsPacketArray.Length)
-                    && (TsPacketArray[PayloadOffset + 9] == 0)
-                    && (TsPacketArray[PayloadOffset + 10] == 0)
-                    && (TsPacketArray[PayloadOffset + 11] == 1)
-                    && ((TsPacketArray[PayloadOffset + 12] & 0x1F) == 0x05))
+                    && (Pes.PES_header_data_length >= 5 && (es + 3 < TsPacketArray.Length)
+                    && (TsPacketArray[es] == 0)
+                    && (TsPacketArray[es + 1] == 0)
+                    && (TsPacketArray[es + 2] == 1)
+                    && ((TsPacketArray[es + 3] & 0x1F) == 0x05))
                     );
             }
         }
@@ -308,11 +309,13 @@ namespace TORBENIX.DetectRecordings.TS
 
         public void SetScramblingControl(short value)
         {
+            TransportScramblingControl = (byte)(value & 0x03);
             TsPacketArray[3] = (byte) ((TsPacketArray[3] & 0x3F) | ((value & 0x03) << 6));
         }
 
         public void ResetScramblingControl()
         {
+            TransportScramblingControl = 0;
             TsPacketArray[3] = (byte)(TsPacketArray[3] & 0x3F);
         }
 

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using TORBENIX.DetectRecordings.Basics;
 using TORBENIX.DetectRecordings.TS;
 using Xunit;
@@ -45,6 +47,23 @@ namespace BackEnd.Tests.TS
             Assert.Equal(1, pmt.Program_number);
             Assert.Equal(TsFile.VideoPid, pmt.PCR_Pid);
             Assert.Equal(5, pmt.Program_info.length);
+        }
+
+        [Fact]
+        public void FindsTheExtensionAndTheIdrStartBehindTheOptionalFields()
+        {
+            // PTS, CRC and an extension with field 2, then an IDR slice
+            var pes = new List<byte> { 0, 0, 1, 0xE0, 0, 60, 0x80, 0x83, 10 };
+            pes.AddRange(TsFile.Pts(2, 90000));
+            pes.AddRange(new byte[] { 0x12, 0x34, 0x01, 0x81, 0x00, 0, 0, 1, 0x65, 0x88 });
+            var tp = new TransportPacket(TsFile.Packet(TsFile.VideoPid, true, 0, null, pes.ToArray()), null, null);
+            Assert.True(tp.Pes.PES_extension_flag_2 && tp.IsIDR);
+
+            // a PES header with PTS and DTS that goes on in the next packet
+            var cut = TsFile.Packet(TsFile.VideoPid, true, 0, new byte[165], TsFile.VideoPes(0, 90000, 87000, -1).Skip(4).Take(18).ToArray());
+            tp = new TransportPacket(cut, null, null);
+            Assert.Equal(new Timestamp(90000L * 300), tp.Pes.PTS);
+            Assert.Null(tp.Pes.DTS);
         }
 
         [Fact]
