@@ -144,12 +144,17 @@ namespace TORBENIX.DetectRecordings.TS
 
         /// <summary>
         /// Scans from offset 0 for the first packet that starts a payload unit and carries a PTS,
-        /// then restores the old position. Returns -1 when none is found.
+        /// then restores the old position and packet buffer. Returns -1 when none is found.
         /// </summary>
         private long findFirstTimestamp()
         {
             long posBefore = Position;
             long posFirstTimestamp = -1;
+            // the scan fills a buffer of its own; the caller's buffered reading goes on afterwards
+            byte[] buffer = m_tp_buffer;
+            int bufferPos = m_tp_buffer_pos, nofTpInBuffer = m_nofTpInBuffer;
+            long bufferStartPos = m_tpBufferStartPos;
+            m_tp_buffer = null;
             Position = 0;
 
             while ( true )
@@ -167,6 +172,7 @@ namespace TORBENIX.DetectRecordings.TS
             }
 
             Position = posBefore;
+            m_tp_buffer = buffer; m_tp_buffer_pos = bufferPos; m_nofTpInBuffer = nofTpInBuffer; m_tpBufferStartPos = bufferStartPos;
             return posFirstTimestamp;
         }
 
@@ -434,6 +440,12 @@ namespace TORBENIX.DetectRecordings.TS
                     {
                         Position -= 192 - syncBytePos + (m_m2ts_mode ? 4 : 0);
                     }
+                    else if ( m_m2ts_mode )
+                    {
+                        // the next read's 4-byte prefix is not searched, so it starts 4 bytes
+                        // earlier and the search goes on without a gap
+                        Position -= 4;
+                    }
 
                     continue;
                 }
@@ -443,7 +455,7 @@ namespace TORBENIX.DetectRecordings.TS
                 {
                     // A bad packet is retried one byte further on from where it began, to
                     // resynchronise byte by byte.
-                    Position -= 188 - 1;
+                    Position -= TsPaketSize - 1;
                     continue;
                 }
 

@@ -94,5 +94,39 @@ namespace BackEnd.Tests.TS
             File.WriteAllBytes(Path.Combine(Dir, "rec_1.ts"), new byte[4000]);
             Assert.Throws<TsReaderNoSyncByteException>(() => new TSreader(track));
         }
+
+        [Fact]
+        public void ResynchronisesAnM2tsRecordingThatLostBytes()
+        {
+            List<byte[]> packets = TsFile.Recording();
+            packets[3] = packets[3].Take(186).ToArray();
+            var reader = new TSreader(TsFile.Write(Dir, "m2ts", packets));
+            try
+            {
+                Assert.Equal(new long[] { 0, TsFile.PmtPid, TsFile.VideoPid, TsFile.VideoPid, TsFile.AudioPid, TsFile.VideoPid },
+                    ReadAll(reader.ReadNextTP).Select(tp => tp.PID));
+            }
+            finally
+            {
+                reader.Close();
+            }
+        }
+
+        [Fact]
+        public void FindsTheFirstTimestampWithoutDisturbingBufferedReading()
+        {
+            var reader = new TSreader(TsFile.Write(Dir, "ts", TsFile.Recording()));
+            try
+            {
+                for (int i = 0; i < 3; i++) reader.ReadNextTpBuffered();
+                var find = typeof(TSreader).GetMethod("findFirstTimestamp", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                Assert.Equal(2 * 188L, find.Invoke(reader, null));
+                Assert.Equal(3 * 188, reader.ReadNextTpBuffered().OffsetInBytes);
+            }
+            finally
+            {
+                reader.Close();
+            }
+        }
     }
 }
