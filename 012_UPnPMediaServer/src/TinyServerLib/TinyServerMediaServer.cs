@@ -253,7 +253,11 @@ namespace TinyServerLib
                 if (ci.parameters.ContainsKey("range")) {
 
                     int start = ci.parameters["range"].ToLower().IndexOf("bytes") + 6;
-                    startFileOffset = long.Parse(ci.parameters["range"].Substring(start, ci.parameters["range"].IndexOf("-", start) - start));
+                    try {
+                        startFileOffset = long.Parse(ci.parameters["range"].Substring(start, ci.parameters["range"].IndexOf("-", start) - start));
+                    } catch (Exception) {
+                        startFileOffset = 0;
+                    }
                 }
 
                 if (fn.ToLower().EndsWith(".ts") || ci.parameters.ContainsKey("range"))
@@ -587,8 +591,10 @@ namespace TinyServerLib
 
         protected void sendfile(List<String> files, long startOffset, long endOffset, ConnectionInfo ci, bool isRecording = false)
         {
-            if (!lastNetwortAccess.ContainsKey(ci.ClientMac))
-                lastNetwortAccess.Add(ci.ClientMac, DateTime.Now);
+            lock (userWatchLock) {
+                if (!lastNetwortAccess.ContainsKey(ci.ClientMac))
+                    lastNetwortAccess.Add(ci.ClientMac, DateTime.Now);
+            }
 
             long curoff = 0;
             lock (openConLock) {
@@ -703,7 +709,9 @@ namespace TinyServerLib
                             DateTime adtNow = DateTime.Now;
 
                             ci.LastNetworkAccess = DateTime.Now;
-                            lastNetwortAccess[ci.ClientMac] = DateTime.Now;
+                            lock (userWatchLock) {
+                                lastNetwortAccess[ci.ClientMac] = DateTime.Now;
+                            }
                             if (!log_first_time && (adtNow - dtStart).TotalSeconds > 10 || (adtNow - dtStart).TotalSeconds > 30 & log_first_time) {
                                 log_first_time = false;
                                 lock (userWatchLock) {
@@ -717,7 +725,7 @@ namespace TinyServerLib
                                 dtStart = DateTime.Now;
                             }
                             if (ci.NS.DataAvailable) {
-                                Log.Write(Utils.Log.Level.NOTICE, "UPnP sendfile: DataAvailable Pos {0} Len {1}", ci.NS.Position, ci.NS.Length);
+                                Log.Write(Utils.Log.Level.NOTICE, "UPnP sendfile: DataAvailable Pos {0} Len {1}", fs.Position, fs.Length);
                             }
 
                             if (isRecording && clientRecoding[ci.ClientMac].FileFormat == UPnP_FileFormat.TS && (containsPat | containsPmt)) {

@@ -64,6 +64,10 @@ namespace BackEnd.Tests.Web
             Assert.StartsWith("HTTP/1.1 206 Partial Content\r\n", part.Head);
             Assert.Contains("Content-Range: bytes 2-4/5\r\n", part.Head);
             Assert.Equal("llo", Encoding.ASCII.GetString(part.Body));
+            // A range the server does not read (here a suffix range) gives the whole file.
+            var suffix = Request("GET /a.txt HTTP/1.1", "Range: bytes=-2");
+            Assert.StartsWith("HTTP/1.1 200 OK\r\n", suffix.Head);
+            Assert.Equal("hello", Encoding.ASCII.GetString(suffix.Body));
             // A .ts under the web root is a plain file, though no recording is set for the client.
             Directory.CreateDirectory(Path.Combine(dir, "sub"));
             File.WriteAllText(Path.Combine(dir, "sub", "clip.ts"), "clip");
@@ -216,6 +220,31 @@ namespace BackEnd.Tests.Web
             Assert.Equal("", Request("GET /virtual_recording.ts HTTP/1.1").Head);
 
             Assert.Equal("ok", Encoding.ASCII.GetString(Request("GET / HTTP/1.1").Body));
+        }
+
+        [Fact]
+        public void DataFromTheClientWhileAFileStreamsKeepsTheTransferGoing()
+        {
+            Write("big.bin", new byte[8000000]);
+            using (var client = new TcpClient { ReceiveBufferSize = 16384 }) {
+                client.Connect(IPAddress.Loopback, server.Port);
+                client.ReceiveTimeout = 10000;
+                var stream = client.GetStream();
+                byte[] req = Encoding.ASCII.GetBytes("GET /big.bin HTTP/1.1\r\n\r\n");
+                stream.Write(req, 0, req.Length);
+                Assert.NotEqual(-1, stream.ReadByte());
+                // More data from the client while the server is still sending the file.
+                stream.Write(req, 0, req.Length);
+                var buf = new byte[65536];
+                long got = 0;
+                int read;
+                try {
+                    while (got < 2000000 && (read = stream.Read(buf, 0, buf.Length)) > 0)
+                        got += read;
+                } catch (IOException) {
+                }
+                Assert.True(got >= 2000000, got + " bytes");
+            }
         }
 
         void SetRecording(params string[] segments)
