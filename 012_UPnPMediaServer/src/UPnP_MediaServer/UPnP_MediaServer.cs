@@ -47,13 +47,21 @@ namespace UPnP_MediaServer
 
         public UPnP_MediaServer(int portHttpServer)
         {
-            // One try covers all three steps, so if an early step fails the later fields stay null
-            // and later calls fail inside their own catch blocks.
+            // The HTTP server's start has its own try, so the UPnP device and the renderer control
+            // are still set up when it fails; if a later step fails, the fields after it stay null.
             try
             {
                 _httpServer = new TinyServerMediaServer();
                 _httpServer.Port = portHttpServer;
-                _httpServer.Run();
+                try
+                {
+                    _httpServer.Run();
+                }
+                catch (Exception exc)
+                {
+                    Log.Write("UPnP_MediaServer http server ex:");
+                    Log.Write(exc);
+                }
 
                 // The UPnP announcement uses the same port as the HTTP server, so media URLs point
                 // at the server started above.
@@ -596,8 +604,8 @@ namespace UPnP_MediaServer
             try
             {
                 // The flag keeps a second call from clearing _foundIPs while ping threads are
-                // still filling it. It is reset only on success; if an exception is caught below
-                // it stays true and every later call returns false.
+                // still filling it. It is reset at the end of the scan, also when an exception is
+                // caught below.
                 if (_ipThreadStillRunning)
                 {
                     return false;
@@ -733,6 +741,7 @@ namespace UPnP_MediaServer
             {
                 Log.Write("UPnP ScanForNetworkDevices ex");
                 Log.Write(exc);
+                _ipThreadStillRunning = false;
             }
             return false;
         }

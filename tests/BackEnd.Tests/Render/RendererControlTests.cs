@@ -57,6 +57,16 @@ namespace BackEnd.Tests.Render
         }
 
         [Fact]
+        public void RenderersAreFoundThoughTheWebServerCannotStart()
+        {
+            SetDescriptionUrls(Renderer("Living Room TV"));
+            // No port set: the web server's start throws.
+            server = new UPnP_MediaServer.UPnP_MediaServer(0);
+            WaitUntil(() => server.RenderDevices.Count == 1);
+            Assert.True(server.ReScanUPnP());
+        }
+
+        [Fact]
         public void ReScanFindsNewRenderersAndDropsGoneOnes()
         {
             MediaRenderer tv = Renderer("Living Room TV");
