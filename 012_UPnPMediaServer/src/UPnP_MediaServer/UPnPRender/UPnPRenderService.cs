@@ -14,8 +14,8 @@ namespace UPnP_MediaServer.UPnPRender
         private List<UPnPDevice> _allDevices = new List<UPnPDevice>();
         private List<UPnPDevice> _renderDevices = new List<UPnPDevice>();
         /// <summary>
-        /// Every time a recording is started, the id is incremented, so the first playback on a
-        /// device uses id 1.
+        /// The AVTransport instance id of each device; a renderer has instance 0 only, so it stays 0
+        /// for every recording.
         /// </summary>
         private Dictionary<UPnPDevice, int> _renderDevicesPlayId = new Dictionary<UPnPDevice, int>();
         private OpenSource.UPnP.UPnPSmartControlPoint scp;
@@ -61,7 +61,6 @@ namespace UPnP_MediaServer.UPnPRender
                         {
                             _renderDevicesPlayId.Add(renderDevice, 0);
                         }
-                        _renderDevicesPlayId[renderDevice]++;
                         System.Threading.Thread.Sleep(75);
 
                         UPnPAction actionSetTransportUri = d.GetAction("SetAVTransportURI");

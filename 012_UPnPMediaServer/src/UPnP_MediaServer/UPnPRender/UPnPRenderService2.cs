@@ -336,7 +336,7 @@ namespace UPnP_MediaServer.UPnPRender
 
         /// <summary>
         /// Seeks relative to the current position by the given seconds; a negative value moves
-        /// backwards.
+        /// backwards, to the start at most.
         /// </summary>
         public void SendControlSeekPosition(Service renderDevice, int seconds)
         {
@@ -351,6 +351,8 @@ namespace UPnP_MediaServer.UPnPRender
                             if (pltime.TotalMilliseconds != new TimeSpan(17, 00, 00).TotalMilliseconds)
                             {
                                 TimeSpan npltime = ((TimeSpan)pltime).Add(new TimeSpan(0, 0, seconds));
+                                if (npltime < TimeSpan.Zero)
+                                    npltime = TimeSpan.Zero;
                                 renderDevice.InvokeAction("Seek", new object[] { (uint)_renderDevicesPlayId[renderDevice], "REL_TIME", npltime.ToString() });
                                 
                             }
